@@ -84,7 +84,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Engine objects (sprites, textures) are written by name and read back as a registered or blank object.</summary>
+        /// <summary>
+        /// Engine objects (sprites, textures) are written by name and read back as a registered or
+        /// blank object; a ScriptableObject is read inline, as its asset would be.
+        /// </summary>
         class EngineObjectConverter : JsonConverter
         {
             public override bool CanConvert(Type objectType) => typeof(Object).IsAssignableFrom(objectType);
@@ -97,6 +100,12 @@ namespace UnityEngine
             {
                 var token = JToken.Load(reader);
                 if (token.Type != JTokenType.Object) return null;
+                if (typeof(ScriptableObject).IsAssignableFrom(objectType))
+                {
+                    var so = ScriptableObject.CreateInstance(objectType);
+                    FromJsonOverwrite(token.ToString(), so);
+                    return so;
+                }
                 string name = (string)token["name"];
                 var found = name == null ? null : Resources.Load(name, objectType);
                 if (found != null) return found;

@@ -88,7 +88,12 @@ namespace UnityEngine
         /// <summary>A key goes down for this frame and up on the next.</summary>
         public static void PressKey(KeyCode key) => HoldKey(key, 0f);
         /// <summary>A key goes down now and stays held for the given seconds.</summary>
-        public static void HoldKey(KeyCode key, float seconds) { s_down.Add(key); s_held[key] = Time.time + seconds; }
+        public static void HoldKey(KeyCode key, float seconds)
+        {
+            s_down.Add(key); s_held[key] = Time.time + seconds;
+            // The typed joystick is the first one: its buttons count for any joystick and for joystick 1.
+            if (key >= KeyCode.JoystickButton0 && key <= KeyCode.JoystickButton19) HoldKey(key + 20, seconds);
+        }
         /// <summary>An axis keeps a value for the given seconds.</summary>
         public static void SetAxis(string axis, float value, float seconds) => s_axes[axis] = (value, Time.time + seconds);
 
@@ -133,6 +138,10 @@ namespace UnityEngine
         JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10, JoystickButton11,
         JoystickButton12, JoystickButton13, JoystickButton14, JoystickButton15, JoystickButton16, JoystickButton17,
         JoystickButton18, JoystickButton19,
+        Joystick1Button0 = 350, Joystick1Button1, Joystick1Button2, Joystick1Button3, Joystick1Button4, Joystick1Button5,
+        Joystick1Button6, Joystick1Button7, Joystick1Button8, Joystick1Button9, Joystick1Button10, Joystick1Button11,
+        Joystick1Button12, Joystick1Button13, Joystick1Button14, Joystick1Button15, Joystick1Button16, Joystick1Button17,
+        Joystick1Button18, Joystick1Button19,
     }
 
     public enum SystemLanguage { Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hungarian, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown }

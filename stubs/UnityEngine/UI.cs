@@ -89,7 +89,14 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour { }
+    public class UIBehaviour : MonoBehaviour
+    {
+        protected virtual void Awake() { }
+        protected virtual void OnEnable() { }
+        protected virtual void Start() { }
+        protected virtual void OnDisable() { }
+        protected virtual void OnDestroy() { }
+    }
     public class EventSystem : UIBehaviour { public static EventSystem current => FindObjectOfType<EventSystem>(); }
     public class BaseInputModule : UIBehaviour { }
     [RequireComponent(typeof(EventSystem))]
@@ -170,7 +177,19 @@ namespace UnityEngine.UI
         public ToggleGroup group { get; set; }
         [SerializeField] bool m_IsOn;
         /// <summary>Fires onValueChanged only on a change.</summary>
-        public bool isOn { get => m_IsOn; set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); } }
+        public bool isOn
+        {
+            get => m_IsOn;
+            set
+            {
+                if (m_IsOn == value) return;
+                m_IsOn = value;
+                // A toggle turned on in a group turns the group's other toggles off.
+                if (value && group)
+                    foreach (var other in FindObjectsOfType<Toggle>(true).Where(t => t != this && t.group == group)) other.isOn = false;
+                onValueChanged.Invoke(value);
+            }
+        }
         public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
     }
 
