@@ -1,9 +1,8 @@
 // Stand-in for I2 Localization's LocalizationManager: the current language and the translation of
-// terms, read from the plain terms file Assets/Resources/I2Languages.json
+// terms, read through Resources from the plain terms file Assets/Resources/I2Languages.json
 // ({"English": {"term": "text"}, "French": {...}}). The first language of the file is the
 // default; a term or language that isn't there translates to null.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -21,10 +20,9 @@ namespace I2.Loc
             {
                 if (_languages == null)
                 {
-                    string path = Path.Combine(Application.dataPath, "Resources", "I2Languages.json");
-                    _languages = File.Exists(path)
-                        ? JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(path))
-                        : new Dictionary<string, Dictionary<string, string>>();
+                    string json = Resources.Load<TextAsset>("I2Languages")?.text;
+                    _languages = json == null ? new Dictionary<string, Dictionary<string, string>>()
+                        : JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(json);
                 }
                 return _languages;
             }

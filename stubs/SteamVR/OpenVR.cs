@@ -35,6 +35,16 @@ namespace Valve.VR
 
         /// <summary>The device table; null when SteamVR is absent.</summary>
         public static CVRSystem System { get; set; }
+
+        /// <summary>Connects or disconnects a tracker by serial number, making the table if needed.</summary>
+        public static void SetDevice(string serialNumber, bool connected)
+        {
+            System ??= new CVRSystem();
+            if (connected)
+                System.Connect(serialNumber);
+            else
+                System.Disconnect(serialNumber);
+        }
     }
 
     public class CVRSystem
