@@ -6,6 +6,7 @@ using Solvira.PatientManager;
 using Solvira.PatientManager.Settings;
 using Solvira.Tools.LicenseManager.QLM;
 using Solvira.Utility;
+using SolviraCompoundEnum = Solvira.Device.Platform.Usage;
 
 namespace Solvira.Tools
 {

@@ -186,6 +186,12 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public virtual Vector2 GetSize() { return _platformModelSettings.GetSize(); }
 
+        protected SensitiveFactors _sensitiveFactors = new SensitiveFactors(1, 1, 1, 1, 0.5f);
+
+        public SensitiveFactors SensitiveFactors() { return _sensitiveFactors; }
+
+        public void Factors(SensitiveFactors factors) { _sensitiveFactors = factors; }
+
         public bool WantsToQuit() { return QuitAllowed(); }
 
         public virtual void ForcedClosure() { }
