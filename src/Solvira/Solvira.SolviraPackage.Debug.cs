@@ -190,6 +190,37 @@ namespace Solvira
         /// </summary>
         public static bool GlobalVerbose { get => true; }
 
+        #region Named arguments
+        // Headers given by name come as context, additional, then tags. logInConsole writes to the
+        // Unity console outside debug mode too; beep is accepted and not played.
+
+        public static void Log(string title, string message = "", bool verbose = true, string context = null, string additional = null, string tags = null, bool beep = false, bool logInConsole = false)
+        {
+            string[] named = NamedHeaders(context, additional, tags);
+            if (logInConsole && !SolviraPackage.s_debugMode) Debug.Log(GetText(title, message, true, named));
+            Log(title, message, verbose, named);
+        }
+        public static void LogWarning(string title, string message = "", bool verbose = true, string context = null, string additional = null, string tags = null, bool beep = false, bool logInConsole = false)
+        {
+            string[] named = NamedHeaders(context, additional, tags);
+            if (logInConsole && !SolviraPackage.s_debugMode) Debug.LogWarning(GetText(title, message, true, named));
+            LogWarning(title, message, verbose, named);
+        }
+        public static void LogError(string title, string message = "", bool verbose = true, string context = null, string additional = null, string tags = null, bool beep = false, bool logInConsole = false)
+        {
+            string[] named = NamedHeaders(context, additional, tags);
+            if (logInConsole && !SolviraPackage.s_debugMode) Debug.LogError(GetText(title, message, true, named));
+            LogError(title, message, verbose, named);
+        }
+        public static void LogException(string title, System.Exception exception, bool verbose = true, string context = null, string additional = null, string tags = null, bool beep = false, bool logInConsole = false)
+        {
+            if (logInConsole && !SolviraPackage.s_debugMode) Debug.LogException(exception);
+            LogException(title, exception, verbose, NamedHeaders(context, additional, tags));
+        }
+        private static string[] NamedHeaders(params string[] headers) => headers.Where(h => !string.IsNullOrEmpty(h)).ToArray();
+
+        #endregion
+
         #region Debug tools
         
         /// <summary>

@@ -41,7 +41,7 @@ namespace Solvira.Utility
         }
 
         /// <summary>Start the FSM with the given default state</summary>
-        public StateMachine(State defaultState)
+        public StateMachine(State defaultState = null)
         {
             // Enter runs on the default state during construction, before the caller holds the
             // machine.
@@ -101,7 +101,7 @@ namespace Solvira.Utility
         }
 
         /// <summary>Set the next state if not already defined</summary>
-        public void ForceState(State targetState)
+        public void ForceState(State targetState = null)
         {
             SetState(targetState);
         }
