@@ -28,7 +28,7 @@ public class AnglesFeedBack : MonoBehaviour
         pivotHead.localEulerAngles = -Vector3.forward * subjectiveVerticalRotation.GetHeadAngle();
         // In HORIZONTALRODnVERTICALHEAD mode the rod is drawn as read; in every other mode it gets
         // a 90 degree offset.
-        pivotRod.localEulerAngles = Vector3.forward * (-subjectiveVerticalRotation.GetRodAngle() + (Variables.Instance.currentMode == Variables.Mode.HORIZONTALRODnVERTICALHEAD ? 0 : 90));
+        pivotRod.localEulerAngles = Vector3.forward * (-subjectiveVerticalRotation.GetRodAngle() + (Variables.Instance.currentMode == Variables.Modes.HORIZONTAL ? 0 : 90));
         pivotInclinaison.localEulerAngles = -Vector3.forward * subjectiveVerticalRotation.GetWantedHeadRotation();
         // The band is a radial fill that grows from its start edge, so it is turned half the
         // tolerance past the target to centre it there.

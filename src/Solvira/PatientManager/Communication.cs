@@ -8,7 +8,6 @@ using SocketIOClient;
 using UnityEngine;
 using UnityEngine.Events;
 using Solvira.Tools;
-using Solvira.SolviraPackage.Debug;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace Solvira.PatientManager

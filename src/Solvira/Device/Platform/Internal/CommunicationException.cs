@@ -2,7 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Runtime.Serialization;
 
-namespace Solvira.Device.Platform.Internal
+namespace Solvira.Device.Platform
 {
     /// <summary>
     /// Includes the serialization constructor so the exception can be serialized across boundaries.

@@ -1,7 +1,9 @@
 using UnityEngine;
-using Solvira.Utility.StateMachine;
+using Solvira.Utility;
 namespace Solvira.Device.Platform.Internal.Analysis
 {
+    using State = Solvira.Utility.StateMachine.State;
+
     /// <summary>
     /// Runs the analysis on a background thread and hands the result to the manager's callback on
     /// exit.

@@ -1,7 +1,8 @@
 using UnityEngine;
-using Solvira.Utility.StateMachine;
 namespace Solvira.Device.Platform.Internal.Analysis
 {
+    using State = Solvira.Utility.StateMachine.State;
+
     public class AnalysisState_Recording : AnalysisState
     {
         /// <summary>

@@ -1,6 +1,7 @@
-using Solvira.Utility.StateMachine;
 namespace Solvira.Device.Platform.Internal.Analysis
 {
+    using State = Solvira.Utility.StateMachine.State;
+
     /// <summary>
     /// Idle state with ID 0; the state machine stays here until something outside these files moves
     /// it on.

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 
-using SolviraTransformUtils;
 
 namespace Solvira.Device.Platform.Internal.Analysis
 {

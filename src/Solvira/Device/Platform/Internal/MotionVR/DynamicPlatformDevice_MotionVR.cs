@@ -4,8 +4,6 @@ using System.IO.Ports;
 using System.Linq;
 using UnityEngine;
 using Solvira;
-using Solvira.Modules.UDPComm;
-using Solvira.PackageSettings;
 using Solvira.Tools;
 
 namespace Solvira.Device.Platform.Internal.MotionVR

@@ -1,14 +1,11 @@
 using Solvira.Device.Platform.Internal.MotionVR;
-using Solvira.LocalisationSystem;
 using Solvira.Tools;
 using System;
 using System.IO.Ports;
 using System.Linq;
 using UnityEngine;
-using Solvira.Modules.UDPComm;
 using System.Diagnostics;
 using Solvira;
-using Solvira.PackageSettings;
 
 namespace Solvira.Device.Platform.Internal.MotionVR
 {

@@ -38,11 +38,11 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         {
             if (worldOrigin)
             {
-                logicalModifiers = LogicalModifiers.FromTransforms(transform, worldOrigin, Solvira.Device.Platform.Internal.MotionVR.MotionVR_Manager.CurrentDynamicPlatformDevice);
+                logicalModifiers = LogicalModifiers.FromTransforms(transform, worldOrigin, Solvira.Device.Platform.Internal.MotionVR_Manager.CurrentDynamicPlatformDevice);
             }
             else
             {
-                logicalModifiers = LogicalModifiers.FromTransforms(transform, Solvira.Device.Platform.Internal.MotionVR.MotionVR_Manager.CurrentDynamicPlatformDevice);
+                logicalModifiers = LogicalModifiers.FromTransforms(transform, Solvira.Device.Platform.Internal.MotionVR_Manager.CurrentDynamicPlatformDevice);
             }
             // Disabled axes are sent as 0, i.e. the neutral position, not held at their last
             // value.
@@ -61,7 +61,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
             {
                 // Surge is sent without checking whether the seat is ready, unlike the platform
                 // send above.
-                Solvira.Device.Platform.Internal.MotionVRPlus.MotionVRPlus_Manager.SendSurgeData(Solvira.Device.Platform.Internal.MotionVRPlus.SurgeData.FromTransforms(transform, worldOrigin, Solvira.Device.Platform.Internal.MotionVRPlus.MotionVRPlus_Manager.CurrentSurgeDevice));
+                Solvira.Device.Platform.Internal.MotionVRPlus_Manager.SendSurgeData(Solvira.Device.Platform.SurgeData.FromTransforms(transform, worldOrigin, Solvira.Device.Platform.Internal.MotionVRPlus_Manager.CurrentSurgeDevice));
             }
         } 
     }

@@ -14,7 +14,6 @@ using I2.Loc;
 
 using UnityEngine.Rendering.Universal;
 using UnityEngine.Rendering;
-using Solvira.Lib.Tools;
 using PdfSharp;
 using SFB;
 

@@ -5,8 +5,6 @@ using Solvira.PatientManager;
 using Solvira.PatientManager.Settings;
 using Solvira.Tools;
 using UnityEngine.UI;
-using PopupComponent;
-using Solvira.Lib.Tools;
 using System;
 
 namespace Solvira.Device.Platform.Internal.UI

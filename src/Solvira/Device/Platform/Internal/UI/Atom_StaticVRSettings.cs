@@ -185,6 +185,16 @@ namespace Solvira.Device.Platform.Internal.UI
             }
         }
 
+        public void SetSensitivityValue(float value)
+        {
+            // Only writes when the value differs, so echoing the value from Update doesn't
+            // reassign the same sensitivity.
+            if (StaticVR_Manager.Instance.sensitivity != value)
+            {
+                StaticVR_Manager.Instance.sensitivity = value;
+            }
+        }
+
         float prevFactor_Rear = -1;
         float prevFactor_Front = -1;
         float prevFactor_Left = -1;

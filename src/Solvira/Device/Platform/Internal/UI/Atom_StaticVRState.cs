@@ -42,6 +42,7 @@ namespace Solvira.Device.Platform.Internal.UI
 
         public void RestartResearch()
         {
+            Debug.Log("Restart research pressed");
             StaticVR_Manager.RestartResearch();
         }
     }

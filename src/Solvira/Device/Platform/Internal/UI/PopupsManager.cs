@@ -5,11 +5,8 @@ using UnityEngine.Rendering.Universal;
 using Solvira.Device.Platform.Internal.Analysis;
 using Solvira.Device.Platform.Internal.StaticVR;
 using UnityEngine.SceneManagement;
-using Solvira.Lib.Exceptions;
-using Solvira.Lib.Tools;
 using Solvira.Device.Platform;
 using Solvira.PatientManager;
-using Solvira.RunningBelt;
 using SFB;
 
 namespace Solvira.Device.Platform.Internal.UI
