@@ -22,11 +22,12 @@ namespace Solvira.Utility
 
         /// <summary>
         /// Run work on a background thread, which never keeps the application from quitting. An
-        /// interruption from StopThread ends it quietly.
+        /// interruption from StopThread ends it quietly; any other exception is logged and ends
+        /// only this thread.
         /// </summary>
         public void StartThread(Action work)
         {
-            _thread = new Thread(() => { try { work(); } catch (ThreadInterruptedException) { } });
+            _thread = new Thread(() => { try { work(); } catch (ThreadInterruptedException) { } catch (Exception e) { Debug.LogException(e); } });
             _thread.IsBackground = true;
             _thread.Start();
         }
