@@ -62,7 +62,7 @@ namespace Solvira.Tools.LicenseManager.QLM
             // A computer-bound key, once activation gave one, replaces the activation key.
             license.ValidateLicenseEx(string.IsNullOrEmpty(computerKey) ? activationKey : computerKey, Environment.MachineName);
 
-            int status = license.GetStatus();
+            int status = (int)license.GetStatus();
             bool permanent = (status & (int)ELicenseStatus.EKeyPermanent) != 0;
             bool evaluation = (status & (int)ELicenseStatus.EKeyDemo) != 0 && (status & (int)ELicenseStatus.EKeyExpired) == 0;
             return permanent || evaluation;

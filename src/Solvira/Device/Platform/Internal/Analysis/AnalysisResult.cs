@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using AForge.Math;
-using AForge.Math.Geometry;
 using Solvira.Math;
 using System.Diagnostics;
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Unity.XR.OpenVR;
 using UnityEngine;
 using System.Linq;
 

@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using Solvira.Device.Platform;
 using sharpPDF;
 using System.Linq;
-using sharpPDF.Enumerators;
 using Solvira.Device.Platform.Internal.Analysis;
 using UnityEngine.Video;
 using I2.Loc;
