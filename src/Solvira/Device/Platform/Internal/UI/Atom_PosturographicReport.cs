@@ -7,14 +7,12 @@ using UnityEngine.UI;
 using Solvira.Device.Platform;
 using sharpPDF;
 using System.Linq;
-using sharpPDF.Enumerators;
 using Solvira.Device.Platform.Internal.Analysis;
 using UnityEngine.Video;
 using I2.Loc;
 
 using UnityEngine.Rendering.Universal;
 using UnityEngine.Rendering;
-using Solvira.Lib.Tools;
 using PdfSharp;
 using SFB;
 
