@@ -30,7 +30,27 @@ namespace UnityEngine
             s_loading = 0; HasQuit = false; quitRequested = false;
             Application.ResetState(); Time.ResetState(); Input.ResetState(); Resources.ResetState();
             SceneManagement.SceneManager.ResetState();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(s_context);
         }
+
+        /// <summary>
+        /// Like Unity's, continuations posted to the main thread run at the next frame, and an
+        /// exception thrown there (an async void method's) is logged.
+        /// </summary>
+        class MainThreadContext : System.Threading.SynchronizationContext
+        {
+            internal readonly System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)> queue = new System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)>();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) => queue.Enqueue((d, state));
+            internal void Run()
+            {
+                while (queue.TryDequeue(out var item))
+                {
+                    try { item.Item1(item.Item2); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+            }
+        }
+        static readonly MainThreadContext s_context = new MainThreadContext();
 
         /// <summary>
         /// Objects made between BeginLoad and EndLoad get Awake and OnEnable only at EndLoad, once
@@ -173,6 +193,7 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
+            s_context.Run();
             var live = LiveBehaviours().ToList();
             foreach (var b in live)
                 if (!b.destroyed && !b.started && b.awoken && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }

@@ -95,6 +95,7 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
+        public string ToString(string format) => $"({x.ToString(format)}, {y.ToString(format)})";
     }
 
     [Serializable]
@@ -102,6 +103,7 @@ namespace UnityEngine
     {
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+        public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
         public override string ToString() => $"({x}, {y})";
     }
 

@@ -194,7 +194,13 @@ namespace UnityEngine
 
         /// <summary>The player registers the objects that Unity would find in a Resources folder.</summary>
         public static void Register(string path, Object obj) => s_registered[path] = obj;
-        internal static void ResetState() => s_registered.Clear();
+        static readonly List<Object> s_loaded = new List<Object>();
+        /// <summary>A new run forgets what was loaded: the old assets read as destroyed.</summary>
+        internal static void ResetState()
+        {
+            foreach (var o in s_registered.Values.Concat(s_loaded)) o.destroyed = true;
+            s_registered.Clear(); s_loaded.Clear();
+        }
 
         /// <summary>
         /// A registered object, else a JSON file under Assets/Resources: a ScriptableObject filled
@@ -212,6 +218,7 @@ namespace UnityEngine
                 var so = ScriptableObject.CreateInstance(type);
                 JsonUtility.FromJsonOverwrite(json, so);
                 so.name = Path.GetFileName(path);
+                s_loaded.Add(so);
                 return so;
             }
             return type.IsAssignableFrom(typeof(TextAsset)) ? new TextAsset(json) { name = Path.GetFileName(path) } : null;

@@ -138,6 +138,15 @@ namespace UnityEngine.UI
         /// <summary>The text's lines times its line height (no glyph layout).</summary>
         public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * 1.15f * lineSpacing;
         public float preferredWidth => (text ?? "").Split('\n').Max(l => l.Length) * fontSize * 0.55f;
+        public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings { fontSize = fontSize, lineSpacing = lineSpacing, generationExtents = extents };
+    }
+
+    public struct TextGenerationSettings { public int fontSize; public float lineSpacing; public Vector2 generationExtents; }
+
+    /// <summary>The height of a text's lines (no glyph layout), as Text.preferredHeight gives it.</summary>
+    public class TextGenerator
+    {
+        public float GetPreferredHeight(string str, TextGenerationSettings settings) => (str ?? "").Split('\n').Length * settings.fontSize * 1.15f * settings.lineSpacing;
     }
 
     public class Image : MaskableGraphic
