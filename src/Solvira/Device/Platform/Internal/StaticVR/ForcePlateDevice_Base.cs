@@ -56,7 +56,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 // With less than 2 units of combined weight the CoP is reported as the centre, so
                 // noise on an empty plate does not move it.
                 if (leftWeight + rightWeight < 2)
-                    return 0;
+                    return 0.5f;
 
                 // Left plate occupies [0, size/totalSpace] of the axis. With size 215 and total
                 // 492, a left delta of 1 gives about 0.437.

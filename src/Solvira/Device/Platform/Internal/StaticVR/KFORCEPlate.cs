@@ -95,10 +95,10 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             // Whatever ended the loop, the plate is told to stop and the port is released here;
             // Close may already have nulled it, hence the check.
-            if (_serialPort != null && _serialPort.IsOpen)
+            if (_serialPort?.IsOpen == true)
             {
                 StopDataFlow();
-                _serialPort.Close();
+                _serialPort?.Close();
                 _serialPort = null;
             }
             SolviraPackageDebug.Log("Thread closed", "", StaticVR_Manager.Verbose, new string[] { "StaticVR - "+_side.ToString() });
@@ -238,11 +238,11 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         internal void Close()
         {
-            if (_serialPort != null && _serialPort.IsOpen)
+            if (_serialPort?.IsOpen == true)
             {
                 if (_dataFlow)
                     StopDataFlow();
-                _serialPort.Close();
+                _serialPort?.Close();
             }
             _serialPort = null;
         }
