@@ -1,6 +1,7 @@
 // The platform manager and the platform panel templates.
 using Solvira.Device.Platform.Internal;
 using Solvira.Device.Platform.Internal.Analysis;
+using Solvira.Device.Platform.Internal.UI;
 using Solvira.Device.Tracker;
 using Solvira.Tools;
 using Solvira.Utility;
@@ -25,8 +26,50 @@ namespace Player
         static GameObject PlatformPanel()
         {
             var panel = Ui.Go("PlatformPanel");
+            StaticVRAtoms(panel.transform);
             Engine.MarkPrefab(panel);
             return panel;
+        }
+
+        /// <summary>The force plates' atoms: state, feedback with the tare button, and settings.</summary>
+        static void StaticVRAtoms(Transform panel)
+        {
+            var block = Ui.Go("StaticVRBlock", panel).transform;
+
+            var state = Ui.Add<Atom_StaticVRState>("StaticVRState", block);
+            state.Connected = Ui.Text("Connected", state.transform, "Connected").gameObject;
+            state.Searching = Ui.Text("Searching", state.transform, "Searching").gameObject;
+            state.Disconnected = Ui.Text("Disconnected", state.transform, "Disconnected").gameObject;
+            state.Initialization = Ui.Text("Initialization", state.transform, "Initialization").gameObject;
+            state.RetryButton = Ui.Button("RetryButton", state.transform);
+
+            var feedback = Ui.Add<Atom_StaticVRFeedback>("StaticVRFeedback", block);
+            feedback.Background = Ui.Image("Background", feedback.transform);
+            feedback.WeightText = Ui.Text("Weight", feedback.transform);
+            var area = Ui.Go("CoPArea", feedback.transform).transform;
+            feedback.cursorGlobal = (RectTransform)Ui.Go("CursorGlobal", area).transform;
+            feedback.cursorLeft = (RectTransform)Ui.Go("CursorLeft", area).transform;
+            feedback.cursorRight = (RectTransform)Ui.Go("CursorRight", area).transform;
+            feedback.TareButton = Ui.Button("TareButton", feedback.transform);
+
+            var settings = Ui.Add<Atom_StaticVRSettings>("StaticVRSettings", block);
+            var view = Ui.Go("CoPView", settings.transform).transform;
+            settings.Cursor = (RectTransform)Ui.Go("Cursor", view).transform;
+            settings.TrueCursor = (RectTransform)Ui.Go("TrueCursor", view).transform;
+            settings.CoPCoordinates = Ui.Text("CoPCoordinates", view);
+            Transform row(string name) => Ui.Go(name, settings.transform).transform;
+            settings.RearText = Ui.Text("RearText", row("Rear"));
+            settings.RearSlider = Ui.Slider("RearSlider", settings.RearText.transform.parent, 0, 100, 100, true);
+            settings.FrontText = Ui.Text("FrontText", row("Front"));
+            settings.FrontSlider = Ui.Slider("FrontSlider", settings.FrontText.transform.parent, 0, 100, 100, true);
+            settings.LeftText = Ui.Text("LeftText", row("Left"));
+            settings.LeftSlider = Ui.Slider("LeftSlider", settings.LeftText.transform.parent, 0, 100, 100, true);
+            settings.RightText = Ui.Text("RightText", row("Right"));
+            settings.RightSlider = Ui.Slider("RightSlider", settings.RightText.transform.parent, 0, 100, 100, true);
+            settings.BalanceText = Ui.Text("BalanceText", row("Balance"));
+            settings.BalanceSlider = Ui.Slider("BalanceSlider", settings.BalanceText.transform.parent, 0, 1, 0.5f);
+            settings.SensitivityText = Ui.Text("SensitivityText", row("Sensitivity"));
+            settings.SensitivitySlider = Ui.Slider("SensitivitySlider", settings.SensitivityText.transform.parent, 0.5f, 2, 1);
         }
     }
 }
