@@ -5,8 +5,8 @@ using UnityEngine;
 namespace Solvira.Utility.Inputs
 {
     /// <summary>
-    /// Tracks key transitions itself, refreshing at most once per distinct DateTime tick, so calls
-    /// sharing a tick see the same snapshot.
+    /// Tracks key transitions itself, refreshing at most once per frame, so calls
+    /// within a frame see the same snapshot.
     /// </summary>
     public class UnblockingInput
     {
@@ -25,7 +25,7 @@ namespace Solvira.Utility.Inputs
         /// <summary>Update the input for the current frame</summary>
 		private void Update()
 		{
-			if (lastUpdateTime != DateTime.Now.Ticks)
+			if (lastUpdateTime != Time.frameCount)
 			{
 				// Takes a copy of the previous set before this pass changes the current one, so
 				// down and up can be told apart.
@@ -47,7 +47,7 @@ namespace Solvira.Utility.Inputs
 						s_pressed.Remove(k);
 					}
 				}
-				lastUpdateTime = DateTime.Now.Ticks;
+				lastUpdateTime = Time.frameCount;
 			}
 		}
 
@@ -75,7 +75,7 @@ namespace Solvira.Utility.Inputs
 		public bool IsControlPressed()
 		{
 			this.Update();
-			// GetKey refreshes again, but inside the same tick that refresh does nothing.
+			// GetKey refreshes again, but inside the same frame that refresh does nothing.
 			return GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl);
 		}
 
