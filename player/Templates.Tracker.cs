@@ -1,11 +1,7 @@
-// The tracker manager template with its tracker prefab.
-using Solvira.Device.Platform.Internal;
-using Solvira.Device.Platform.Internal.Analysis;
+// The tracker manager template with its tracker prefab: the object each new tracker gets, its
+// label standing for the tracker's model.
 using Solvira.Device.Tracker;
-using Solvira.Tools;
-using Solvira.Utility;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Player
 {
@@ -14,7 +10,9 @@ namespace Player
         static TrackerManager TrackerManager()
         {
             var manager = Prefab<TrackerManager>("TrackerManager");
-            var tracker = Ui.Go("Tracker", manager.transform);
+            var tracker = Ui.Go("Tracker");
+            Ui.Text("Model", tracker.transform, "Vive tracker");
+            Engine.MarkPrefab(tracker);
             Ui.Set(manager, "_trackerPrefab", tracker);
             return manager;
         }
