@@ -150,9 +150,9 @@ public class MeasuresBlock : MonoBehaviour
 
     public float[] GetMeasuresArray()
     {
-        // Dots become commas before parsing, which assumes a comma decimal culture. Text that
+        // Commas become dots before parsing, as the settings set a dot decimal culture. Text that
         // cannot be parsed becomes 0.
-        return _inputFields.Select(x => ParseFloat(x.text.Replace('.',','), 0f)).ToArray();
+        return _inputFields.Select(x => ParseFloat(x.text.Replace(',','.'), 0f)).ToArray();
     }
 
     public void OnEndEdit_InputFieldCount(InputField inputField)
@@ -177,7 +177,7 @@ public class MeasuresBlock : MonoBehaviour
 
     public void OnEndEdit_InputFieldMeasure(InputField inputField)
     {
-        float value = ParseFloat(inputField.text.Replace('.',','), 0f);
+        float value = ParseFloat(inputField.text.Replace(',','.'), 0f);
         Debug.Log("InputFieldMeasure : " + inputField.text + " -> " + value.ToString() + " -> " + value.ToString("F1").Replace(',', '.'));
         // The value is shown again with one decimal and a dot separator.
         inputField.text = value.ToString("F1").Replace(',', '.');

@@ -24,8 +24,9 @@ namespace Tests
         [ModuleInitializer]
         internal static void Init()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "svv-tests", "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "svv-tests", "config"));
+            // The folder must exist, or GetFolderPath answers an empty path.
+            string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "svv-tests", "data")).FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             Debug.messageLogged += (text, stack, type) => { lock (Log) Log.Add(text); };
         }
 
