@@ -49,6 +49,7 @@ namespace Tests
                 data["tracker_enabled"] = false;
                 data["FPSPanel_AllowPanelDisplay"] = false;
                 data["limitedSession_AllowSessionDuration"] = false;
+                data["shortcuts_displayShortcutPanel"] = false;
                 p["projects"][0]["licenseData"] = new JObject { ["useSolviraLicenseKey"] = false, ["otherLicenseKey"] = new JObject { ["ID"] = 3 } };
             }));
             Assert.NotNull(Object.FindObjectOfType<LicenseManager>());
