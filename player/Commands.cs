@@ -63,7 +63,7 @@ namespace Player
             foreach (var h in go.GetComponents<IPointerClickHandler>()) h.OnPointerClick(data);
         }
 
-        /// <summary>The active texts, fields, toggles, sliders and dropdowns, one a line with their paths.</summary>
+        /// <summary>The active texts, fields, toggles, sliders, dropdowns, buttons and cameras, one a line with their paths.</summary>
         public static string Screen()
         {
             var lines = UnityEngine.Object.FindObjectsOfType<Transform>().SelectMany(t =>
@@ -78,6 +78,7 @@ namespace Player
                     go.GetComponent<Slider>() is Slider s ? $"slider  {p}: {s.value.ToString(CultureInfo.InvariantCulture)}" : null,
                     go.GetComponent<Dropdown>() is Dropdown dd ? $"select  {p}: {dd.value} of [{string.Join(", ", dd.options.Select(o => o.text))}]" : null,
                     go.GetComponent<Button>() is Button b ? $"button  {p}{(b.interactable ? "" : " (disabled)")}" : null,
+                    go.GetComponent<Camera>() is Camera c && c.enabled ? $"camera  {p}: at {t.position}, angles {t.eulerAngles}, display {c.targetDisplay}" : null,
                 };
             }).Where(l => l != null);
             return "--- screen ---\n" + string.Join("\n", lines) + "\n--- end ---";
