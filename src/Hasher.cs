@@ -35,6 +35,7 @@ public class Hasher
         if (_isLocked)
             throw new LockException("The hasher is already hashing something, create another hasher, if you want to hash two things simultaneously.");
         _isLocked = true;
+        _hashedSize = 0L;
         FileAttributes fileAttributes = File.GetAttributes(path);
         bool isDirectory = fileAttributes.HasFlag(FileAttributes.Directory);
         // The total is measured before hashing starts, so Progress has a denominator throughout.
@@ -58,6 +59,7 @@ public class Hasher
         if (_isLocked)
             throw new LockException("The hasher is already hashing something, create another hasher, if you want to hash two things simultaneously.");
         _isLocked = true;
+        _hashedSize = 0L;
         FileAttributes fileAttributes = File.GetAttributes(path);
         bool flag = fileAttributes.HasFlag(FileAttributes.Directory);
         _totalHashSize = flag ? GetDirectorySize(new DirectoryInfo(path)) : new FileInfo(path).Length;
@@ -126,6 +128,8 @@ public class Hasher
                 char[] chars = new char[32];
                 streamReader.Read(chars, 0, 32);
                 position += 32;
+                // The line end that ToFileString writes after each entry.
+                streamReader.Read();
                 // Saved hashes are kept as read; directory hashes are not recomputed from
                 // children.
                 byte[] hash = HashFile.CharsToHash(chars);

@@ -41,7 +41,7 @@ namespace Solvira
 
         protected virtual void Awake()
         {
-            if (_instance != null)
+            if (_instance != null && _instance != this)
             {
                 Debug.LogError("Duplication of a PersistantSingleton, this is not allowed.", this);
                 Debug.LogWarning("Please check the addition of the DuplicatedSingleton check in the Awake function of the inherited class", this);
@@ -95,7 +95,7 @@ namespace Solvira
 
         protected virtual void Awake()
         {
-            if (_instance != null)
+            if (_instance != null && _instance != this)
             {
                 Debug.LogError("Duplication of a Singleton, this is not allowed", this);
                 return;

@@ -93,9 +93,9 @@ namespace Solvira.Math
         private static float GetEllipseWidth_ConfidenceRegion90(List<Vector2> data, float mainLine_slope, float mainLine_origin)
         {
             // 4.6 is the chi-square value for 90% with two degrees of freedom. A variance of 1
-            // gives 2·√4.6 ≈ 4.29 as the full width. The variance is taken over unsigned
-            // distances, not signed offsets.
-            return 2 * Mathf.Sqrt(4.6f * Probability.Variance(data.Select(x => Geometry.DistanceToLine(x, mainLine_slope, mainLine_origin)).ToList()));
+            // gives 2·√4.6 ≈ 4.29 as the full width. The line passes through the centre, so the
+            // variance of the offsets across it is their mean square.
+            return 2 * Mathf.Sqrt(4.6f * Probability.Average(data.Select(x => Mathf.Pow(Geometry.DistanceToLine(x, mainLine_slope, mainLine_origin), 2)).ToList()));
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace Solvira.Math
             float perpendicularLine_slope = -1 / mainLine_slope;
             float perpendicularLine_origin = pivot.y - perpendicularLine_slope * pivot.x;
 
-            return 2 * Mathf.Sqrt(4.6f * Probability.Variance(data.Select(x => Geometry.DistanceToLine(x, perpendicularLine_slope, perpendicularLine_origin)).ToList()));
+            return 2 * Mathf.Sqrt(4.6f * Probability.Average(data.Select(x => Mathf.Pow(Geometry.DistanceToLine(x, perpendicularLine_slope, perpendicularLine_origin), 2)).ToList()));
         }
 
         /// <summary>

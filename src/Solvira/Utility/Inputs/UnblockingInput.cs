@@ -5,13 +5,13 @@ using UnityEngine;
 namespace Solvira.Utility.Inputs
 {
     /// <summary>
-    /// Tracks key transitions itself, refreshing at most once per distinct DateTime tick, so calls
-    /// sharing a tick see the same snapshot.
+    /// Tracks key transitions itself, refreshing at most once per frame, so calls within a frame
+    /// see the same snapshot.
     /// </summary>
     public class UnblockingInput
     {
 		private static int s_keycodeCount;
-        private long lastUpdateTime;
+        private long lastUpdateTime = -1;
 		private List<KeyCode> s_pressed = new List<KeyCode>();
 		private List<KeyCode> s_pressedPrevious = new List<KeyCode>();
 
@@ -25,16 +25,13 @@ namespace Solvira.Utility.Inputs
         /// <summary>Update the input for the current frame</summary>
 		private void Update()
 		{
-			if (lastUpdateTime != DateTime.Now.Ticks)
+			if (lastUpdateTime != Time.frameCount)
 			{
 				// Takes a copy of the previous set before this pass changes the current one, so
 				// down and up can be told apart.
 				s_pressedPrevious = new List<KeyCode>(s_pressed);
-				// Loops over 0 to the count minus one and casts each number, so KeyCode values
-				// outside that range are never polled.
-				for (int i = 0; i < s_keycodeCount; i++)
+				foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
 				{
-					KeyCode k = (KeyCode)i;
 					if (Input.GetKey(k))
 					{
 						if (!s_pressed.Contains(k))
@@ -47,7 +44,7 @@ namespace Solvira.Utility.Inputs
 						s_pressed.Remove(k);
 					}
 				}
-				lastUpdateTime = DateTime.Now.Ticks;
+				lastUpdateTime = Time.frameCount;
 			}
 		}
 
