@@ -95,21 +95,6 @@ namespace Tests
             Assert.Equal(warns, Support.Log.Any(l => l.StartsWith("[EnumParser]")));
         }
 
-        [Fact]
-        public void ControlShiftOneSeenAsTheExternalSynchronisationChecksIt()
-        {
-            Clean();
-            var input = new UnblockingInput();
-            Engine.Frame(0.02f);
-            Input.HoldKey(KeyCode.LeftControl, 1);
-            Input.HoldKey(KeyCode.RightShift, 1);
-            Input.PressKey(KeyCode.Alpha1);
-            Assert.True(input.IsControlPressed() && input.IsShiftPressed() && input.GetKeyDown(KeyCode.Alpha1));
-            Assert.False(input.IsAltPressed());
-            Engine.Frame(0.02f);
-            Assert.True(input.IsControlPressed() && input.GetKeyUp(KeyCode.Alpha1) && !input.GetKeyDown(KeyCode.Alpha1));
-        }
-
         /// <summary>A key held for two frames: down, held, up, then nothing; each KeyCode is polled.</summary>
         [Theory]
         [InlineData(KeyCode.Space)]

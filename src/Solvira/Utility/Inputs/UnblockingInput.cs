@@ -5,13 +5,13 @@ using UnityEngine;
 namespace Solvira.Utility.Inputs
 {
     /// <summary>
-    /// Tracks key transitions itself, refreshing at most once per frame, so calls within a frame
-    /// see the same snapshot.
+    /// Tracks key transitions itself, refreshing at most once per frame, so calls
+    /// within a frame see the same snapshot.
     /// </summary>
     public class UnblockingInput
     {
 		private static int s_keycodeCount;
-        private long lastUpdateTime = -1;
+        private long lastUpdateTime;
 		private List<KeyCode> s_pressed = new List<KeyCode>();
 		private List<KeyCode> s_pressedPrevious = new List<KeyCode>();
 
@@ -72,7 +72,7 @@ namespace Solvira.Utility.Inputs
 		public bool IsControlPressed()
 		{
 			this.Update();
-			// GetKey refreshes again, but inside the same tick that refresh does nothing.
+			// GetKey refreshes again, but inside the same frame that refresh does nothing.
 			return GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl);
 		}
 
