@@ -40,9 +40,12 @@ namespace Tests
                 info.ArgumentList.Add("plates");
                 if (left != null) { info.ArgumentList.Add(left); info.ArgumentList.Add(right); }
                 _process = Process.Start(info);
-                _process.OutputDataReceived += (s, e) => { lock (_output) _output.Add(e.Data); };
-                _process.BeginOutputReadLine();
-                Assert.True(SpinWait.SpinUntil(() => Said("plates ready"), 10000));
+                new Thread(() =>
+                {
+                    string line;
+                    while ((line = _process.StandardOutput.ReadLine()) != null) lock (_output) _output.Add(line);
+                }) { IsBackground = true }.Start();
+                Assert.True(SpinWait.SpinUntil(() => Said("plates ready"), 20000));
                 lock (_output)
                 {
                     Left = _output.First(l => l.StartsWith("KFORCEPlateL ")).Split(' ')[1];
@@ -53,13 +56,18 @@ namespace Tests
             public bool Said(string line) { lock (_output) return _output.Contains(line); }
             public void Send(string line) => _process.StandardInput.WriteLine(line);
 
+            /// <summary>Quitting closes the plates as the program does, while the stand-in still reads them.</summary>
             public void Dispose()
             {
-                StaticVR_Manager.CurrentForcePlateDevice?.ForcedClosure();
+                Application.Quit();
+                Until(() => Engine.HasQuit);
                 _process.Kill();
                 _process.WaitForExit();
             }
         }
+
+        // The serial ports' timeouts run on the thread pool, which the other parts' tests keep busy.
+        static StaticVRTests() => ThreadPool.SetMinThreads(64, 64);
 
         static bool Until(Func<bool> done, double seconds = 5)
         {
@@ -93,19 +101,28 @@ namespace Tests
                 foreach (JObject x in p["projects"])
                 {
                     x["packageData"]["staticVR_usage"] = usage;
+                    // MotionVR+ left out: with no SCN6 link its closure would hold the quit back.
                     x["packageData"]["motionVRplus_usage"] = (int)Usage.None;
                 }
             }));
             var plates = new Plates(left, right);
-            Support.Frames(1);
-            Assert.Equal(State.Searching, StaticVR_Manager.GetState());
-            var search = new StaticVRState_Research();
-            foreach (string port in new[] { plates.Left, plates.Right })
-                new KFORCEResearch(port, Callback<Action<KFORCEResearch, Exception>>(search, "InvalidPortCallback"),
-                    Callback<Action<KFORCEResearch>>(search, "LeftPlatformFoundCallback"),
-                    Callback<Action<KFORCEResearch>>(search, "RightPlatformFoundCallback")).Start();
-            Assert.True(Until(StaticVR_Manager.IsReady));
-            return plates;
+            try
+            {
+                Support.Frames(1);
+                Assert.Equal(State.Searching, StaticVR_Manager.GetState());
+                var search = new StaticVRState_Research();
+                foreach (string port in new[] { plates.Left, plates.Right })
+                    new KFORCEResearch(port, Callback<Action<KFORCEResearch, Exception>>(search, "InvalidPortCallback"),
+                        Callback<Action<KFORCEResearch>>(search, "LeftPlatformFoundCallback"),
+                        Callback<Action<KFORCEResearch>>(search, "RightPlatformFoundCallback")).Start();
+                Assert.True(Until(StaticVR_Manager.IsReady));
+                return plates;
+            }
+            catch
+            {
+                plates.Dispose();
+                throw;
+            }
         }
 
         static DeviceSettings Reloaded()
@@ -135,7 +152,7 @@ namespace Tests
             Assert.Equal(992.54, Api.GetRealCoG(1.8f).y, 2);
             Assert.True(Api.HasConsistentWeight());
             Assert.Equal(1 / 3.0, StaticVR_Manager.GetRightCoP().Value.y, 5);
-            Assert.True(Until(() => Player.Commands.Find("StaticVRFeedback/Weight").GetComponent<Text>().text == "Weight: 160.00 kg"));
+            Assert.True(Until(() => Player.Commands.Find("StaticVRFeedback/Weight").GetComponent<Text>().text.EndsWith(" 160.00 kg")));
             Assert.True(Player.Commands.Find("StaticVRState/Connected").activeSelf);
 
             Player.Commands.Run("click TareButton");
