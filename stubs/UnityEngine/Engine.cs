@@ -220,8 +220,13 @@ namespace UnityEngine
         static void FinishQuit()
         {
             HasQuit = true;
-            foreach (var b in LiveBehaviours().ToList()) Send(b, "OnApplicationQuit");
             Application.RaiseQuitting();
+        }
+
+        /// <summary>As in Unity, OnApplicationQuit comes with every quit request, before wantsToQuit can cancel it.</summary>
+        internal static void SendApplicationQuit()
+        {
+            foreach (var b in LiveBehaviours().ToList()) Send(b, "OnApplicationQuit");
         }
 
         /// <summary>Calls every [RuntimeInitializeOnLoadMethod] method of the assembly, as the player does after the first scene loads.</summary>

@@ -171,6 +171,7 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             if (Engine.HasQuit || Engine.quitRequested) return;
+            Engine.SendApplicationQuit();
             if (wantsToQuit != null)
                 foreach (Func<bool> handler in wantsToQuit.GetInvocationList())
                     if (!handler()) return;
