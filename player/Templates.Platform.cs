@@ -25,6 +25,7 @@ namespace Player
         static GameObject PlatformPanel()
         {
             var panel = Ui.Go("PlatformPanel");
+            PanelFrame(panel);
             Engine.MarkPrefab(panel);
             return panel;
         }
