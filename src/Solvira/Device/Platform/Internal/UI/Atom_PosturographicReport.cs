@@ -64,8 +64,8 @@ namespace Solvira.Device.Platform.Internal.UI
             }
 
             SolviraPackageDebug.Log("Start exportation", "", Analysis_Manager.Verbose, new[] { "Analysis" });
-            // Exportation is started before the save dialog opens; if the path is empty no
-            // coroutine runs, so StopExportation is never called on that path.
+            // Exportation is started before the save dialog opens; an empty path (a cancelled
+            // dialog) ends it at once.
             Analysis_Manager.Instance.StartExportation();
 
             var path = StandaloneFileBrowser.SaveFilePanel("Save report as...", "", "Report_" + System.DateTime.Now.ToString("yyyy_MM_dd - HH_mm_ss") + ".pdf", new[] { new ExtensionFilter("PDF", "pdf") });
@@ -74,6 +74,8 @@ namespace Solvira.Device.Platform.Internal.UI
             // at the moment the result arrived.
             if (!string.IsNullOrEmpty(path))
                 StartCoroutine(ExportResult(result, path, Analysis_Manager.IsShutdownInProgress()));
+            else
+                Analysis_Manager.Instance.StopExportation();
         }
 
 
