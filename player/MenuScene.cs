@@ -1,6 +1,6 @@
-// The menu scene, as the missing scene asset would hold it: Variables with its waiting panel,
-// UIManagerMenu with its widgets, the MeasuresBlock with its rows and field template, the slider
-// and switch blocks, and the start button that loads the test scene.
+// The menu scene, as the missing scene asset would hold it: the camera rig, Variables with its
+// waiting panel, UIManagerMenu with its widgets, the MeasuresBlock with its rows and field
+// template, the slider and switch blocks, and the start button that loads the test scene.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -18,6 +18,11 @@ namespace Player
             var waiting = Ui.Go("WaitingPanel", variables.transform);
             Ui.Text("Label", waiting.transform, "Waiting for the patient-management software...");
             Ui.Set(variables, "WaitingPanel", waiting);
+
+            // Like every scene, the menu has its camera, under the rig that the tools look for.
+            var camera = Ui.Add<Camera>("Camera", Ui.Go("CameraRig").transform);
+            camera.gameObject.tag = "MainCamera";
+            camera.gameObject.AddComponent<AudioListener>();
 
             var canvas = Ui.Go("Menu").transform;
             var menu = canvas.gameObject.AddComponent<UIManagerMenu>();
