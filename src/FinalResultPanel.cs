@@ -146,7 +146,7 @@ public class FinalResultPanel : MonoBehaviour
         Debug.Log("Session results");
         Debug.Log("---------------------------------------------------");
         // Each inner array becomes one log line, with values separated by " ; ".
-        for (int i = 0; i < Variables.Instance.titledAngleResult.Length; i++)
+        for (int i = 0; i < (Variables.Instance.titledAngleResult?.Length ?? 0); i++)
         {
             string str = "";
 

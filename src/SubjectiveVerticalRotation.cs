@@ -267,6 +267,7 @@ public class SubjectiveVerticalRotation : MonoBehaviour
         Debug.Log(String.Format(" index = {0} head angle count {1}", tiltIndex, Variables.Instance.headAngles.Count));
         Debug.Log("End of exercice called !");
         isTestEnded = true;
+        UIManager.Instance.finalResultPanel.SetActive(true);
         RefreshGPValues();
 
         Application.Quit();

@@ -60,10 +60,10 @@ public class UIManager : MonoBehaviour
 
             panel_inclinaison.SetActive(Variables.Instance.modeInclinaison);
 
-            // Distance and speed are rounded to whole numbers each frame; tolerance is kept as a
-            // float.
+            // Distance and speed are rounded to whole numbers each frame, the speed keeping the
+            // sign that `i` gives it; tolerance is kept as a float.
             Variables.Instance.VVSDRodDistance = Mathf.RoundToInt(Slider_backgroundSize.GetValue());
-            Variables.Instance.rotationSpeed = Mathf.RoundToInt(Slider_scrollSpeed.GetValue());
+            Variables.Instance.rotationSpeed = Mathf.Sign(Variables.Instance.rotationSpeed) * Mathf.RoundToInt(Slider_scrollSpeed.GetValue());
             Variables.Instance.headAngleTolerance = Slider_tolerence.GetValue();
 
             // Shows the same test used to gate answers, so the error panel appears exactly when
