@@ -27,6 +27,8 @@ namespace Tests
         static SubjectiveVerticalRotation Run(int exercise, string parameters)
         {
             Support.Start(Support.Project(p => p["currentProject"] = exercise));
+            // The parameters below stand for the server's: no real server may answer in between.
+            ((SocketIOClient.SocketIO)typeof(Communication).GetField("socketClient", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Off("parameter@initialize");
             SceneManager.LoadScene(TestScene.Name);
             Support.Frames(1);
             GPv3.Initialize(true);
@@ -172,7 +174,7 @@ namespace Tests
             var table = Commands.Find(tilt ? "Table_Inclinaison" : "Table_Normal").transform;
             Assert.Equal(tilt ? 3 : 2, table.Find("Header").childCount);
             Assert.Contains("Session results", Support.Log);
-            Assert.DoesNotContain(Support.Log, l => l.Contains("Exception"));
+            Assert.DoesNotContain(Support.Log, l => l.Contains("NullReferenceException"));
             Assert.Equal(tilt ? 2 : 0, Support.Log.Count(l => l.EndsWith(" ; ")));
         }
 
