@@ -30,11 +30,8 @@ namespace Solvira.Utility.Inputs
 				// Takes a copy of the previous set before this pass changes the current one, so
 				// down and up can be told apart.
 				s_pressedPrevious = new List<KeyCode>(s_pressed);
-				// Loops over 0 to the count minus one and casts each number, so KeyCode values
-				// outside that range are never polled.
-				for (int i = 0; i < s_keycodeCount; i++)
+				foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
 				{
-					KeyCode k = (KeyCode)i;
 					if (Input.GetKey(k))
 					{
 						if (!s_pressed.Contains(k))
