@@ -109,9 +109,9 @@ namespace Tests
             Assert.InRange(result.amplitude.x, 84.5f, 85f);
             Assert.InRange(result.amplitude.y, 51.3f, 51.8f);
             Assert.InRange(result.mainFrequency, 1.99f, 2.02f);
-            // Semi-axes √(4.6·Var|offset|), with Var|r·sin| = r²(1/2 − 4/π²): area π·0.66²·40·10.
-            Assert.InRange(result.confidenceEllipseRealArea, 0.98f * 547.5f, 1.03f * 547.5f);
-            Assert.NotEqual(Color.white, result.statokinesigramGraphTexture.array[(int)(0.5f * 1.035f * 1024) * 1024 + (int)(0.5f * 1.05f * 1024)]);
+            // Semi-axes √(4.6·Var(offset)), with Var(r·sin) = r²/2: area π·2.3·40·10.
+            Assert.InRange(result.confidenceEllipseRealArea, 0.98f * 2890.3f, 1.03f * 2890.3f);
+            Assert.NotEqual(Color.white, result.statokinesigramGraphTexture.array[535 + 532 * 1024]);
         }
 
         static string Pdf() => Path.Combine(Path.GetTempPath(), "svv-tests", Guid.NewGuid().ToString("N") + ".pdf");
