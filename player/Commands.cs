@@ -78,6 +78,7 @@ namespace Player
                     go.GetComponent<Slider>() is Slider s ? $"slider  {p}: {s.value.ToString(CultureInfo.InvariantCulture)}" : null,
                     go.GetComponent<Dropdown>() is Dropdown dd ? $"select  {p}: {dd.value} of [{string.Join(", ", dd.options.Select(o => o.text))}]" : null,
                     go.GetComponent<Button>() is Button b ? $"button  {p}{(b.interactable ? "" : " (disabled)")}" : null,
+                    go.GetComponent<Image>() is Image im && im.enabled && t.eulerAngles.z != 0 ? $"image   {p}: turned {t.eulerAngles.z.ToString("F1", CultureInfo.InvariantCulture)}" : null,
                     go.GetComponent<Camera>() is Camera c && c.enabled ? $"camera  {p}: at {t.position}, angles {t.eulerAngles}, display {c.targetDisplay}" : null,
                 };
             }).Where(l => l != null);

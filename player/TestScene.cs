@@ -21,6 +21,8 @@ namespace Player
             var camera = Ui.Add<Camera>("Camera", Ui.Go("CameraRig").transform);
             camera.gameObject.tag = "MainCamera";
             camera.gameObject.AddComponent<AudioListener>();
+            // The package adds the recenter tool to the first scene's rig only: the test scene has its own.
+            camera.transform.parent.gameObject.AddComponent<Solvira.Tools.SteamVR_Recenter>();
 
             var test = Ui.Add<SubjectiveVerticalRotation>("SubjectiveVerticalRotation");
             test.mainCamera = camera;
