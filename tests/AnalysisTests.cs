@@ -46,8 +46,6 @@ namespace Tests
             }));
             SolviraPackage.s_debugMode = true;
             DeviceSettings.Singleton.devices.forcePlate = "kforce_plates";
-            var camera = new GameObject("Camera").AddComponent<Camera>();
-            camera.tag = "MainCamera";
             var plate = new GameObject("Plate").AddComponent<Plate>();
             var plates = (List<ForcePlateDevice_Base>)typeof(StaticVR_Manager).GetField("forcePlateDevices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(StaticVR_Manager.Instance);
             plates[0] = plate;
