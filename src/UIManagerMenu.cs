@@ -17,6 +17,11 @@ public class UIManagerMenu : MonoBehaviour
     /// copy starts.
     /// </summary>
     private bool _first_update = true;
+    /// <summary>
+    /// Set when the patient-management software's parameters arrive, so the next Update fills the
+    /// widgets from Variables as Start does.
+    /// </summary>
+    private bool _initialized;
     #endregion
 
     #region Components
@@ -49,6 +54,11 @@ public class UIManagerMenu : MonoBehaviour
     #endregion
 
     #region Unity Methods
+
+    void Awake()
+    {
+        Solvira.PatientManager.Communication.OnInitialization.AddListener(() => _initialized = true);
+    }
 
     void Start()
     {
@@ -94,6 +104,11 @@ public class UIManagerMenu : MonoBehaviour
 
     void Update()
     {
+        if (_initialized)
+        {
+            _initialized = false;
+            Start();
+        }
         if (_first_update)
         {
             Variables.Instance.angles.Clear();
@@ -148,7 +163,7 @@ public class UIManagerMenu : MonoBehaviour
         }
 
         Variables.Instance.angles = measuresBlock.GetMeasuresArray().ToList();
-        // Rebuilt from scratch each frame. Empty or non-integer fields are skipped, so the list
+        // Rebuilt from scratch each frame. Empty or non-numeric fields are skipped, so the list
         // can be shorter than the field array and later angles shift down.
         Variables.Instance.headAngles.Clear();
         foreach (var field in InputFields_headAngles)
@@ -157,7 +172,7 @@ public class UIManagerMenu : MonoBehaviour
             {
                 try
                 {
-                    int angle = int.Parse(field.text);
+                    float angle = float.Parse(field.text);
                     Variables.Instance.headAngles.Add(angle);
                 }
                 catch (Exception)

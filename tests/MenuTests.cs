@@ -1,5 +1,8 @@
 using System.Linq;
+using System.Reflection;
+using System.Text.Json;
 using Player;
+using Solvira.PatientManager;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -77,6 +80,24 @@ namespace Tests
             Assert.Equal(24, Fields(block).Length);
             Assert.False(block.button_Add.interactable);
             Assert.Equal(24, Variables.Instance.angles.Count);
+        }
+
+        [Fact]
+        public void ParametersFromThePatientManagerFillTheMenu()
+        {
+            var block = StartMenu();
+            GPv3.Initialize(true);
+            var setType = typeof(Communication).GetMethod("SetParameterType", BindingFlags.NonPublic | BindingFlags.Static);
+            foreach (var item in JsonDocument.Parse("{\"angles\":[-20,20,-10,10,5,-5],\"inclinaisonMode\":true,\"headAngles\":[20,-12.5]}").RootElement.EnumerateObject())
+                setType.Invoke(null, new object[] { item.Name, item.Value });
+            Communication.OnInitialization.Invoke();
+            Support.Frames(2);
+
+            Assert.Equal(new[] { "-20.0", "20.0", "-10.0", "10.0", "5.0", "-5.0" }, Fields(block).Select(f => f.text));
+            Assert.Equal(new[] { -20f, 20, -10, 10, 5, -5 }, Variables.Instance.angles);
+            Assert.True(Object.FindObjectOfType<UIManagerMenu>().Toggle_Inclinaison.isOn);
+            Assert.Equal(new[] { 20f, -12.5f }, Variables.Instance.headAngles);
+            Assert.False(Commands.Find("Variables").transform.Find("WaitingPanel").gameObject.activeSelf);
         }
 
         [Theory]
