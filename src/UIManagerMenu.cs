@@ -18,8 +18,8 @@ public class UIManagerMenu : MonoBehaviour
     /// </summary>
     private bool _first_update = true;
     /// <summary>
-    /// Set when the patient-management software's parameters arrive, so the next Update fills the
-    /// widgets from Variables as Start does.
+    /// Set when the patient-management software's parameters arrive or change, so the next Update
+    /// fills the widgets from Variables as Start does.
     /// </summary>
     private bool _initialized;
     #endregion
@@ -58,6 +58,7 @@ public class UIManagerMenu : MonoBehaviour
     void Awake()
     {
         Solvira.PatientManager.Communication.OnInitialization.AddListener(() => _initialized = true);
+        Solvira.PatientManager.Communication.OnParametersUpdate.AddListener(() => _initialized = true);
     }
 
     void Start()

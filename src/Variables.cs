@@ -159,9 +159,9 @@ public class Variables : MonoBehaviour
 
         DontDestroyOnLoad(this.gameObject);
 
-        // When communication initialises, stored parameters overwrite the inspector values. A
-        // default applies only where the read throws.
-        Solvira.PatientManager.Communication.OnInitialization.AddListener(() => {
+        // When communication initialises, and when parameters are updated, stored parameters
+        // overwrite the inspector values. A default applies only where the read throws.
+        UnityEngine.Events.UnityAction readParameters = () => {
             if (currentExercice == Exercices.VVSD)
             {
                 this.rotationSpeed = TryGetParameter<float>("rotationSpeed", 0.0f);
@@ -222,7 +222,9 @@ public class Variables : MonoBehaviour
             // that over to the next frame.
             this.needToRemovePanel = true;
 
-            });
+            };
+        Solvira.PatientManager.Communication.OnInitialization.AddListener(readParameters);
+        Solvira.PatientManager.Communication.OnParametersUpdate.AddListener(readParameters);
 
         Debug.Log("Exercice is " + currentExercice.ToString());
     }

@@ -98,6 +98,12 @@ namespace Tests
             Assert.True(Object.FindObjectOfType<UIManagerMenu>().Toggle_Inclinaison.isOn);
             Assert.Equal(new[] { 20f, -12.5f }, Variables.Instance.headAngles);
             Assert.False(Commands.Find("Variables").transform.Find("WaitingPanel").gameObject.activeSelf);
+
+            setType.Invoke(null, new object[] { "modes", JsonDocument.Parse("1").RootElement });
+            Communication.OnParametersUpdate.Invoke();
+            Support.Frames(2);
+            Assert.Equal(Variables.Modes.HORIZONTAL, Variables.Instance.currentMode);
+            Assert.False(Object.FindObjectOfType<UIManagerMenu>().Toggle_MeasureMode.isOn);
         }
 
         [Theory]

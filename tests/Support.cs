@@ -63,6 +63,8 @@ namespace Tests
         public static void Start(string project, int displays = 1, string scene = null)
         {
             lock (Log) Log.Clear();
+            // The settings load once a process: a test's language change must not reach the next.
+            I2.Loc.LocalizationManager.CurrentLanguage = null;
             // Each run has its own settings files.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(project, "data")).FullName);
             Player.Program.Start(project, displays, scene);
