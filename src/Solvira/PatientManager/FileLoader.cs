@@ -337,7 +337,7 @@ namespace Solvira.PatientManager {
                 // Required.Always is applied only to types that set no ItemRequired of their own,
                 // so an explicit setting on a class still wins.
                 JsonObjectContract contract = base.CreateObjectContract(objectType);
-                if (contract.ItemRequired == Required.Default)
+                if (contract.ItemRequired.GetValueOrDefault() == Required.Default)
                     contract.ItemRequired = Required.Always;
                 return contract;
             }
