@@ -136,7 +136,7 @@ namespace Tests
             Support.Start(Support.Project());
             GPv3.Initialize(true);
             Probe.Set("angles", "[1,2]");
-            Assert.Equal("[1,2]", GPv3.GetParameter<object>("angles").ToString());
+            Assert.Equal("[1,2]", Newtonsoft.Json.JsonConvert.SerializeObject(GPv3.GetParameter<object>("angles")));
             Assert.Throws<InvalidOperationException>(() => Probe.Set("modes", "\"x\""));
             Assert.Throws<KeyNotFoundException>(() => Probe.Set("nope", "1"));
             Assert.Equal("{\"a\":1}", Encryption.Decrypt("{\"a\":1}"));

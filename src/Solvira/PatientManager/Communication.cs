@@ -200,7 +200,7 @@ namespace Solvira.PatientManager
             if (type == typeof(object))
             {
                 string value = element.GetRawText();
-                GPv3.SetParameter(key, JsonSerializer.Deserialize<object>(value));
+                GPv3.SetParameter(key, JsonConvert.DeserializeObject(value));
             }
         }
     }
