@@ -74,6 +74,7 @@ namespace UnityEngine
             {
                 var p = base.CreateProperty(member, memberSerialization);
                 p.Readable = p.Writable = true;
+                p.Required = Required.Default; // Newtonsoft's [JsonRequired] means nothing to Unity
                 return p;
             }
             protected override JsonContract CreateContract(Type objectType)
