@@ -74,7 +74,7 @@ namespace Tests
         public void TheLanguageGoesToI2TheCultureAndTheDisplayNames()
         {
             string common = FileLoader.SolviraDataFolder + "/common.settings";
-            File.WriteAllText(common, "{\"localization\":{\"language\":\"fr\",\"dateFormat\":\"ymd\",\"unitSystem\":\"imperial\"}}");
+            File.WriteAllText(common, "{\"localization\":{\"language\":\"fr\",\"dateFormat\":\"ymd\"}}");
             Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
             try
             {
@@ -82,6 +82,7 @@ namespace Tests
                 Assert.Equal(Language.FR, CommonSettings.GetLanguage());
                 Assert.Equal("French", I2.Loc.LocalizationManager.CurrentLanguage);
                 Assert.Equal("en-US", CultureInfo.CurrentCulture.Name);
+                Assert.Contains("\"unitSystem\": \"metric\"", Encryption.Decrypt(File.ReadAllText(common)));
                 GPv3.Initialize(true);
                 Assert.Equal("Vitesse de rotation", GPv3.GetName("rotationSpeed"));
                 Assert.Equal("Angles", GPv3.GetName("angles"));
