@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using Solvira.PatientManager;
@@ -38,16 +37,13 @@ namespace Tests
                 });
                 _node.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Lines) Lines.Add(e.Data); };
                 _node.BeginOutputReadLine();
-                Until(() => Has("listening on " + Port));
+                Assert.True(SpinWait.SpinUntil(() => Has("listening on " + Port), 10000), "stubs/gp did not start (npm ci there?)");
             }
 
             public bool Has(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
             public void Type(string line) => _node.StandardInput.WriteLine(line);
             public void Dispose() { _node.Kill(); _node.WaitForExit(); }
         }
-
-        [UnsafeAccessor(UnsafeAccessorKind.StaticField, Name = "EntryPoint")]
-        static extern ref string EntryPoint(Communication c);
 
         /// <summary>Runs frames until done, as the player's loop does while socket.io works.</summary>
         static void Until(Func<bool> done)
@@ -70,16 +66,15 @@ namespace Tests
         public void InitializationFillsTheStoreAndResultsReachTheServer()
         {
             using var gp = new Gp(new { angles = new[] { -7, 7, 3 }, inclinaisonMode = false, rotationSpeed = 30 });
-            EntryPoint(null) = $"http://localhost:{gp.Port}/";
+            Communication.EntryPoint = $"http://localhost:{gp.Port}/";
             try
             {
                 Support.Start(Support.Project());
-                Until(() => Variables.Instance.inputAngles.Count == 3);
+                var waiting = Variables.Instance.transform.Find("WaitingPanel").gameObject;
+                Until(() => !waiting.activeSelf);
                 Assert.True(gp.Has("connected: moduleID vvs"));
                 Assert.Equal(new[] { -7f, 7f, 3f }, Variables.Instance.inputAngles);
                 Assert.Equal(30f, GPv3.GetParameter<float>("rotationSpeed"));
-                Support.Frames(1);
-                Assert.False(Variables.Instance.transform.Find("WaitingPanel").gameObject.activeSelf);
 
                 Variables.Instance.angleResult.Add(new[] { 1.5f, -2f });
                 Variables.Instance.SendResultsToGP();
@@ -90,7 +85,7 @@ namespace Tests
                 gp.Type("quit");
                 Until(() => Engine.HasQuit);
             }
-            finally { EntryPoint(null) = "http://localhost:3004/"; }
+            finally { Communication.EntryPoint = "http://localhost:3004/"; }
         }
 
         [Fact]

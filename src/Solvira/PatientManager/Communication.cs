@@ -16,7 +16,7 @@ namespace Solvira.PatientManager
     {
         public static bool CommunicationEtablished => _communicationEtablished;
 
-        public static readonly string EntryPoint = "http://localhost:3004/";
+        public static string EntryPoint = "http://localhost:3004/";
         protected static SocketIOClient.SocketIO socketClient;
         private static bool _communicationEtablished = false;
 
