@@ -24,8 +24,9 @@ namespace Tests
         [ModuleInitializer]
         internal static void Init()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "svv-tests", "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "svv-tests", "config"));
+            // The folder must exist, or GetFolderPath answers an empty path.
+            string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "svv-tests", "data")).FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             Debug.messageLogged += (text, stack, type) => { lock (Log) Log.Add(text); };
         }
 
@@ -62,6 +63,8 @@ namespace Tests
         public static void Start(string project, int displays = 1, string scene = null)
         {
             lock (Log) Log.Clear();
+            // Each run has its own settings files.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(project, "data")).FullName);
             Player.Program.Start(project, displays, scene);
         }
 
