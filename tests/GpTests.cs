@@ -24,6 +24,9 @@ namespace Tests
 
             public Gp(object parameters)
             {
+                // Each earlier start left a socket.io client retrying localhost:3004, and each retry
+                // blocks a pool thread while it waits: enough threads keep this run's client going.
+                ThreadPool.SetMinThreads(64, 64);
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
                 Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -35,8 +38,8 @@ namespace Tests
                     WorkingDirectory = Path.Combine(Support.Root, "stubs", "gp"),
                     RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
                 });
-                _node.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Lines) Lines.Add(e.Data); };
-                _node.BeginOutputReadLine();
+                // A thread of its own: the thread pool may be busy with what earlier tests left running.
+                new Thread(() => { string line; while ((line = _node.StandardOutput.ReadLine()) != null) lock (Lines) Lines.Add(line); }) { IsBackground = true }.Start();
                 Assert.True(SpinWait.SpinUntil(() => Has("listening on " + Port), 10000), "stubs/gp did not start (npm ci there?)");
             }
 

@@ -15,8 +15,6 @@ namespace Tests
 
         public SettingsTests()
         {
-            // Environment.GetFolderPath gives "" for a folder that doesn't exist yet.
-            Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
             Support.Start(Support.Project());
             foreach (var f in new[] { "", ".tmp", ".old" }) File.Delete(Devices + f);
             DeviceSettings.Singleton = null;
