@@ -40,7 +40,7 @@ namespace Tests
                 });
                 // A thread of its own: the thread pool may be busy with what earlier tests left running.
                 new Thread(() => { string line; while ((line = _node.StandardOutput.ReadLine()) != null) lock (Lines) Lines.Add(line); }) { IsBackground = true }.Start();
-                Assert.True(SpinWait.SpinUntil(() => Has("listening on " + Port), 10000), "stubs/gp did not start (npm ci there?)");
+                if (!SpinWait.SpinUntil(() => Has("listening on " + Port), 10000)) { Dispose(); Assert.Fail("stubs/gp did not start (npm ci there?)"); }
             }
 
             public bool Has(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
