@@ -37,7 +37,7 @@ namespace UnityEngine
         /// Like Unity's, continuations posted to the main thread run at the next frame, and an
         /// exception thrown there (an async void method's) is logged.
         /// </summary>
-        class MainThreadContext : System.Threading.SynchronizationContext
+        internal class MainThreadContext : System.Threading.SynchronizationContext
         {
             internal readonly System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)> queue = new System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)>();
             public override void Post(System.Threading.SendOrPostCallback d, object state) => queue.Enqueue((d, state));
@@ -50,7 +50,7 @@ namespace UnityEngine
                 }
             }
         }
-        static readonly MainThreadContext s_context = new MainThreadContext();
+        internal static readonly MainThreadContext s_context = new MainThreadContext();
 
         /// <summary>
         /// Objects made between BeginLoad and EndLoad get Awake and OnEnable only at EndLoad, once
@@ -220,8 +220,14 @@ namespace UnityEngine
         static void FinishQuit()
         {
             HasQuit = true;
-            foreach (var b in LiveBehaviours().ToList()) Send(b, "OnApplicationQuit");
+            SendQuit();
             Application.RaiseQuitting();
+        }
+
+        /// <summary>OnApplicationQuit to every live behaviour: also on a quit that a wantsToQuit handler holds back, so the objects start their shutdown and quit again when done.</summary>
+        internal static void SendQuit()
+        {
+            foreach (var b in LiveBehaviours().ToList()) Send(b, "OnApplicationQuit");
         }
 
         /// <summary>Calls every [RuntimeInitializeOnLoadMethod] method of the assembly, as the player does after the first scene loads.</summary>

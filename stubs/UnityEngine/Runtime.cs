@@ -171,9 +171,11 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             if (Engine.HasQuit || Engine.quitRequested) return;
+            // A quit asked from another thread (a device's thread) goes through on the main thread.
+            if (System.Threading.SynchronizationContext.Current != Engine.s_context) { Engine.s_context.Post(_ => Quit(exitCode), null); return; }
             if (wantsToQuit != null)
                 foreach (Func<bool> handler in wantsToQuit.GetInvocationList())
-                    if (!handler()) return;
+                    if (!handler()) { Engine.SendQuit(); return; }
             Engine.quitRequested = true;
         }
         internal static void RaiseQuitting() => quitting?.Invoke();
