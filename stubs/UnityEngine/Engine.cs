@@ -344,7 +344,8 @@ namespace UnityEngine
             if (type.IsValueType || type.IsDefined(typeof(SerializableAttribute), false))
             {
                 if (type.IsValueType && type.Namespace == "UnityEngine") return v;
-                var copy = type.IsValueType ? v : Activator.CreateInstance(type, true);
+                // Like Unity's serializer, a class with no parameterless constructor is made without one.
+                var copy = type.IsValueType ? v : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 foreach (var f in AllFields(type).Where(f => !f.IsStatic)) f.SetValue(copy, CopyValue(f.GetValue(v), map));
                 return copy;
             }

@@ -290,8 +290,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         {
             if (_result == null)
             {
-                // A failed connection cannot be closed cleanly, so the machine quits at once.
-                if (MotionVRPlus_Manager.CurrentSurgeDevice.GetSCN6().FailureHappened)
+                // A failed connection, or none, cannot be closed cleanly, so the machine quits at once.
+                if (MotionVRPlus_Manager.CurrentSurgeDevice.GetSCN6()?.FailureHappened != false)
                     return new StateMachine.Quit((int)State.Disabled);
                 // This is a normal close, not an emergency one. It is started once and the state
                 // waits for it to complete.
