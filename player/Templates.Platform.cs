@@ -25,6 +25,7 @@ namespace Player
         static GameObject PlatformPanel()
         {
             var panel = Ui.Go("PlatformPanel");
+            MotionBlocks(panel.transform);
             Engine.MarkPrefab(panel);
             return panel;
         }

@@ -207,8 +207,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
                 // A cancelled movement is shown by a null snapshot; this is compared with the last
                 // snapshot that was sent successfully.
                 SurgeData surge = MotionVRPlus_Manager.MovementCanceled ? null : new SurgeData(MotionVRPlus_Manager.GetDataToSend());
-                // This is a reference comparison, so any new SurgeData instance counts as
-                // different and a send happens on every free step.
+                // SurgeData compares by value, so a send happens only when the wanted data has
+                // changed.
                 if (surge != _lastSentSurge)
                 {
                     _result = MotionVRPlus_Manager.CurrentSurgeDevice.SendCurrentSettings();
