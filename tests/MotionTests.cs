@@ -5,8 +5,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Solvira.Device.Platform;
 using Solvira.Device.Platform.Internal;
@@ -22,10 +26,12 @@ namespace Tests
     {
         readonly List<Process> _processes = new List<Process>();
         readonly List<string> _output = new List<string>();
+        readonly List<string> _links = new List<string>();
 
         public void Dispose()
         {
             foreach (var p in _processes) { try { p.Kill(); } catch (InvalidOperationException) { } }
+            foreach (var link in _links) File.Delete(link);
             // The SCN6 servers the code started: here its taskkill before each start kills none.
             foreach (var p in Process.GetProcesses())
                 try
@@ -65,13 +71,14 @@ namespace Tests
         }
 
         /// <summary>Lists a device's port as a serial port of the system (stubs/Devices/serialports.c).</summary>
-        static void ListPort(string name, string target)
+        void ListPort(string name, string target)
         {
             string dir = Environment.GetEnvironmentVariable("SERIAL_PORTS_DIR");
             Directory.CreateDirectory(dir);
             string link = Path.Combine(dir, name);
             File.Delete(link);
             File.CreateSymbolicLink(link, target);
+            _links.Add(link);
         }
 
         /// <summary>Calls an internal method of an object, or a static one of a type.</summary>
@@ -81,7 +88,14 @@ namespace Tests
             return type.GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target is Type ? null : target, args);
         }
 
-        static string ProjectWith(string field, int usage) => Support.Project(p => p["projects"][(int)p["currentProject"]]["packageData"][field] = usage);
+        static string ProjectWith(string field, int usage, bool manualControl = false) => Support.Project(p =>
+        {
+            var data = p["projects"][(int)p["currentProject"]]["packageData"];
+            data[field] = usage;
+            data["motionVR_allowManualControl"] = manualControl;
+        });
+
+        static T Component<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
 
         [Fact]
         public void ModifiersReachTheMotionVRAsCylinderValues()
@@ -173,6 +187,159 @@ namespace Tests
             {
                 Environment.SetEnvironmentVariable("PATH", path);
             }
+        }
+
+        [Theory]
+        [InlineData("31 32 33 34 35 36 37 38 39", "31C3")]
+        [InlineData("AA 02 A0 00 A0 00 A0 00 A0 00", "1F56")]
+        public void CrcIsXmodem(string frame, string crc)
+        {
+            Assert.Equal(crc, Call(typeof(DynamicPlatformDevice_MotionVR), "Get_CRC_16_CCITT_XMODEM", frame));
+        }
+
+        [Theory]
+        [InlineData(0, 0, 0, 0.125f)]
+        [InlineData(1, 1, 1, 0.2f)]
+        [InlineData(-1, -1, -1, 0.05f)]
+        public void CylinderSizeStaysWithinTheStroke(float pitch, float roll, float heave, float size)
+        {
+            var device = Component<DynamicPlatformDevice_MotionVR>();
+            Assert.Equal(size, (float)Call(device, "GetCylinderSize", new LogicalModifiers(pitch, roll, heave), 1f, 1f), 4);
+        }
+
+        [Theory]
+        [InlineData(0.4f, -0.5f, -1f, 0.2f, -0.05f, -0.4f)]
+        [InlineData(-0.4f, 0.5f, 1f, -0.1f, 0.1f, 0.3f)]
+        public void FactorsFollowTheDirection(float pitch, float roll, float heave, float p, float r, float h)
+        {
+            var device = Component<DynamicPlatformDevice_MotionVR>();
+            (device.FactorFront, device.FactorRear, device.FactorLeft, device.FactorRight, device.FactorBottom, device.FactorTop) = (0.5f, 0.25f, 0.1f, 0.2f, 0.4f, 0.3f);
+            var m = device.ApplyFactors(new LogicalModifiers(pitch, roll, heave));
+            Assert.Equal((p, r, h), (m.Pitch, m.Roll, m.Heave));
+        }
+
+        [Theory]
+        [InlineData(1.7f, "motionvr", 1f)]
+        [InlineData(2.4f, "motionvr", 1f)]
+        [InlineData(2.3f, "motionvr", 1 / 3f)]
+        [InlineData(2.2f, "motionvr", 0f)]
+        [InlineData(2.2f, "motionsystem", 1f)]
+        public void LowCeilingsLimitTheHeave(float ceiling, string device, float factor)
+        {
+            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal));
+            typeof(DynamicPlatformDevice_Base).GetField("MaxHeaveAmplitude", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(MotionVR_Manager.CurrentDynamicPlatformDevice, 0.3f);
+            DeviceSettings.Singleton.room.ceilingHeight = ceiling;
+            DeviceSettings.Singleton.devices.dynamicPlatform = device;
+            Assert.Equal(factor, (float)Call(typeof(MotionVR_Manager), "GetMaximalHeaveFactor"), 3);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ManualControlAndFlexibleModeExcludeEachOther(bool allowed)
+        {
+            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal, allowed));
+            MotionVR_Manager.ManualControlEnabled = true;
+            Assert.Equal(allowed, MotionVR_Manager.ManualControlEnabled);
+            MotionVR_Manager.FlexibleModeEnabled = true;
+            Assert.False(MotionVR_Manager.ManualControlEnabled);
+            MotionVR_Manager.ManualControlEnabled = true;
+            Assert.Equal(allowed, MotionVR_Manager.ManualControlEnabled);
+            Assert.Equal(!allowed, MotionVR_Manager.FlexibleModeEnabled);
+            // Manual control takes the keypad: up at the factor 0.25.
+            Input.HoldKey(KeyCode.KeypadPlus, 1);
+            Support.Frames(1);
+            Assert.Equal(allowed ? 0.25f : 0f, ((LogicalModifiers)Call(typeof(MotionVR_Manager), "GetLogicalModifierToSend")).Heave);
+        }
+
+        [Fact]
+        public void FactorPresetTakesThreeSecondsAUnitOfChange()
+        {
+            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal));
+            Call(typeof(MotionVR_Manager), "SetFactorPreset", 1f);
+            Support.Frames(20, 0.1f);
+            Assert.True((bool)Call(typeof(MotionVR_Manager), "IsPresetCoroutineRunning"));
+            Assert.InRange(MotionVR_Manager.FactorFront, 0.85f, 0.95f);
+            Support.Frames(5, 0.1f);
+            Assert.False((bool)Call(typeof(MotionVR_Manager), "IsPresetCoroutineRunning"));
+            Assert.Equal((1f, 1f), (MotionVR_Manager.FactorGlobal, MotionVR_Manager.FactorTop));
+        }
+
+        [Theory]
+        [InlineData(-1f, -32767f)]
+        [InlineData(0f, 0f)]
+        [InlineData(0.5f, 16383.5f)]
+        [InlineData(1f, 32767f)]
+        public void MotionSystemFactorsSpanTheLogicalRange(float modifier, float position)
+        {
+            Assert.Equal(position, Call(Component<DynamicPlatformDevice_MotionSystem>(), "ApplyMotionSystemFactors", modifier, -32767f, 32767f));
+        }
+
+        [Theory]
+        [InlineData("ActuatorSpeed", 0.5f, "3750")]
+        [InlineData("ActuatorSpeed", 0.01f, "100")]
+        [InlineData("ActuatorSpeed", 2f, "7500")]
+        [InlineData("ActuatorDelta", 0.5f, "-3500")]
+        [InlineData("ActuatorDelta", 2f, "-7000")]
+        public void ActuatorOrdersAreScaledAndClamped(string method, float value, string order)
+        {
+            Assert.Equal(order, Call(typeof(DynamicSurgeDevice_MotionVRPlus), method, value));
+        }
+
+        [Fact]
+        public void SCN6OrdersWantOKThenDONE()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new Socket(SocketType.Stream, ProtocolType.Tcp);
+            client.Connect(listener.LocalEndpoint);
+            var server = listener.AcceptSocket();
+            listener.Stop();
+            var orders = new List<string>();
+            string reply = "OK.DONE.";
+            new Thread(() =>
+            {
+                var buffer = new byte[256];
+                int n;
+                while ((n = server.Receive(buffer)) > 0)
+                {
+                    lock (orders) orders.Add(Encoding.ASCII.GetString(buffer, 0, n));
+                    server.Send(Encoding.ASCII.GetBytes(reply));
+                }
+                server.Close();
+            }) { IsBackground = true }.Start();
+            var scn6 = new SCN6_SocketCommunication();
+            typeof(SCN6_SocketCommunication).GetField("_socket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scn6, client);
+            var device = Component<DynamicSurgeDevice_MotionVRPlus>();
+            typeof(DynamicSurgeDevice_MotionVRPlus).GetField("_scn6", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, scn6);
+            // Off the engine's thread, where nothing runs the continuations posted to it.
+            bool Wait(Func<Task<bool>> send) => Task.Run(send).Result;
+
+            // An initialization asked twice in a row is sent once.
+            Assert.True(Wait(() => scn6.SendData(SCN6_SocketCommunication.MessageType.InitSCN6, "COM9", preventRepeat: true)));
+            Assert.True(Wait(() => scn6.SendData(SCN6_SocketCommunication.MessageType.InitSCN6, "COM9", preventRepeat: true)));
+            // A speed already sent is skipped.
+            Assert.True(Wait(() => (Task<bool>)Call(device, "SendSpeedToActuator", 0.5f)));
+            Assert.Null(Call(device, "SendSpeedToActuator", 0.5f));
+            Assert.Equal(new[] { "INIT_SCN6 COM9.", "SET_SPEED_SCN6 3750." }, orders);
+            // Without OK the order fails at once, without waiting for DONE.
+            reply = "ERROR.";
+            Assert.False(Wait(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-100")));
+            Assert.True(scn6.FailureHappened);
+            client.Close();
+        }
+
+        [Theory]
+        [InlineData(6, 0, 0.5f, 0)]
+        [InlineData(-6, 0, -0.5f, 0)]
+        [InlineData(0, 6, 0, -0.5f)]
+        public void TiltsBecomeModifiers(float pitch, float roll, float expectedPitch, float expectedRoll)
+        {
+            var device = Component<DynamicPlatformDevice_MotionVR>();
+            var seat = new GameObject("Seat").transform;
+            seat.rotation = Quaternion.Euler(pitch, 0, roll);
+            var m = LogicalModifiers.FromTransforms(seat, new GameObject("Origin").transform, device);
+            Assert.Equal((expectedPitch, expectedRoll, 0f), (MathF.Round(m.Pitch, 3), MathF.Round(m.Roll, 3), m.Heave));
         }
     }
 }
