@@ -1,5 +1,6 @@
 // Stand-in for the ForceSeatMI SDK (MotionSystems): a seat that is always there while the handle
-// lives. It records whether motion control is begun and keeps the last top-table position sent.
+// lives. It records whether motion control is begun and keeps the last top-table position sent,
+// and says on standard output when either changes.
 using System.Runtime.InteropServices;
 
 namespace MotionSystems
@@ -26,16 +27,23 @@ namespace MotionSystems
 
         public bool IsLoaded() => _loaded;
 
-        public bool BeginMotionControl() => MotionControlStarted = _loaded;
+        public bool BeginMotionControl()
+        {
+            System.Console.WriteLine("ForceSeatMI motion control begun");
+            return MotionControlStarted = _loaded;
+        }
 
         public bool EndMotionControl()
         {
+            System.Console.WriteLine("ForceSeatMI motion control ended");
             MotionControlStarted = false;
             return _loaded;
         }
 
         public bool SendTopTablePosLog(ref FSMI_TopTablePositionLogical position)
         {
+            if (_loaded && !position.Equals(LastTopTablePosition))
+                System.Console.WriteLine($"ForceSeatMI top table: pitch {position.pitch}, roll {position.roll}, heave {position.heave}");
             if (_loaded)
                 LastTopTablePosition = position;
             return _loaded;
