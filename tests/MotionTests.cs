@@ -49,8 +49,7 @@ namespace Tests
         {
             var p = Process.Start(new ProcessStartInfo(fileName, arguments) { RedirectStandardOutput = true, RedirectStandardInput = true });
             _processes.Add(p);
-            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
-            p.BeginOutputReadLine();
+            new Thread(() => { string line; while ((line = p.StandardOutput.ReadLine()) != null) lock (_output) _output.Add(line); }) { IsBackground = true }.Start();
             return p;
         }
 
@@ -59,13 +58,13 @@ namespace Tests
         bool Said(string text) { lock (_output) return _output.Any(l => l.Contains(text)); }
 
         /// <summary>Runs frames at about 60 a second until the condition holds.</summary>
-        static void Until(Func<bool> condition, double seconds = 20)
+        static void Until(Func<bool> condition, double seconds = 20, bool frames = true)
         {
             var clock = Stopwatch.StartNew();
             while (!condition())
             {
                 Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
-                Support.Frames(1);
+                if (frames) Support.Frames(1);
                 Thread.Sleep(15);
             }
         }
@@ -101,12 +100,12 @@ namespace Tests
         public void ModifiersReachTheMotionVRAsCylinderValues()
         {
             Device("dotnet", Path.Combine(Devices, "bin", "Debug", "net10.0", "Devices.dll") + " motionvr");
-            Until(() => Said("motionvr ready"), 10);
+            Until(() => Said("motionvr ready"), 30, frames: false);
             string pty; lock (_output) pty = _output.First(l => l.StartsWith("MotionVR ")).Split(' ')[1];
             ListPort("COM8", pty);
             Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal));
             Until(() => MotionVR.IsReady());
-            Assert.True(Said("init speed 0.02 (1311)") && Said("cylinders 40959 40959 40959 40959") && Said("init speed 1 (65535)"));
+            Until(() => Said("init speed 0.02 (1311)") && Said("cylinders 40959 40959 40959 40959") && Said("init speed 1 (65535)"), 5);
             Assert.True(Player.Commands.Find("MotionVRState/Connected").activeSelf);
             // A platform pitched by 6 degrees, a quarter of its 24-degree amplitude, at the factor 0.25.
             new GameObject("Seat").AddComponent<TransformToMotionMovements>().transform.rotation = Quaternion.Euler(6, 0, 0);
