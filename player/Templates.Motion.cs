@@ -10,10 +10,10 @@ namespace Player
 {
     public static partial class Templates
     {
-        /// <summary>MotionVRBlock, SubPanel_MotionVRBlock and MotionVRPlusBlock under the panel.</summary>
+        /// <summary>The atoms in the panel frame's MotionVR, MotionVR+ and MotionVR settings blocks.</summary>
         static void MotionBlocks(Transform panel)
         {
-            var block = Ui.Go("MotionVRBlock", panel).transform;
+            var block = panel.Find("MainPanel/MotionVRBlock");
             StateAtom<Atom_MotionVRState>("MotionVRState", block);
 
             var amplitude = Ui.Add<Atom_MotionVRGlobalAmplitude>("GlobalAmplitude", block);
@@ -25,7 +25,7 @@ namespace Player
             var blocker = Ui.Add<StartButtonBlocker>("StartButtonBlocker", block);
             Ui.Text("Blocked", blocker.transform, "MotionVR initialization...");
 
-            var settings = Ui.Add<Atom_MotionVRSettings>("SubPanel_MotionVRBlock", panel);
+            var settings = Ui.Add<Atom_MotionVRSettings>("MotionVRSettings", panel.Find("SubPanel/MotionVRBlock"));
             var t = settings.transform;
             settings.Cursor = (RectTransform)Ui.Go("Cursor", t).transform;
             settings.AllFactorsFeedback = Ui.Add<UILineRenderer>("AllFactorsFeedback", t);
@@ -42,7 +42,7 @@ namespace Player
             settings.FlexibleModeSmoothnessSlider = Ui.Slider("Smoothness", settings.FlexibleModeSettings.transform, 0, 1, 0.5f);
             Ui.Image("Fill", Ui.Go("Fill Area", settings.FlexibleModeSmoothnessSlider.transform).transform);
 
-            StateAtom<Atom_MotionVRPlusState>("MotionVRPlusState", Ui.Go("MotionVRPlusBlock", panel).transform);
+            StateAtom<Atom_MotionVRPlusState>("MotionVRPlusState", panel.Find("MainPanel/MotionVRPlusBlock"));
         }
 
         static (Text, Slider) Factor(string name, Transform parent) =>

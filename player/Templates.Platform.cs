@@ -25,6 +25,7 @@ namespace Player
         static GameObject PlatformPanel()
         {
             var panel = Ui.Go("PlatformPanel");
+            PanelFrame(panel);
             MotionBlocks(panel.transform);
             Engine.MarkPrefab(panel);
             return panel;

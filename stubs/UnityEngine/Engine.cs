@@ -220,12 +220,11 @@ namespace UnityEngine
         static void FinishQuit()
         {
             HasQuit = true;
-            SendQuit();
             Application.RaiseQuitting();
         }
 
-        /// <summary>OnApplicationQuit to every live behaviour: also on a quit that a wantsToQuit handler holds back, so the objects start their shutdown and quit again when done.</summary>
-        internal static void SendQuit()
+        /// <summary>As in Unity, OnApplicationQuit comes with every quit request, before wantsToQuit can cancel it.</summary>
+        internal static void SendApplicationQuit()
         {
             foreach (var b in LiveBehaviours().ToList()) Send(b, "OnApplicationQuit");
         }

@@ -180,9 +180,10 @@ namespace UnityEngine
             if (Engine.HasQuit || Engine.quitRequested) return;
             // A quit asked from another thread (a device's thread) goes through on the main thread.
             if (System.Threading.SynchronizationContext.Current != Engine.s_context) { Engine.s_context.Post(_ => Quit(exitCode), null); return; }
+            Engine.SendApplicationQuit();
             if (wantsToQuit != null)
                 foreach (Func<bool> handler in wantsToQuit.GetInvocationList())
-                    if (!handler()) { Engine.SendQuit(); return; }
+                    if (!handler()) return;
             Engine.quitRequested = true;
         }
         internal static void RaiseQuitting() => quitting?.Invoke();
