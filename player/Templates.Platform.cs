@@ -26,6 +26,7 @@ namespace Player
         {
             var panel = Ui.Go("PlatformPanel");
             PanelFrame(panel);
+            MotionBlocks(panel.transform);
             Engine.MarkPrefab(panel);
             return panel;
         }
