@@ -63,6 +63,9 @@ namespace Tests
         public static void Start(string project, int displays = 1, string scene = null)
         {
             lock (Log) Log.Clear();
+            // The last run's link to the patient-management software stops retrying.
+            if (typeof(Solvira.PatientManager.Communication).GetField("socketClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null) is SocketIOClient.SocketIO client)
+                client.Options.Reconnection = false;
             // The settings load once a process: a test's language change must not reach the next.
             I2.Loc.LocalizationManager.CurrentLanguage = null;
             // Each run has its own settings files.
