@@ -26,22 +26,18 @@ namespace Player
         static GameObject PlatformPanel()
         {
             var panel = Ui.Go("PlatformPanel");
+            PanelFrame(panel);
+            MotionBlocks(panel.transform);
             StaticVRAtoms(panel.transform);
             Engine.MarkPrefab(panel);
             return panel;
         }
 
-        /// <summary>The force plates' atoms: state, feedback with the tare button, and settings.</summary>
+        /// <summary>The force plates' atoms in the panel frame's StaticVR blocks: state, feedback with the tare button, settings.</summary>
         static void StaticVRAtoms(Transform panel)
         {
-            var block = Ui.Go("StaticVRBlock", panel).transform;
-
-            var state = Ui.Add<Atom_StaticVRState>("StaticVRState", block);
-            state.Connected = Ui.Text("Connected", state.transform, "Connected").gameObject;
-            state.Searching = Ui.Text("Searching", state.transform, "Searching").gameObject;
-            state.Disconnected = Ui.Text("Disconnected", state.transform, "Disconnected").gameObject;
-            state.Initialization = Ui.Text("Initialization", state.transform, "Initialization").gameObject;
-            state.RetryButton = Ui.Button("RetryButton", state.transform);
+            var block = panel.Find("MainPanel/StaticVRBlock");
+            StateAtom<Atom_StaticVRState>("StaticVRState", block);
 
             var feedback = Ui.Add<Atom_StaticVRFeedback>("StaticVRFeedback", block);
             feedback.Background = Ui.Image("Background", feedback.transform);
@@ -52,7 +48,7 @@ namespace Player
             feedback.cursorRight = (RectTransform)Ui.Go("CursorRight", area).transform;
             feedback.TareButton = Ui.Button("TareButton", feedback.transform);
 
-            var settings = Ui.Add<Atom_StaticVRSettings>("StaticVRSettings", block);
+            var settings = Ui.Add<Atom_StaticVRSettings>("StaticVRSettings", panel.Find("SubPanel/StaticVRBlock"));
             var view = Ui.Go("CoPView", settings.transform).transform;
             settings.Cursor = (RectTransform)Ui.Go("Cursor", view).transform;
             settings.TrueCursor = (RectTransform)Ui.Go("TrueCursor", view).transform;

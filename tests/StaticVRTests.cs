@@ -51,7 +51,16 @@ namespace Tests
                     Left = _output.First(l => l.StartsWith("KFORCEPlateL ")).Split(' ')[1];
                     Right = _output.First(l => l.StartsWith("KFORCEPlateR ")).Split(' ')[1];
                 }
+                // Listed as the system's serial ports COM3 and COM4 (stubs/Devices/serialports.c).
+                Directory.CreateDirectory(Ports);
+                foreach (var (name, target) in new[] { ("COM3", Left), ("COM4", Right) })
+                {
+                    File.Delete(Path.Combine(Ports, name));
+                    File.CreateSymbolicLink(Path.Combine(Ports, name), target);
+                }
             }
+
+            static readonly string Ports = Environment.GetEnvironmentVariable("SERIAL_PORTS_DIR");
 
             public bool Said(string line) { lock (_output) return _output.Contains(line); }
             public void Send(string line) => _process.StandardInput.WriteLine(line);
@@ -63,6 +72,8 @@ namespace Tests
                 Until(() => Engine.HasQuit);
                 _process.Kill();
                 _process.WaitForExit();
+                File.Delete(Path.Combine(Ports, "COM3"));
+                File.Delete(Path.Combine(Ports, "COM4"));
             }
         }
 
@@ -80,41 +91,22 @@ namespace Tests
             return done();
         }
 
-        static T Callback<T>(object state, string name) where T : Delegate =>
-            (T)state.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).CreateDelegate(typeof(T), state);
-
         static object Call(object target, string name, params object[] args) =>
             (target as Type ?? target.GetType()).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                 .Invoke(target is Type ? null : target, args);
 
-        /// <summary>
-        /// A project using the plates, started with fresh device settings; the stand-in's ports are
-        /// probed by name with the search state's own callbacks (the system lists no pseudo-terminal).
-        /// </summary>
+        /// <summary>A project using the plates, started with fresh device settings, until the search finds the stand-in's plates.</summary>
         static Plates Running(string left = null, string right = null, int usage = (int)Usage.Optionnal, string forcePlate = "kforce_plates")
         {
             DeviceSettings.Singleton = new DeviceSettings();
             DeviceSettings.Singleton.devices.forcePlate = forcePlate;
             FileLoader.SaveDeviceSettings();
-            Support.Start(Support.Project(p =>
-            {
-                foreach (JObject x in p["projects"])
-                {
-                    x["packageData"]["staticVR_usage"] = usage;
-                    // MotionVR+ left out: with no SCN6 link its closure would hold the quit back.
-                    x["packageData"]["motionVRplus_usage"] = (int)Usage.None;
-                }
-            }));
             var plates = new Plates(left, right);
             try
             {
+                Support.Start(Support.Project(p => { foreach (JObject x in p["projects"]) x["packageData"]["staticVR_usage"] = usage; }));
                 Support.Frames(1);
                 Assert.Equal(State.Searching, StaticVR_Manager.GetState());
-                var search = new StaticVRState_Research();
-                foreach (string port in new[] { plates.Left, plates.Right })
-                    new KFORCEResearch(port, Callback<Action<KFORCEResearch, Exception>>(search, "InvalidPortCallback"),
-                        Callback<Action<KFORCEResearch>>(search, "LeftPlatformFoundCallback"),
-                        Callback<Action<KFORCEResearch>>(search, "RightPlatformFoundCallback")).Start();
                 Assert.True(Until(StaticVR_Manager.IsReady));
                 return plates;
             }

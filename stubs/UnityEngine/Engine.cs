@@ -37,7 +37,7 @@ namespace UnityEngine
         /// Like Unity's, continuations posted to the main thread run at the next frame, and an
         /// exception thrown there (an async void method's) is logged.
         /// </summary>
-        class MainThreadContext : System.Threading.SynchronizationContext
+        internal class MainThreadContext : System.Threading.SynchronizationContext
         {
             internal readonly System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)> queue = new System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)>();
             public override void Post(System.Threading.SendOrPostCallback d, object state) => queue.Enqueue((d, state));
@@ -50,7 +50,7 @@ namespace UnityEngine
                 }
             }
         }
-        static readonly MainThreadContext s_context = new MainThreadContext();
+        internal static readonly MainThreadContext s_context = new MainThreadContext();
 
         /// <summary>
         /// Objects made between BeginLoad and EndLoad get Awake and OnEnable only at EndLoad, once

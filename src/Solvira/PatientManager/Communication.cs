@@ -16,7 +16,7 @@ namespace Solvira.PatientManager
     {
         public static bool CommunicationEtablished => _communicationEtablished;
 
-        public static readonly string EntryPoint = "http://localhost:3004/";
+        public static string EntryPoint = "http://localhost:3004/";
         protected static SocketIOClient.SocketIO socketClient;
         private static bool _communicationEtablished = false;
 
@@ -200,7 +200,7 @@ namespace Solvira.PatientManager
             if (type == typeof(object))
             {
                 string value = element.GetRawText();
-                GPv3.SetParameter(key, JsonSerializer.Deserialize<object>(value));
+                GPv3.SetParameter(key, JsonConvert.DeserializeObject(value));
             }
         }
     }
