@@ -2,7 +2,7 @@
 // the folder SERIAL_PORTS_DIR (a link NAME to a device's pseudo-terminal, e.g. COM8 ->
 // /dev/pts/5) is listed as a serial port in /sys/class/tty, exists as /dev/NAME, and opens by the
 // names NAME and /dev/NAME. A pseudo-terminal has no modem lines: setting or reading them
-// (RTS, DTR) succeeds here with no effect instead of failing.
+// (RTS, DTR) succeeds here with no effect instead of failing. A port in exclusive mode opens once.
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <dlfcn.h>
@@ -47,6 +47,25 @@ static const char *map(const char *path, char *buffer)
     return lstat(buffer, &st) == 0 ? buffer : path;
 }
 
+// A serial port opens once, as on the machine the program runs on: the exclusive mode it asks for
+// (TIOCEXCL), which the system lets root pass, refuses a second open here with EBUSY.
+static dev_t s_exclusive[16];
+
+// The slot holding a device number, or a free slot for 0.
+static dev_t *slot(dev_t device)
+{
+    for (int i = 0; i < 16; i++)
+        if (s_exclusive[i] == device)
+            return &s_exclusive[i];
+    return NULL;
+}
+
+static dev_t device(int fd)
+{
+    struct stat st;
+    return fstat(fd, &st) == 0 && S_ISCHR(st.st_mode) ? st.st_rdev : 0;
+}
+
 int ioctl(int fd, unsigned long request, ...)
 {
     REAL(ioctl);
@@ -55,6 +74,10 @@ int ioctl(int fd, unsigned long request, ...)
     void *arg = va_arg(args, void *);
     va_end(args);
     int result = real(fd, request, arg);
+    dev_t *s;
+    if (result == 0 && (request == TIOCEXCL || request == TIOCNXCL) && device(fd)
+        && (s = slot(request == TIOCEXCL ? 0 : device(fd))))
+        *s = request == TIOCEXCL ? device(fd) : 0;
     if (result < 0 && errno == ENOTTY && isatty(fd) &&
         (request == TIOCMGET || request == TIOCMSET || request == TIOCMBIS || request == TIOCMBIC))
     {
@@ -120,5 +143,12 @@ int open64(const char *path, int flags, ...)
     va_start(args, flags);
     int mode = va_arg(args, int);
     va_end(args);
-    return real(map(path, buffer), flags, mode);
+    int fd = real(map(path, buffer), flags, mode);
+    if (fd >= 0 && device(fd) && slot(device(fd)))
+    {
+        close(fd);
+        errno = EBUSY;
+        return -1;
+    }
+    return fd;
 }
