@@ -61,15 +61,15 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public void Thread()
         {
-            // Stops any data already flowing and clears the buffers, so the name reply is not
-            // mixed with weight frames.
-            ClearBuffer();
-            ForcePlateDevice_KFORCEPlates.SendMessageToPort(_serialPort, StaticVRByteCode.GET_NAME);
             _receivedName               = "";
             System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
             sw.Start();
             try
             {
+                // Stops any data already flowing and clears the buffers, so the name reply is not
+                // mixed with weight frames. A search closed meanwhile ends in the catches below.
+                ClearBuffer();
+                ForcePlateDevice_KFORCEPlates.SendMessageToPort(_serialPort, StaticVRByteCode.GET_NAME);
                 // Name bytes are read one at a time until NameMatch stops returning Searching,
                 // with a limit of 5 seconds overall.
                 while ((_matchResult = NameMatch()) == MatchCode.Searching)
