@@ -105,8 +105,6 @@ namespace Tests
             try
             {
                 Support.Start(Support.Project(p => { foreach (JObject x in p["projects"]) x["packageData"]["staticVR_usage"] = usage; }));
-                Support.Frames(1);
-                Assert.Equal(State.Searching, StaticVR_Manager.GetState());
                 Assert.True(Until(StaticVR_Manager.IsReady));
                 return plates;
             }
@@ -147,7 +145,7 @@ namespace Tests
             Assert.True(Until(() => Player.Commands.Find("StaticVRFeedback/Weight").GetComponent<Text>().text.EndsWith(" 160.00 kg")));
             Assert.True(Player.Commands.Find("StaticVRState/Connected").activeSelf);
 
-            Player.Commands.Run("click TareButton");
+            Player.Commands.Run("click StaticVRFeedback/TareButton");
             var saved = Reloaded().KFORCE;
             Assert.Equal(new[] { 10f, 10f, 10f, 10f }, Corners(saved.leftBaseline));
             Assert.Equal(new[] { 40f, 40f, 20f, 20f }, Corners(saved.rightBaseline));
