@@ -2,9 +2,6 @@
 using Solvira.Device.Platform.Internal;
 using Solvira.Device.Platform.Internal.Analysis;
 using Solvira.Device.Platform.Internal.UI;
-using Solvira.Device.Tracker;
-using Solvira.Tools;
-using Solvira.Utility;
 using UnityEngine;
 using UnityEngine.UI;
 

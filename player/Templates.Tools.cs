@@ -1,7 +1,4 @@
 // The tools' templates: the in-game console, the shortcuts panel and the FPS panel.
-using Solvira.Device.Platform.Internal;
-using Solvira.Device.Platform.Internal.Analysis;
-using Solvira.Device.Tracker;
 using Solvira.Tools;
 using Solvira.Utility;
 using UnityEngine;

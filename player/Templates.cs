@@ -1,14 +1,9 @@
 // The Solvira templates that SolviraPackageResources names, as the missing prefab assets would
 // hold them, registered for Resources.Load under Solvira/SolviraResources.
-using Solvira.Device.Platform.Internal;
-using Solvira.Device.Platform.Internal.Analysis;
-using Solvira.Device.Tracker;
 using Solvira.Tools;
 using Solvira.Tools.LicenseManager.QLM;
-using Solvira.Utility;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace Player
 {
