@@ -24,9 +24,6 @@ namespace Tests
 
             public Gp(object parameters)
             {
-                // Each earlier start left a socket.io client retrying localhost:3004, and each retry
-                // blocks a pool thread while it waits: enough threads keep this run's client going.
-                ThreadPool.SetMinThreads(64, 64);
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
                 Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -49,16 +46,7 @@ namespace Tests
         }
 
         /// <summary>Runs frames until done, as the player's loop does while socket.io works.</summary>
-        static void Until(Func<bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out");
-                Engine.Frame(1f / 60);
-                Thread.Sleep(5);
-            }
-        }
+        static void Until(Func<bool> done) => Assert.True(Support.Until(done), "timed out");
 
         class Probe : Communication
         {

@@ -58,16 +58,7 @@ namespace Tests
         bool Said(string text) { lock (_output) return _output.Any(l => l.Contains(text)); }
 
         /// <summary>Runs frames at about 60 a second until the condition holds.</summary>
-        static void Until(Func<bool> condition, double seconds = 20, bool frames = true)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
-                if (frames) Support.Frames(1);
-                Thread.Sleep(15);
-            }
-        }
+        static void Until(Func<bool> condition, double seconds = 20, bool frames = true) => Assert.True(Support.Until(condition, seconds, frames), "timed out");
 
         /// <summary>Lists a device's port as a serial port of the system (stubs/Devices/serialports.c).</summary>
         void ListPort(string name, string target)

@@ -77,19 +77,7 @@ namespace Tests
             }
         }
 
-        // The serial ports' timeouts run on the thread pool, which the other parts' tests keep busy.
-        static StaticVRTests() => ThreadPool.SetMinThreads(64, 64);
-
-        static bool Until(Func<bool> done, double seconds = 5)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < seconds)
-            {
-                Engine.Frame(1f / 60);
-                Thread.Sleep(15);
-            }
-            return done();
-        }
+        static bool Until(Func<bool> done, double seconds = 5) => Support.Until(done, seconds);
 
         static object Call(object target, string name, params object[] args) =>
             (target as Type ?? target.GetType()).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)

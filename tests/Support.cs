@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
@@ -28,6 +29,9 @@ namespace Tests
             string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "svv-tests", "data")).FullName;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             Debug.messageLogged += (text, stack, type) => { lock (Log) Log.Add(text); };
+            // Serial-port timeouts and socket.io retries run on the thread pool, which what earlier
+            // tests left running keeps busy.
+            ThreadPool.SetMinThreads(64, 64);
         }
 
         /// <summary>What the engine logged since the last Start.</summary>
@@ -71,6 +75,18 @@ namespace Tests
             // Each run has its own settings files.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(project, "data")).FullName);
             Player.Program.Start(project, displays, scene);
+        }
+
+        /// <summary>Runs frames at about 60 a second until done or the time is up; tells whether done.</summary>
+        public static bool Until(Func<bool> done, double seconds = 20, bool frames = true)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < seconds)
+            {
+                if (frames) Frames(1);
+                Thread.Sleep(15);
+            }
+            return done();
         }
 
         /// <summary>Runs frames of the given length.</summary>
