@@ -87,6 +87,10 @@ public class SubjectiveVerticalRotation : MonoBehaviour
 
         measureIndex = -1;
         tiltIndex = 0;
+        // The grid is sized on the angles and head angles that this test runs, which the menu may
+        // have changed since the patient-management software sent its own.
+        if (Variables.Instance.modeInclinaison)
+            Variables.Instance.titledAngleResult = Variables.Instance.headAngles.Select(x => new float[Variables.Instance.angles.Count]).ToArray();
         
         NextSequence(true);
 	}

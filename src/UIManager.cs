@@ -49,7 +49,7 @@ public class UIManager : MonoBehaviour
             Slider_scrollSpeed.gameObject.SetActive(Variables.Instance.currentExercice == Variables.Exercices.VVSD);
             // Shows the measure as 1-based. Before the first answer, measureIndex -1 displays as
             // 0.
-            Text_Measure.text = (subjectiveVerticalRotation.measureIndex + 1).ToString("F0") + "/" + Variables.Instance.inputAngles.Count.ToString("F0");
+            Text_Measure.text = (subjectiveVerticalRotation.measureIndex + 1).ToString("F0") + "/" + Variables.Instance.angles.Count.ToString("F0");
             if (subjectiveVerticalRotation.tiltIndex < Variables.Instance.headAngles.Count)
                 Text_Inclinaison.text = (subjectiveVerticalRotation.tiltIndex + 1).ToString("F0") + "/" + Variables.Instance.headAngles.Count.ToString("F0") + " : " + Variables.Instance.headAngles[subjectiveVerticalRotation.tiltIndex].ToString();
             else

@@ -173,7 +173,7 @@ public class UIManagerMenu : MonoBehaviour
             {
                 try
                 {
-                    float angle = float.Parse(field.text);
+                    float angle = float.Parse(field.text.Replace(",", "."));
                     Variables.Instance.headAngles.Add(angle);
                 }
                 catch (Exception)

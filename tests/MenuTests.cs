@@ -30,7 +30,7 @@ namespace Tests
             Commands.Run("toggle Toggle_Inclinaison on");
             Support.Frames(1);
             Commands.Run("type InputField_HeadAngle1 15");
-            Commands.Run("type InputField_HeadAngle2 -15");
+            Commands.Run("type InputField_HeadAngle2 -12,5");
             Commands.Run("type Slider_Tolerence/Value 6,5");
             Commands.Run("click Toggle_RodImage2");
             Support.Frames(1);
@@ -43,7 +43,7 @@ namespace Tests
             Assert.Equal(Variables.Modes.HORIZONTAL, v.currentMode);
             Assert.True(v.asservissement);
             Assert.True(v.modeInclinaison);
-            Assert.Equal(new[] { 15f, -15f }, v.headAngles);
+            Assert.Equal(new[] { 15f, -12.5f }, v.headAngles);
             Assert.Equal(6.5f, v.headAngleTolerance);
             Assert.Equal(2, v.imageIndex);
             Assert.Equal(new[] { 0f, 12.5f, 0f, 0f }, v.angles);

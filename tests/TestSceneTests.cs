@@ -31,14 +31,19 @@ namespace Tests
             ((SocketIOClient.SocketIO)typeof(Communication).GetField("socketClient", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Off("parameter@initialize");
             SceneManager.LoadScene(TestScene.Name);
             Support.Frames(1);
+            Initialize(parameters);
+            Support.Frames(1);
+            return Object.FindObjectOfType<SubjectiveVerticalRotation>();
+        }
+
+        static void Initialize(string parameters)
+        {
             GPv3.Initialize(true);
             var setType = typeof(Communication).GetMethod("SetParameterType", BindingFlags.NonPublic | BindingFlags.Static);
             foreach (var item in JsonDocument.Parse(parameters).RootElement.EnumerateObject())
                 setType.Invoke(null, new object[] { item.Name, item.Value });
             Communication.OnInitialization.Invoke();
             Established.SetValue(null, true);
-            Support.Frames(1);
-            return Object.FindObjectOfType<SubjectiveVerticalRotation>();
         }
 
         static void Key(string name) { Input.PressKey(Input.ParseKey(name)); Support.Frames(1); }
@@ -70,6 +75,35 @@ namespace Tests
             Assert.Same(Variables.Instance.angleResult, GPv3.GetResult<object>("angleResult"));
             Assert.Contains("End of exercice called !", Support.Log);
             Assert.True(Object.FindObjectOfType<UIManager>().finalResultPanel.activeSelf);
+            Assert.Contains("Session results", Support.Log);
+            Assert.True(Engine.HasQuit);
+        }
+
+        [Fact]
+        public void HeadTiltRunFollowsTheMeasuresThatTheMenuSet()
+        {
+            Support.Start(Support.Project());
+            Support.Frames(2);
+            Initialize("{\"angles\":[10,-10,5,-5],\"inclinaisonMode\":true,\"headAngles\":[-20,20],\"headAngleTolerance\":4}");
+            Support.Frames(2);
+            Commands.Run("type InputField_MeasuresCount 6");
+            Support.Frames(1);
+            Commands.Run("click Button_Start");
+            Support.Frames(2);
+            Assert.Equal("1/6", Text("Text_Measure"));
+            foreach (var roll in new[] { 20, -20 })
+            {
+                Commands.Run("head 0 0 0 0 0 " + roll);
+                for (int i = 0; i < 6; i++) Key("space");
+            }
+
+            var test = Object.FindObjectOfType<SubjectiveVerticalRotation>();
+            Assert.Equal(12, test.resultsContainer.results.Count);
+            Assert.Equal(2, Variables.Instance.titledAngleResult.Length);
+            Assert.All(Variables.Instance.titledAngleResult, row => Assert.Equal(new[] { 10f, -10f, 5f, -5f, 0f, 0f }, row.Select(a => (float)Math.Round(a))));
+            Assert.Same(Variables.Instance.titledAngleResult, GPv3.GetResult<object>("angleResult"));
+            Assert.Contains("Session results", Support.Log);
+            Assert.Equal(2, Support.Log.Count(l => l.EndsWith(" ; ")));
             Assert.True(Engine.HasQuit);
         }
 

@@ -195,11 +195,12 @@ namespace UnityEngine
             Time.Advance(deltaTime);
             s_context.Run();
             var live = LiveBehaviours().ToList();
-            foreach (var b in live)
-                if (!b.destroyed && !b.started && b.awoken && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
+            StartBehaviours(live);
             foreach (var b in live)
                 if (!b.destroyed && b.started && b.isActiveAndEnabled) Send(b, "Update");
             StepCoroutines(Coroutine.Phase.Update);
+            // As in Unity, what was enabled during Update gets its Start within the same frame.
+            StartBehaviours(LiveBehaviours().ToList());
             foreach (var b in live)
                 if (!b.destroyed && b.started && b.isActiveAndEnabled) Send(b, "LateUpdate");
             StepCoroutines(Coroutine.Phase.EndOfFrame);
@@ -208,6 +209,12 @@ namespace UnityEngine
             SceneManagement.SceneManager.LoadPending();
             Input.EndFrame();
             if (quitRequested && !HasQuit) FinishQuit();
+        }
+
+        static void StartBehaviours(List<Behaviour> live)
+        {
+            foreach (var b in live)
+                if (!b.destroyed && !b.started && b.awoken && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
         }
 
         static void StepCoroutines(Coroutine.Phase phase)
