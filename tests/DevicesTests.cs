@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using Player;
 using Solvira.Device.Tracker;
+using Solvira.PatientManager.Settings;
 using Solvira.Research;
 using Solvira.Tools;
 using UnityEngine;
@@ -92,6 +93,26 @@ namespace Tests
             Input.PressKey(KeyCode.Alpha1);
             Support.Frames(1);
             Assert.Equal(shown, sync.Interface.activeSelf);
+        }
+
+        [Fact]
+        public void ApplyPlaysTheImpulseOnTheChosenDeviceAndKeepsIt()
+        {
+            string report = Environment.GetEnvironmentVariable("AUDIO_LOG");
+            File.Delete(report);
+            DeviceSettings.Singleton = null;
+            StartTestScene();
+            UnityEngine.Object.FindObjectOfType<ExternalDeviceSynchronisation>().Interface.SetActive(true);
+            Commands.Run("select AudioDeviceDropdown 2");
+            Commands.Run("click Apply");
+            Assert.True(Support.Until(() => File.Exists(report), 5));
+            // impulse.wav's 40 samples as 32-bit float (AudioFileReader), in one 150 ms buffer of WaveOutEvent.
+            Assert.Equal("waveOut device 1 (Headphones (High Definition Audio Device)): format 3, channels 1, 8000 Hz, 32 bits, 4800 bytes\n", File.ReadAllText(report));
+
+            DeviceSettings.Singleton = null;
+            SceneManager.LoadScene(TestScene.Name);
+            Support.Frames(1);
+            Assert.Equal(2, UnityEngine.Object.FindObjectOfType<ExternalDeviceSynchronisation>().AudioDeviceDropdown.value);
         }
 
         static string StartSamples()
