@@ -79,12 +79,13 @@ namespace Tests
 
         /// <summary>
         /// A sway path sampled every 20 ms from 2024-01-01: an ellipse of half-axes 40 and 10 mm,
-        /// turned by 30° around (50, 30) mm, run twice a second; CoG is the real one in metres.
+        /// turned by 30° around (50, 30) mm, all times scale, run hz times a second; CoG is the
+        /// real one in metres.
         /// </summary>
-        static List<RecordedData> Sway(int count) => Enumerable.Range(0, count).Select(i =>
+        static List<RecordedData> Sway(int count, float hz = 2, float scale = 1) => Enumerable.Range(0, count).Select(i =>
         {
-            float a = 2 * Mathf.PI * 2 * i * 0.02f, c = Mathf.Cos(Mathf.PI / 6), s = Mathf.Sin(Mathf.PI / 6);
-            var real = new Vector2(50 + 40 * c * Mathf.Sin(a) - 10 * s * Mathf.Cos(a), 30 + 40 * s * Mathf.Sin(a) + 10 * c * Mathf.Cos(a));
+            float a = 2 * Mathf.PI * hz * i * 0.02f, c = Mathf.Cos(Mathf.PI / 6), s = Mathf.Sin(Mathf.PI / 6);
+            var real = scale * new Vector2(50 + 40 * c * Mathf.Sin(a) - 10 * s * Mathf.Cos(a), 30 + 40 * s * Mathf.Sin(a) + 10 * c * Mathf.Cos(a));
             return new RecordedData(new DateTime(2024, 1, 1).AddMilliseconds(20 * i), true, real / 1000, real, false, new LogicalModifiers(0, 0, 0), false, 0, new Vector3(0, 1.8f, 0), Quaternion.identity);
         }).ToList();
 
@@ -107,6 +108,8 @@ namespace Tests
             Assert.InRange(result.amplitude.x, 84.5f, 85f);
             Assert.InRange(result.amplitude.y, 51.3f, 51.8f);
             Assert.InRange(result.mainFrequency, 1.99f, 2.02f);
+            // A weak sway is found as well: 3 mm, 3 times a second.
+            Assert.InRange(Computed(Sway(500, 3, 3 / 40f)).mainFrequency, 2.98f, 3.02f);
             // Semi-axes √(4.6·Var(offset)), with Var(r·sin) = r²/2: area π·2.3·40·10.
             Assert.InRange(result.confidenceEllipseRealArea, 0.98f * 2890.3f, 1.03f * 2890.3f);
             Assert.NotEqual(Color.white, result.statokinesigramGraphTexture.array[535 + 532 * 1024]);

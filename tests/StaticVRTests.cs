@@ -143,6 +143,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FactorSlidersScaleTheirOffsetsAndBalanceSharesThePlates()
+        {
+            // Both plates loaded to the rear, 20 of 80 in front: y at -0.5 of the half-length 119 mm.
+            using var plates = Running("10,10,30,30", "10,10,30,30");
+            bool At(float x, float y) => (Api.GetRealCoP() - new Vector2(x, y)).magnitude < 1e-2;
+            Assert.True(Until(() => At(0, -59.5f)));
+            Player.Commands.Run("slide FrontSlider 20");
+            Player.Commands.Run("slide RearSlider 50");
+            Assert.True(Until(() => At(0, -29.75f)));
+            // The right plate counts 3 to the left one's 1: x = 183.5 (0.75 - 0.25) (1 - 123 / 367).
+            Player.Commands.Run("slide LeftSlider 20");
+            Player.Commands.Run("slide BalanceSlider 0.75");
+            Assert.True(Until(() => At(61f, -29.75f)));
+        }
+
+        [Fact]
         public void WeightsByFlagFollowTheBaselineTheMinimalWeightAndTheBounds()
         {
             using var plates = Running("10,20,30,40", "50,60,70,80");

@@ -155,7 +155,7 @@ namespace Solvira.Device.Platform.Internal.Analysis
             Complex[] recordSignal = new Complex[(int)Mathf.Pow(2, Mathf.Max(14f, Mathf.Ceil(Mathf.Log(recordedData.Count, 2))))]; // Enough to count all frequencies we want
             for (int i = 0; i < recordSignal.Length; i++)
             {
-                recordSignal[i] = new Complex(i / measurementFrequency, i < recordedData.Count ? recordedData[i].staticVRRealCoG.magnitude : 0);
+                recordSignal[i] = new Complex(i < recordedData.Count ? recordedData[i].staticVRRealCoG.magnitude : 0, 0);
             }
             FourierTransform.FFT(recordSignal, FourierTransform.Direction.Forward);
 

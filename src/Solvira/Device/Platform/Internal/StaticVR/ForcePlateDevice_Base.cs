@@ -192,6 +192,17 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public void Factors(SensitiveFactors factors) { _sensitiveFactors = factors; }
 
+        /// <summary>
+        /// The plates' CoP with the factors: the balance shares the weight between the left plate
+        /// (1 - Balance) and the right one (Balance), so 0.5 keeps the measured share; then each
+        /// offset is scaled by its direction's factor, x below 0 being left and y below 0 rear.
+        /// </summary>
+        internal Vector2 ComputeCoP(Vector2 leftPlatformCoP, float leftWeight, Vector2 rightPlatformCoP, float rightWeight)
+        {
+            Vector2 cop = _platformModelSettings.ComputeCoP(leftPlatformCoP, leftWeight * (1 - _sensitiveFactors.Balance), rightPlatformCoP, rightWeight * _sensitiveFactors.Balance);
+            return new Vector2(cop.x * (cop.x < 0 ? _sensitiveFactors.Left : _sensitiveFactors.Right), cop.y * (cop.y < 0 ? _sensitiveFactors.Rear : _sensitiveFactors.Front));
+        }
+
         public bool WantsToQuit() { return QuitAllowed(); }
 
         public virtual void ForcedClosure() { }

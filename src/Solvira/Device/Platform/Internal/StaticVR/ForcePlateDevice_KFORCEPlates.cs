@@ -302,7 +302,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             UnityEngine.Vector2 rightPlatformCoP = _rightPlatform?.GetRawCoP() ?? UnityEngine.Vector2.zero;
             float rightPlatformWeight = _rightPlatform?.GetRawWeight(PlatformWeightFlag.Total) ?? 0;
 
-            _rawCoP = _platformModelSettings.ComputeCoP(leftPlatformCoP, leftPlatformWeight, rightPlatformCoP, rightPlatformWeight);
+            _rawCoP = ComputeCoP(leftPlatformCoP, leftPlatformWeight, rightPlatformCoP, rightPlatformWeight);
 
             UnityEngine.Vector2 smoothedLeftPlatformCoP = _leftPlatform?.GetCoP(DateTime.Now) ?? UnityEngine.Vector2.zero;
             // Unlike the raw path, this goes through GetLeftPlatform, which may close an inactive
@@ -312,7 +312,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             UnityEngine.Vector2 smoothedRightPlatformCoP = _rightPlatform?.GetCoP(DateTime.Now) ?? UnityEngine.Vector2.zero;
             float smoothedRightPlatformWeight = GetRightPlatformWeight(PlatformWeightFlag.Total);
 
-            _smoothedCoP = _platformModelSettings.ComputeCoP(smoothedLeftPlatformCoP, smoothedLeftPlatformWeight, smoothedRightPlatformCoP, smoothedRightPlatformWeight);
+            _smoothedCoP = ComputeCoP(smoothedLeftPlatformCoP, smoothedLeftPlatformWeight, smoothedRightPlatformCoP, smoothedRightPlatformWeight);
 
             if (_flexibleModeCoPAverage == null)
             {
