@@ -37,7 +37,7 @@ namespace Tests
         }
 
         /// <summary>Starts a project with these platform usages; the selected force plate is the test's.</summary>
-        static Plate Start(Usage staticVR, Usage motionVR = Usage.None, Usage motionVRPlus = Usage.None)
+        static Plate Start(Usage staticVR, Usage motionVR = Usage.Disabled, Usage motionVRPlus = Usage.Disabled)
         {
             Support.Start(Support.Project(p =>
             {
@@ -58,6 +58,7 @@ namespace Tests
             var plate = Start(Usage.Optionnal);
             Support.Frames(2);
             var ui = UnityEngine.Object.FindObjectOfType<PanelManager>();
+            // The motion platforms Disabled (0, as shipped) have no block.
             string Shown() => string.Join(",", new[] { ui.StaticVRBlock, ui.MotionVRBlock, ui.MotionVRPlusBlock, ui.AnalysisBlock, ui.SubPanel }.Where(b => b.activeSelf).Select(b => b.name));
             Assert.Equal("StaticVRBlock", Shown());
 

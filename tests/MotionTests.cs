@@ -71,6 +71,15 @@ namespace Tests
             _links.Add(link);
         }
 
+        /// <summary>Starts the MotionVR stand-in with its port listed as COM8.</summary>
+        void StartMotionVR()
+        {
+            Device("dotnet", Path.Combine(Devices, "bin", "Debug", "net10.0", "Devices.dll") + " motionvr");
+            Until(() => Said("motionvr ready"), 30, frames: false);
+            string pty; lock (_output) pty = _output.First(l => l.StartsWith("MotionVR ")).Split(' ')[1];
+            ListPort("COM8", pty);
+        }
+
         /// <summary>Calls an internal method of an object, or a static one of a type.</summary>
         static object Call(object target, string name, params object[] args)
         {
@@ -90,11 +99,8 @@ namespace Tests
         [Fact]
         public void ModifiersReachTheMotionVRAsCylinderValues()
         {
-            Device("dotnet", Path.Combine(Devices, "bin", "Debug", "net10.0", "Devices.dll") + " motionvr");
-            Until(() => Said("motionvr ready"), 30, frames: false);
-            string pty; lock (_output) pty = _output.First(l => l.StartsWith("MotionVR ")).Split(' ')[1];
-            ListPort("COM8", pty);
-            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal));
+            StartMotionVR();
+            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal, true));
             Until(() => MotionVR.IsReady());
             Until(() => Said("init speed 0.02 (1311)") && Said("cylinders 40959 40959 40959 40959") && Said("init speed 1 (65535)"), 5);
             Assert.True(Player.Commands.Find("MotionVRState/Connected").activeSelf);
@@ -104,6 +110,10 @@ namespace Tests
             Assert.Equal(0.125f, MotionVR.GetModifiers().Pitch, 4);
             Player.Commands.Run("slide Amplitude 0.5");
             Until(() => Said("cylinders 34900 34900 47019 47019"), 5);
+            // Up on the keypad at the factor 0.5: a heave of 0.5 of the 0.15 m amplitude.
+            Player.Commands.Run("toggle ManualControl on");
+            Input.HoldKey(KeyCode.KeypadPlus, 1);
+            Until(() => Said("cylinders 53247 53247 53247 53247"), 5);
             Application.Quit();
             Until(() => Engine.HasQuit, 10);
             Assert.True(Said("cylinders 40958 40958 40958 40958") && Said("cylinders 512 512 512 512"));
@@ -134,10 +144,15 @@ namespace Tests
         }
 
         [Fact]
-        public void SurgeReachesTheSCN6Server()
+        public void SurgeReachesTheSCN6ServerBesideTheMotionVR()
         {
+            StartMotionVR();
             ListPort("COM9", "/dev/null");
-            string project = ProjectWith("motionVRplus_usage", (int)Usage.Optionnal);
+            string project = Support.Project(p =>
+            {
+                var data = p["projects"][(int)p["currentProject"]]["packageData"];
+                data["motionVR_usage"] = data["motionVRplus_usage"] = (int)Usage.Optionnal;
+            });
             // The server where the code starts it, and cmd.exe on the path for its taskkill.
             string server = Path.Combine(project, "Assets", @"StreamingAssets\PlatformsPackage\Devices\SCN6\bin\SCN6_server.exe");
             File.Delete(server);
@@ -145,13 +160,13 @@ namespace Tests
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", Devices + ":" + path);
             SCN6_SocketCommunication.ResetLogs();
-            // A MotionVR platform beside the seat, so TransformToMotionMovements has one to follow.
             DeviceSettings.Singleton = new DeviceSettings();
-            DeviceSettings.Singleton.devices.dynamicPlatform = "motionvr_fd";
             try
             {
+                // MotionVR+ found, the device settings name it, and the MotionVR platform runs on.
                 Support.Start(project);
-                Until(() => MotionVRPlus.IsReady());
+                Until(() => MotionVRPlus.IsReady() && MotionVR.IsReady());
+                Assert.Equal(DynamicPlatformDevice.MOTIONVRPLUS, DeviceSettings.GetDynamicPlatformDevice());
                 string log() => File.ReadAllText("scn6_server.log");
                 Assert.Contains("order INIT_SCN6 COM9 -> OK DONE", log());
                 Assert.Contains("order SET_SPEED_SCN6 750 ", log());
@@ -159,7 +174,8 @@ namespace Tests
                 var seat = new GameObject("Seat").AddComponent<TransformToMotionMovements>();
                 seat.followSurge = true;
                 seat.transform.position = new Vector3(0, 0, 0.035f);
-                Until(() => log().Contains("order MOVE_SCN6 -3500 "), 5);
+                seat.transform.rotation = Quaternion.Euler(6, 0, 0);
+                Until(() => log().Contains("order MOVE_SCN6 -3500 ") && Said("cylinders 37932 37932 43987 43987"), 5);
                 Until(() => Math.Abs(MotionVRPlus.GetData().Surge - 0.5f) < 1e-4, 5);
                 Assert.Equal(0.035f, MotionVRPlus.GetRealData().Surge, 4);
                 // The server gone, the next move loses the connection; a new server is started and
@@ -172,6 +188,7 @@ namespace Tests
                 Until(() => Engine.HasQuit, 10);
                 Assert.Contains("order HOMING_MOVE_SCN6 -> OK DONE", log());
                 Assert.Contains("SCN6 server closed", log());
+                Assert.True(Said("cylinders 512 512 512 512"));
             }
             finally
             {

@@ -488,7 +488,7 @@ namespace Solvira.Tools
             {
                 maxPitchAmplitude = 24f;
                 maxRollAmplitude = 24f;
-                maxHeaveAmplitude = 15f;
+                maxHeaveAmplitude = 0.15f;
             }
         }
         [Serializable]

@@ -66,15 +66,15 @@ namespace Solvira.PatientManager.Settings
     }
 
     /// <summary>
-    /// The value indexes MotionVR_Manager's device list, so the order follows that list; MOTIONVRPLUS
-    /// is served by MotionVRPlus_Manager instead.
+    /// The value indexes MotionVR_Manager's device list, so the order follows that list: MOTIONVRPLUS,
+    /// the MotionVR platform with the surge actuator that MotionVRPlus_Manager serves, indexes the
+    /// same MotionVR device as MOTIONVR.
     /// </summary>
     public enum DynamicPlatformDevice
     {
         MOTIONVR,
-        MOTIONVR_FD,
-        MOTIONSYSTEM,
         MOTIONVRPLUS,
+        MOTIONSYSTEM,
         NONE
     }
 }

@@ -74,13 +74,15 @@ namespace Solvira.Device.Platform.Internal
             }
 
             // The list order must match the DynamicPlatformDevice enum values, because
-            // CurrentDynamicPlatformDevice indexes it by that cast. Entries 0 and 1 are both
-            // DynamicPlatformDevice_MotionVR.
+            // CurrentDynamicPlatformDevice indexes it by that cast. Entries 0 and 1 are the same
+            // DynamicPlatformDevice_MotionVR, so finding the surge actuator (MOTIONVR becoming
+            // MOTIONVRPLUS) keeps the running platform.
+            var motionVR = CreateGameObjectWithComponent<DynamicPlatformDevice_MotionVR>();
             dynamicPlatformDevices = new List<DynamicPlatformDevice_Base> {
                 //MotionVR device
-                CreateGameObjectWithComponent<DynamicPlatformDevice_MotionVR>(),
-                //MotionVR_FD device
-                CreateGameObjectWithComponent<DynamicPlatformDevice_MotionVR>(),
+                motionVR,
+                //MotionVR+ device
+                motionVR,
                 CreateGameObjectWithComponent<DynamicPlatformDevice_MotionSystem>(),
             };
 

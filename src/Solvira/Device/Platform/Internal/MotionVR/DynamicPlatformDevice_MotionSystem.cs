@@ -67,7 +67,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         {
             base.Update();
 
-            if (PersistentSingleton<MotionVR_Manager>.Instance.usage <= Usage.None || _stateMachine == null)
+            if (PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.None || _stateMachine == null)
                 return;
             _stateMachine.Process();
         }

@@ -38,9 +38,8 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override void Update()
         {
-            // Nothing runs while usage is Disabled or None, or before Activate has built the state
-            // machine.
-            if (PersistentSingleton<MotionVR_Manager>.Instance.usage <= Usage.None || _stateMachine is null)
+            // Nothing runs while usage is Disabled or before Activate has built the state machine.
+            if (PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Disabled || _stateMachine is null)
             {
                 return;
             }

@@ -65,9 +65,9 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         /// </summary>
         protected virtual void Thread()
         {
-            // With the platform disabled or unused the thread returns at once and the state machine
-            // stays as built in Initialize.
-            if (PersistentSingleton<MotionVRPlus_Manager>.Instance.usage <= Usage.None)
+            // With no usage configured the thread returns at once and the state machine stays as
+            // built in Initialize.
+            if (PersistentSingleton<MotionVRPlus_Manager>.Instance.usage == Usage.None)
                 return;
             SolviraPackageDebug.Log("Thread started !", "", MotionVRPlus_Manager.Verbose, new[] { "MotionVR+" });
 
