@@ -58,6 +58,11 @@ namespace Tests
         {
             using var gp = new Gp(new { angles = new[] { -7, 7, 3 }, inclinaisonMode = false, rotationSpeed = 30 });
             Communication.EntryPoint = $"http://localhost:{gp.Port}/";
+            // Which threads read the parameters: the menu's Update writes them back on the main thread.
+            var threads = new List<int>();
+            UnityEngine.Events.UnityAction seen = () => threads.Add(Environment.CurrentManagedThreadId);
+            Communication.OnInitialization.AddListener(seen);
+            Communication.OnParametersUpdate.AddListener(seen);
             try
             {
                 Support.Start(Support.Project());
@@ -73,10 +78,16 @@ namespace Tests
 
                 gp.Type("update rotationSpeed 12");
                 Until(() => GPv3.GetParameter<float>("rotationSpeed") == 12f);
+                Assert.Equal(new[] { Environment.CurrentManagedThreadId, Environment.CurrentManagedThreadId }, threads);
                 gp.Type("quit");
                 Until(() => Engine.HasQuit);
             }
-            finally { Communication.EntryPoint = "http://localhost:3004/"; }
+            finally
+            {
+                Communication.EntryPoint = "http://localhost:3004/";
+                Communication.OnInitialization.RemoveListener(seen);
+                Communication.OnParametersUpdate.RemoveListener(seen);
+            }
         }
 
         [Fact]

@@ -76,7 +76,10 @@ namespace Solvira.PatientManager
             socketClient.OnConnected += (sender, e) => { SolviraPackageDebug.Log("Communication etablished", "", "Callback", "GPv3"); };
             socketClient.OnAny((eventName, response) => { SolviraPackageDebug.Log("OnAny (" + eventName + ")", response.ToString(), "Callback", "GPv3"); });
 
-            socketClient.On("parameter@initialize", response =>
+            // socket.io calls the parameter handlers on its own thread: their work is posted to the
+            // main thread, so it falls between frames and not within the menu's Update.
+            var mainThread = System.Threading.SynchronizationContext.Current;
+            socketClient.On("parameter@initialize", response => mainThread.Post(_ =>
             {
                 var result = ObtainRawResult(response);
                 try
@@ -91,9 +94,9 @@ namespace Solvira.PatientManager
                 catch (Exception e) { Debug.LogException(e); }
                 OnInitialization.Invoke();
                 _communicationEtablished = true;
-            });
+            }, null));
             
-            socketClient.On("parameter@update", response =>
+            socketClient.On("parameter@update", response => mainThread.Post(_ =>
             {
                 var content = ObtainRawResult(response)[0];
                 foreach (var item in content.EnumerateObject())
@@ -106,7 +109,7 @@ namespace Solvira.PatientManager
                     catch (Exception e) { Debug.Log(e.ToString()); }
                 }
                 OnParametersUpdate.Invoke();
-            });
+            }, null));
             
             socketClient.On("action@play", response => OnPlay.Invoke());
             socketClient.On("action@pause", response => OnPause.Invoke());
