@@ -26,7 +26,7 @@ public class HashFile
         using (SHA256 shA256 = SHA256.Create())
         {
             // FileMode.Open throws if the file is missing.
-            using (FileStream fileStream = fileInfo.Open(FileMode.Open))
+            using (FileStream fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 fileStream.Position = 0L;
                 _hash = shA256.ComputeHash((Stream)fileStream);

@@ -35,23 +35,29 @@ public class Hasher
         if (_isLocked)
             throw new LockException("The hasher is already hashing something, create another hasher, if you want to hash two things simultaneously.");
         _isLocked = true;
-        _hashedSize = 0L;
-        FileAttributes fileAttributes = File.GetAttributes(path);
-        bool isDirectory = fileAttributes.HasFlag(FileAttributes.Directory);
-        // The total is measured before hashing starts, so Progress has a denominator throughout.
-        _totalHashSize = isDirectory ? GetDirectorySize(new DirectoryInfo(path)) : new FileInfo(path).Length;
-        HashFile hashFile = null;
-        // Hashing runs on a pool thread, so Progress can be read from the caller meanwhile.
-        Task task = Task.Run(() =>
+        try
         {
-            if (isDirectory)
-                hashFile = DoHashDirectory(new DirectoryInfo(path));
-            else
-                hashFile = DoHashFile(new FileInfo(path));
-        });
-        await task;
-        _isLocked = false;
-        return hashFile;
+            _hashedSize = 0L;
+            FileAttributes fileAttributes = File.GetAttributes(path);
+            bool isDirectory = fileAttributes.HasFlag(FileAttributes.Directory);
+            // The total is measured before hashing starts, so Progress has a denominator throughout.
+            _totalHashSize = isDirectory ? GetDirectorySize(new DirectoryInfo(path)) : new FileInfo(path).Length;
+            HashFile hashFile = null;
+            // Hashing runs on a pool thread, so Progress can be read from the caller meanwhile.
+            Task task = Task.Run(() =>
+            {
+                if (isDirectory)
+                    hashFile = DoHashDirectory(new DirectoryInfo(path));
+                else
+                    hashFile = DoHashFile(new FileInfo(path));
+            });
+            await task;
+            return hashFile;
+        }
+        finally
+        {
+            _isLocked = false;
+        }
     }
 
     public HashFile HashSynchronous(string path)
@@ -59,17 +65,23 @@ public class Hasher
         if (_isLocked)
             throw new LockException("The hasher is already hashing something, create another hasher, if you want to hash two things simultaneously.");
         _isLocked = true;
-        _hashedSize = 0L;
-        FileAttributes fileAttributes = File.GetAttributes(path);
-        bool flag = fileAttributes.HasFlag(FileAttributes.Directory);
-        _totalHashSize = flag ? GetDirectorySize(new DirectoryInfo(path)) : new FileInfo(path).Length;
-        HashFile hashFile = null;
-        if (flag)
-            hashFile = DoHashDirectory(new DirectoryInfo(path));
-        else
-            hashFile = DoHashFile(new FileInfo(path));
-        _isLocked = false;
-        return hashFile;
+        try
+        {
+            _hashedSize = 0L;
+            FileAttributes fileAttributes = File.GetAttributes(path);
+            bool flag = fileAttributes.HasFlag(FileAttributes.Directory);
+            _totalHashSize = flag ? GetDirectorySize(new DirectoryInfo(path)) : new FileInfo(path).Length;
+            HashFile hashFile = null;
+            if (flag)
+                hashFile = DoHashDirectory(new DirectoryInfo(path));
+            else
+                hashFile = DoHashFile(new FileInfo(path));
+            return hashFile;
+        }
+        finally
+        {
+            _isLocked = false;
+        }
     }
 
     /// <summary>
@@ -79,10 +91,11 @@ public class Hasher
         File.Exists(filePath) ? ExtractFromStreamReader(new StreamReader(filePath)) : (HashFile)null;
 
     /// <summary>
-    /// Null or empty text gives null; a byte order mark overrides the given encoding.
+    /// Null or empty text gives null; the text is written to the stream and read back in the
+    /// given encoding, whose byte order mark, if it has one, goes first.
     /// </summary>
     public static HashFile ExtractFromString(string str, Encoding encoding) =>
-        string.IsNullOrEmpty(str) ? (HashFile)null : ExtractFromStreamReader(new StreamReader(GenerateStreamFromString(str), encoding, true));
+        string.IsNullOrEmpty(str) ? (HashFile)null : ExtractFromStreamReader(new StreamReader(GenerateStreamFromString(str, encoding), encoding, true));
 
     /// <summary>
     /// Reads entries of "f" or "d", one tab per depth level, the name, a tab, then 32 hash chars.
@@ -116,9 +129,12 @@ public class Hasher
                 while (num2 < hashDirectoryStack.Count)
                     hashDirectoryStack.Pop();
                 string str1 = "";
-                // The name runs up to the next tab and has at least one char.
+                // The name runs up to the next tab and has at least one char; text that ends
+                // before that tab is an error.
                 do
                 {
+                    if (streamReader.EndOfStream)
+                        throw new EndOfStreamException(string.Format("No tab after the name \"{0}\" at position {1}.", (object)str1, (object)position));
                     ch = (char)streamReader.Read();
                     ++position;
                     str1 += ch.ToString();
@@ -165,11 +181,11 @@ public class Hasher
         return s2;
     }
 
-    private static Stream GenerateStreamFromString(string s)
+    private static Stream GenerateStreamFromString(string s, Encoding encoding)
     {
         MemoryStream memoryStream = new MemoryStream();
         // The writer is not disposed, as that would also close the memory stream.
-        StreamWriter streamWriter = new StreamWriter((Stream)memoryStream);
+        StreamWriter streamWriter = new StreamWriter((Stream)memoryStream, encoding);
         streamWriter.Write(s);
         streamWriter.Flush();
         // Rewinds so the reader starts at the first byte.

@@ -38,11 +38,15 @@ namespace Tests
             HashFile old = Hasher.ExtractFromFile(saved);
             Assert.Equal(tree.ToFileString(), old.ToFileString());
             Assert.Equal(2, ((HashDirectory)old).CountFiles());
+            Assert.Equal(tree.ToFileString(), Hasher.ExtractFromString(tree.ToFileString(), Encoding.Latin1).ToFileString());
 
             File.WriteAllText(Path.Combine(dir, "a.txt"), "uno");
             File.Delete(Path.Combine(dir, "sub", "b.txt"));
             File.WriteAllText(Path.Combine(dir, "c.txt"), "three");
-            HashFile now = hasher.HashSynchronous(dir);
+            HashFile now;
+            // A file that another reader holds open is hashed too.
+            using (new FileStream(Path.Combine(dir, "a.txt"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                now = hasher.HashSynchronous(dir);
             Assert.Equal(1f, hasher.Progress);
             Assert.Equal(@"Update Game\a.txt;Download Game\c.txt;Delete Game\sub\b.txt", Tasks(old, now));
         }
@@ -74,7 +78,10 @@ namespace Tests
             var tree = (HashDirectory)await running;
             Assert.False(hasher.IsLocked);
             Assert.Equal(SHA256.HashData(SHA256.HashData(new byte[64 << 20])), tree.Hash.ToArray());
-            Assert.Throws<FileNotFoundException>(() => new Hasher().HashSynchronous(Path.Combine(dir, "missing")));
+            Assert.Throws<FileNotFoundException>(() => hasher.HashSynchronous(Path.Combine(dir, "missing")));
+            Assert.False(hasher.IsLocked);
+            await Assert.ThrowsAsync<FileNotFoundException>(() => hasher.Hash(Path.Combine(dir, "missing")));
+            Assert.False(hasher.IsLocked);
             Assert.Null(Hasher.ExtractFromFile(Path.Combine(dir, "missing")));
             Directory.Delete(dir, true);
         }
@@ -95,11 +102,14 @@ namespace Tests
         [InlineData("xn\t0123456789abcdef0123456789abcdef", null, true)]
         [InlineData("fn\t0123456789abcdef0123456789abcdef", null, true)]
         [InlineData("dr\t0123456789abcdef0123456789abcdef\nx", "r", true)]
+        [InlineData("dr\t0123456789abcdef0123456789abcdef\nf\tname", "r", true)]
         public void BadTextGivesWhatWasReadAndLogs(string text, string root, bool logs)
         {
             lock (Support.Log) Support.Log.Clear();
-            Assert.Equal(root, Hasher.ExtractFromString(text, Encoding.UTF8)?.Name);
-            Assert.Equal(logs, Support.Log.Any(l => l.Contains("KeyNotFoundException") || l.Contains("InvalidOperationException")));
+            Task<HashFile> read = Task.Run(() => Hasher.ExtractFromString(text, Encoding.UTF8));
+            Assert.True(read.Wait(10000), "reading did not end");
+            Assert.Equal(root, read.Result?.Name);
+            Assert.Equal(logs, Support.Log.Any(l => l.Contains("KeyNotFoundException") || l.Contains("InvalidOperationException") || l.Contains("EndOfStreamException")));
         }
     }
 }
