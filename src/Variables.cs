@@ -151,11 +151,15 @@ public class Variables : MonoBehaviour
         // it: 0 gives VVS and 2 gives RFT.
         this.currentExercice = (Exercices)(Projects.GetProjectIndex());
         Debug.Log("Exercice set to : " + currentExercice.ToString());
-        // The first instance becomes Instance, and a later copy destroys its own GameObject.
+        // The first instance becomes Instance, and a later copy destroys its own GameObject and
+        // stops there.
         if (_instance == null || _instance == this)
             _instance = this;
         else
+        {
             Destroy(this.gameObject);
+            return;
+        }
 
         DontDestroyOnLoad(this.gameObject);
 
@@ -357,11 +361,11 @@ public class Variables : MonoBehaviour
     #region Utils
     /// <summary>
     /// Reads a parameter whose text is a JSON array such as [1.5, 2, 3] and returns it as a new
-    /// list.
+    /// list; a failed read gives an empty list.
     /// </summary>
     private List<float> hm(string name)
     {
-        string str = TryGetParameter<object>(name).ToString();
+        string str = TryGetParameter<object>(name)?.ToString() ?? "[]";
         ArrayObject arr = JsonUtility.FromJson<ArrayObject>("{\"array\":" + str + "}");
         return arr.array.ToList();
     }

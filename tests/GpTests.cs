@@ -51,6 +51,35 @@ namespace Tests
         class Probe : Communication
         {
             public static void Set(string key, string json) => SetParameterType(key, JsonDocument.Parse(json).RootElement);
+            /// <summary>The last run's link stops retrying and is forgotten.</summary>
+            public static void Forget() { if (socketClient != null) socketClient.Options.Reconnection = false; socketClient = null; }
+        }
+
+        [Fact]
+        public void WithoutModuleIdTheLinkIsNotStartedAndNothingThrows()
+        {
+            Probe.Forget();
+            Support.Start(Support.Project(p => p["projects"][0]["buildData"]["moduleID"] = ""));
+            Support.Frames(2);
+            Assert.DoesNotContain(Support.Log, l => l.Contains("NullReferenceException"));
+            Assert.False(Engine.HasQuit);
+        }
+
+        [Fact]
+        public void AnUnreadableAngleListIsEmptyAndTheOtherParametersApply()
+        {
+            Support.Start(Support.Project());
+            GPv3.Initialize(true);
+            GPv3.GetParameterConstraint("headAngles").type = "int";
+            Probe.Set("inclinaisonMode", "true");
+            Probe.Set("headAngleTolerance", "6.5");
+            Communication.OnInitialization.Invoke();
+            Support.Frames(2);
+            Assert.Empty(Variables.Instance.headAngles);
+            Assert.True(Variables.Instance.modeInclinaison);
+            Assert.Equal(6.5f, Variables.Instance.headAngleTolerance);
+            Assert.False(Variables.Instance.transform.Find("WaitingPanel").gameObject.activeSelf);
+            GPv3.Initialize(true);
         }
 
         [Fact]

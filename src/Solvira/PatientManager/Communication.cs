@@ -71,6 +71,7 @@ namespace Solvira.PatientManager
             catch (Exception e)
             {
                 SolviraPackageDebug.LogError("Can't connect with the Patient manager");
+                return;
             }
             
             socketClient.OnConnected += (sender, e) => { SolviraPackageDebug.Log("Communication etablished", "", "Callback", "GPv3"); };

@@ -166,9 +166,6 @@ namespace Solvira.PatientManager
 			}
 
 			SetParameterAsObject(key, value);
-			// Raised in addition to the one inside SetParameterAsObject, so listeners may get two
-			// notices for one call, and at least one even when the value is unchanged.
-			OnParameterValueChanged?.Invoke(key);
 		}
 		public static void SetResult<T>(string key, T value)
 		{
@@ -191,7 +188,6 @@ namespace Solvira.PatientManager
 			}
 
 			SetResultAsObject(key, value);
-			OnResultValueChanged?.Invoke(key);
 		}
 		/// <summary>
 		/// Returns the translated display name, falling back to the raw key when the display name
@@ -446,9 +442,9 @@ namespace Solvira.PatientManager
 				throw new InvalidParameterException("The key " + parameterKey + " doesn't exist.");
 			}
 
-			// Reference comparison on object: boxed values such as two boxed 5s are different
-			// objects, so changing to an equal value type still raises the notice.
-			if (s_parameters[parameterKey].value != value)
+			// Compared by value, so setting an equal value, such as a boxed 5 over a boxed 5, raises
+			// no notice.
+			if (!Equals(s_parameters[parameterKey].value, value))
 			{
 				s_parameters[parameterKey].value = value;
 				OnParameterValueChanged?.Invoke(parameterKey);
@@ -470,7 +466,7 @@ namespace Solvira.PatientManager
 				throw new InvalidParameterException("The key " + resultKey + " doesn't exist.");
 			}
 
-			if (s_result[resultKey].@default != value)
+			if (!Equals(s_result[resultKey].@default, value))
 			{
 				s_result[resultKey].@default = value;
 				OnResultValueChanged?.Invoke(resultKey);

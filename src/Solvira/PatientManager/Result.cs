@@ -53,7 +53,7 @@ namespace Solvira.PatientManager
 
 		public override string ToString()
 		{
-			return @default + " as " + type + "(" + GetType() + ")";
+			return value + " as " + type + "(" + GetType() + ")";
 		}
 	}
 }
