@@ -43,6 +43,7 @@ public class CanvasSampleOpenFileText : MonoBehaviour, IPointerDownHandler
         var loader = new WWW(url);
         yield return loader;
         output.text = loader.text;
+        loader.Dispose();
     }
 
     public Text output;
