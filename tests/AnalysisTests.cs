@@ -171,6 +171,18 @@ namespace Tests
             var data = Sway(16385);
             data[^1].staticVRRealCoG = new Vector2(1000, 1000);
             Assert.Equal(Computed(Sway(16384)).confidenceEllipseRealArea, Computed(data).confidenceEllipseRealArea);
+            // The sample rate stays that of the whole recording.
+            Assert.InRange(Computed(Sway(20000)).mainFrequency, 1.99f, 2.02f);
+        }
+
+        [Fact]
+        public void TwoSamplesAtOneTimeLeaveTheAngularSpeedFinite()
+        {
+            var data = Sway(3);
+            data[1].date = data[0].date;
+            var result = new AnalysisResult();
+            data.ForEach(result.UpdateSimpleResults);
+            Assert.True(float.IsFinite(result.angularSpeed) && result.angularSpeed > 0);
         }
 
         [Theory]
@@ -216,6 +228,9 @@ namespace Tests
             var popups = UnityEngine.Object.FindObjectOfType<PopupsManager>();
             string Shown() => string.Join(",", popups.transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name));
             Assert.Equal("ConnectionIssueStaticVR", Shown());
+            // A needed MotionVR still searching blocks the start; an optional one doesn't.
+            var blocked = UnityEngine.Object.FindObjectOfType<StartButtonBlocker>().transform.GetChild(0).gameObject;
+            Assert.True(blocked.activeSelf);
             popups.Tare();
             Assert.Equal(0, plate.tares);
 
@@ -230,6 +245,13 @@ namespace Tests
             plate.weight = 70;
             Support.Frames(1);
             Assert.Equal("ConnectionIssueMotionVRPlus", Shown());
+            Assert.False(blocked.activeSelf);
+
+            // An unassigned popup gives way to the next one.
+            popups.ConnectionIssueStaticVR = null;
+            Projects.GetProject().PackageData.motionVR_usage = Usage.Needed;
+            Support.Frames(1);
+            Assert.Equal("ConnectionIssueMotionVR", Shown());
         }
 
         [Theory]

@@ -106,9 +106,9 @@ namespace Solvira.Device.Platform.Internal.Analysis
             // asin(0.01005) ≈ 0.576°, so about 28.8 °/s.
             float newAngularSpeed = Mathf.Asin(stepLength / (Mathf.Clamp(detectedPatientHeight, 1.67f, 2.5f) * 1000f * 0.5527f)) * Mathf.Rad2Deg / stepDuration ;
 
-            // A ratio above 1 gives NaN from Asin and that sample is left out; a zero step
-            // duration gives infinity or NaN, and only the NaN is filtered.
-            if (!float.IsNaN(newAngularSpeed))
+            // A ratio above 1 gives NaN from Asin and a zero step duration gives infinity or NaN;
+            // such a sample is left out.
+            if (float.IsFinite(newAngularSpeed))
             {
                 angularSpeed = AdaptativeAverage(angularSpeed, newAngularSpeed, _dataCount);
             }
@@ -149,7 +149,8 @@ namespace Solvira.Device.Platform.Internal.Analysis
 
             // Frequency analysis
             // Evaluate frequencies
-            float measurementFrequency = recordedData.Count / duration;
+            // The samples that duration covers, including those a crop leaves out.
+            float measurementFrequency = _dataCount / duration;
             // Length is a power of two of at least 2^14, zero-padded past the data, which also
             // satisfies the FFT's power-of-two size.
             Complex[] recordSignal = new Complex[(int)Mathf.Pow(2, Mathf.Max(14f, Mathf.Ceil(Mathf.Log(recordedData.Count, 2))))]; // Enough to count all frequencies we want
@@ -379,6 +380,7 @@ namespace Solvira.Device.Platform.Internal.Analysis
                 if (texture)
                 {
                     System.IO.File.WriteAllBytes(path, texture.EncodeToPNG());
+                    UnityEngine.Object.Destroy(texture);
                 }
             }
         }

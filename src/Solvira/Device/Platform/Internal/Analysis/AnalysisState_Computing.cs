@@ -64,7 +64,7 @@ namespace Solvira.Device.Platform.Internal.Analysis
 
         #region internal
         private ThreadController _threadController = null;
-        private bool _computationEnded = false;
+        private volatile bool _computationEnded = false;
         /// <summary>
         /// Runs on the worker thread; the flag it sets is the only signal Process reads.
         /// </summary>

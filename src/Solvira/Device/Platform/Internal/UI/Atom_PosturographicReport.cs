@@ -112,6 +112,9 @@ namespace Solvira.Device.Platform.Internal.UI
 
             doc.createPDF(pdfPath);
 
+            foreach (Texture2D t in textures)
+                Destroy(t);
+
             foreach (Camera c in reportCameras)
                 c.enabled = false;
 
@@ -176,13 +179,15 @@ namespace Solvira.Device.Platform.Internal.UI
 
         Texture2D RenderTextureToTexture2D(RenderTexture rTex)
         {
-            // Leaves this render texture active afterwards. ReadPixels reads from the active
-            // target, which is why it is set first.
+            // ReadPixels reads from the active target, which is why it is set first; the one
+            // active before is restored afterwards.
+            RenderTexture previous = RenderTexture.active;
             RenderTexture.active = rTex;
             Texture2D tex = new Texture2D(rTex.width, rTex.height, TextureFormat.RGB24, false);
 
             tex.ReadPixels(new Rect(0, 0, rTex.width, rTex.height), 0, 0);
             tex.Apply();
+            RenderTexture.active = previous;
             return tex;
         }
     }

@@ -58,15 +58,14 @@ namespace Solvira.Device.Platform.Internal.UI
                 ConnectionIssueStaticVR.SetActive(StaticVR_Manager.Instance.usage == Usage.Needed && !StaticVR_Manager.IsFound());
 
             // Connection popups are prioritised: StaticVR first, then MotionVR, then MotionVRPlus,
-            // so at most one shows at a time. This reads ConnectionIssueStaticVR.activeSelf, so
-            // that field must be assigned even though the guard above only checks this one.
+            // so at most one shows at a time; an unassigned popup gives way to the next.
             if (ConnectionIssueMotionVR)
-                ConnectionIssueMotionVR.SetActive(MotionVR_Manager.Instance.usage == Usage.Needed && !MotionVR_Manager.IsFound() && !ConnectionIssueStaticVR.activeSelf);
+                ConnectionIssueMotionVR.SetActive(MotionVR_Manager.Instance.usage == Usage.Needed && !MotionVR_Manager.IsFound() && !(ConnectionIssueStaticVR && ConnectionIssueStaticVR.activeSelf));
 
             // Depends on both earlier popups having been updated this frame; keep this order when
             // reordering the checks.
             if (ConnectionIssueMotionVRPlus)
-                ConnectionIssueMotionVRPlus.SetActive(MotionVRPlus_Manager.Instance.usage == Usage.Needed && !MotionVRPlus_Manager.IsFound() && !ConnectionIssueStaticVR.activeSelf && !ConnectionIssueMotionVR.activeSelf);
+                ConnectionIssueMotionVRPlus.SetActive(MotionVRPlus_Manager.Instance.usage == Usage.Needed && !MotionVRPlus_Manager.IsFound() && !(ConnectionIssueStaticVR && ConnectionIssueStaticVR.activeSelf) && !(ConnectionIssueMotionVR && ConnectionIssueMotionVR.activeSelf));
 
             if (EmergencyStop)
                 EmergencyStop.SetActive(MotionVR_Manager.IsEmergencyStop());
@@ -74,10 +73,9 @@ namespace Solvira.Device.Platform.Internal.UI
             if (MovetoParkPosition)
                 MovetoParkPosition.SetActive(MotionVR_Manager.IsShutdownInProgress() && MotionVR_Manager.IsFound());
 
-            // Gated on MotionVRPlus being found while the progress flag comes from
-            // MotionVR_Manager.
+            // Shown while MotionVR moves to its rest position, during its initialization.
             if (MovetoRestPosition)
-                MovetoRestPosition.SetActive(MotionVR_Manager.IsInitializationInProgress() && MotionVRPlus_Manager.IsFound());
+                MovetoRestPosition.SetActive(MotionVR_Manager.IsInitializationInProgress() && MotionVR_Manager.IsFound());
         }
 
         public void Tare()

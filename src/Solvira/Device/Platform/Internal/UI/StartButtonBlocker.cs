@@ -35,11 +35,11 @@ namespace Solvira.Device.Platform.Internal.UI
         // Update is called once per frame
         void Update()
         {
-            // The last clause is true for any state other than Initialization, so the blocker only
-            // shows during MotionVR initialization.
+            // A needed MotionVR must be running; an optional one only blocks during its
+            // initialization.
             bool state = MotionVR_Manager.Instance.usage == Usage.None
                 || (MotionVR_Manager.Instance.usage == Usage.Needed && MotionVR_Manager.GetState() == Device.Platform.State.Running)
-                || MotionVR_Manager.GetState() != Device.Platform.State.Initialization;
+                || (MotionVR_Manager.Instance.usage != Usage.Needed && MotionVR_Manager.GetState() != Device.Platform.State.Initialization);
 
             // The first child is the blocking visual; this object needs at least one child or
             // GetChild throws.
