@@ -225,6 +225,15 @@ namespace Tests
         }
 
         [Fact]
+        public void SamplesMillisecondsApartAreInterpolatedAtTheTimeAsked()
+        {
+            DateTime start = new DateTime(2024, 1, 1, 12, 0, 0);
+            var t = (TickInformation)Call(typeof(TickInformation), "DateLerp", new TickInformation(start, 0, 0, 0, 0, 0),
+                new TickInformation(start.AddMilliseconds(10), 0, 10, 20, 30, 40), start.AddMilliseconds(2.5));
+            Assert.Equal(new[] { 2.5f, 5f, 7.5f, 10f }, Corners(t));
+        }
+
+        [Fact]
         public void FramesOfTheWrongLengthOrOutOfSyncAreDropped()
         {
             DeviceSettings.Singleton = new DeviceSettings();
@@ -260,6 +269,8 @@ namespace Tests
         [InlineData(null, "none")]
         public void ResearchMatchesTheNameAnsweredOnThePort(string answer, string expected)
         {
+            Solvira.Tools.SolviraPackage.s_debugMode = true;
+            lock (Support.Log) Support.Log.Clear();
             var pty = new Pty();
             if (answer != null)
                 new Thread(() =>
@@ -277,6 +288,8 @@ namespace Tests
             Assert.True(SpinWait.SpinUntil(() => !KFORCEResearch.OpenedOnPort(pty.Path), 5000));
             Assert.Equal(expected, result);
             Assert.Equal(expected == "left" || expected == "right", kept?.IsOpen == true);
+            // A probe that closes itself ends its own thread without aborting it.
+            lock (Support.Log) Assert.DoesNotContain(Support.Log, l => l.Contains("Can't abort thread"));
             kept?.Close();
         }
 

@@ -21,7 +21,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         DateTime            _lastWakeUpSent;
         Thread              _thread;
 
-        int                 _previousTick;
+        int                 _previousTick                           = -1;
         DateTime?           _previousDateTime                       = null;
 
         SimpleSmoothing     smoothingClass                          = new SimpleSmoothing();

@@ -170,8 +170,9 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 if (_thread != null)
                 {
                     // Close can run on the probe's own thread, through the mismatch branch or the
-                    // end of Thread; abort then ends that thread.
-                    _thread.Abort();
+                    // end of Thread; that thread is not aborted, as it ends once Close returns.
+                    if (_thread != System.Threading.Thread.CurrentThread)
+                        _thread.Abort();
                     _thread = null;
                 }
             }

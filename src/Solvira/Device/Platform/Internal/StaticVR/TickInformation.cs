@@ -91,11 +91,11 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public TickInformation(List<string> hexList, ref int previousTick, ref DateTime previousDate)
         {
-            // -1 marks no previous frame. The default field value is 0, so this branch runs only
-            // if a caller passes -1, and it then reads ticks before that field is parsed.
+            // -1 marks no previous frame: this frame's own tick and the current time then stand
+            // for it, so the frame is timed now.
             if (previousTick == -1)
             {
-                previousTick = ticks;
+                previousTick = GetValueFromInformation(hexList, 3, 2);
                 previousDate = DateTime.Now;
             }
             ticks = GetValueFromInformation(hexList, 3, 2);
@@ -208,8 +208,9 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             DateTime date1 = tickInformation1.GetDate();
             DateTime date2 = tickInformation2.GetDate();
             // InverseLerp clamps delta to 0..1, so a time outside the two samples gives the nearer
-            // sample's values.
-            float delta = Mathf.InverseLerp(date1.Ticks, date2.Ticks, dateWithLatency.Ticks);
+            // sample's values. Ticks count from date1, as a float of the ticks since year 1 steps
+            // by more than an hour.
+            float delta = Mathf.InverseLerp(0, (date2 - date1).Ticks, (dateWithLatency - date1).Ticks);
             return TickInformation.Lerp(tickInformation1, tickInformation2, delta);
         }
     }
