@@ -57,6 +57,20 @@ namespace Tests
             Assert.Equal(new[] { "new Tracker_LHR-1", "disconnected Tracker_LHR-1", "reconnected Tracker_LHR-1" }, events);
         }
 
+        [Fact]
+        public void TrackerTakingTheIndexOfOneThatLeftIsAdded()
+        {
+            StartTestScene();
+            OpenVR.SetDevice("LHR-1", true);
+            OpenVR.SetDevice("LHR-1", false);
+            OpenVR.System.Connect("LHR-2", index: 0);
+            Assert.Equal(1, TrackerManager.Count);
+            Assert.Equal("Tracker_LHR-2", TrackerManager.GetTracker(0).name);
+            OpenVR.System.Connect("LHR-1", index: 1);
+            Assert.Equal(2, TrackerManager.Count);
+            Assert.Equal("Tracker_LHR-1", TrackerManager.GetTracker(1).name);
+        }
+
         [Theory]
         [InlineData(ETrackedDeviceClass.GenericTracker, "{htc}vr_tracker_vive_1_0", 1)]
         [InlineData(ETrackedDeviceClass.Controller, "{htc}vr_tracker_vive_3_0", 1)]

@@ -251,8 +251,13 @@ namespace Solvira.Device.Tracker
                 // index.
                 info.TrackedObjectComponent.SetDeviceIndex(steamVRIndex);
                 info.Connected = true;
-                // Dictionary.Add throws if this index is already a key. That happens when a
-                // different tracker reuses the index without a disconnect having removed it first.
+                // A different tracker may reuse the index of one that left. The one that left is
+                // forgotten, so it counts as new if it comes back.
+                if (_trackers.TryGetValue(openVRIndex, out TrackerInfo previous))
+                {
+                    _trackers.Remove(openVRIndex);
+                    _serialNumberToIndex.Remove(previous.SerialNumber);
+                }
                 _trackers.Add(openVRIndex, info);
                 _serialNumberToIndex.Add(info.SerialNumber, openVRIndex);
                 eventToInvoke.Invoke(info.Representation);
@@ -260,7 +265,7 @@ namespace Solvira.Device.Tracker
             else
             {
                 // Disconnected entries stay in both maps with Connected false, so a later
-                // reconnect is recognised by serial.
+                // reconnect is recognised by serial, unless another tracker took the index.
                 if (_trackers.TryGetValue(openVRIndex, out TrackerInfo info))
                 {
                     SolviraPackageDebug.Log("Tracker disconnected", "Index:" + openVRIndex, Verbose, nameof(TrackerManager));
