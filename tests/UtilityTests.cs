@@ -27,6 +27,9 @@ namespace Tests
             public override int GetStateID() => _id;
         }
 
+        public enum Spaced { Low = 1, High = 4 }
+        public enum Small : byte { Low, High }
+
         class Persistent : PersistentSingleton<Persistent> { }
         class Scoped : Singleton<Scoped> { }
 
@@ -93,6 +96,16 @@ namespace Tests
             Clean();
             Assert.Equal(expected, name == null ? EnumParser.Parse(index, DateFormat.MDY) : EnumParser.Parse(name, DateFormat.MDY));
             Assert.Equal(warns, Support.Log.Any(l => l.StartsWith("[EnumParser]")));
+        }
+
+        /// <summary>Near names match on enums whose values leave gaps or that are not ints.</summary>
+        [Fact]
+        public void EnumParsedByNearNameOfAnyEnum()
+        {
+            Clean();
+            Assert.Equal(Spaced.High, EnumParser.Parse("hig", Spaced.Low));
+            Assert.Equal(Small.High, EnumParser.Parse("hig", Small.Low));
+            Assert.Equal(Small.High, EnumParser.Parse(1, Small.Low));
         }
 
         /// <summary>A key held for two frames: down, held, up, then nothing; each KeyCode is polled.</summary>

@@ -18,7 +18,7 @@ namespace Solvira.Utility
 			}
 			// Treats the index as the underlying value, which matches only enums numbered 0, 1, 2
 			// and so on.
-			return (T)(object)index;
+			return (T)Enum.ToObject(typeof(T), index);
 		}
 
 		public static T Parse<T>(string name, T defaultValue = default(T)) where T : struct
@@ -34,7 +34,7 @@ namespace Solvira.Utility
 			{
 				// The first value whose name contains the input, or is contained by it, wins, so
 				// the order of declaration decides ties.
-				T loopValue = Parse(i, default(T));
+				T loopValue = (T)Enum.GetValues(typeof(T)).GetValue(i);
 				if (NamesFilterMatch(loopValue.ToString(), name))
 				{
 					// Nof exact match found, but something similar. Presumably the user made a typo
