@@ -128,6 +128,7 @@ namespace Tests
         [InlineData(10, -1, false, 2.5f)]
         [InlineData(10, 2, false, 3.5f)]
         [InlineData(3, -1, false, 3f)]
+        [InlineData(-1, -1, false, 2.5f)]
         [InlineData(10, -1, true, 3f)]
         [InlineData(10, 2, true, 11 / 3f)]
         public void AverageOverTheNewestValues(int keep, int window, bool linear, float expected)
@@ -157,6 +158,9 @@ namespace Tests
             Near(4f, average.GetAverage(10f));
             average.Clear();
             Assert.Equal(0f, average.GetAverage(10f));
+            var unlimited = new TimeScaledAverage<float>(-1);
+            unlimited.AddValue(5);
+            Assert.Equal(5f, unlimited.GetAverage(0f));
         }
     }
 }

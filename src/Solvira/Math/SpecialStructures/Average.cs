@@ -5,8 +5,8 @@ using UnityEngine;
 namespace Solvira.Math.SpecialStructures
 {
     /// <summary>
-    /// Keeps at most _maxCount values, dropping the oldest first; averages weight entries from the
-    /// newest end of the list.
+    /// Keeps at most _maxCount values (all of them when it is zero or less), dropping the oldest
+    /// first; averages weight entries from the newest end of the list.
     /// </summary>
     public class Average<T>
     {
@@ -30,7 +30,7 @@ namespace Solvira.Math.SpecialStructures
             _values.Add(value);
             // Loops rather than removing once so that a smaller _maxCount still trims the list
             // down to size.
-            while (_values.Count > _maxCount)
+            while (_maxCount > 0 && _values.Count > _maxCount)
             {
                 _values.RemoveAt(0);
             }

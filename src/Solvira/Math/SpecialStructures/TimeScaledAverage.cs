@@ -27,7 +27,7 @@ namespace Solvira.Math.SpecialStructures
             // lists are trimmed together.
             _values.Add(value);
             _times.Add(DateTime.Now);
-            while (_values.Count > _maxCount)
+            while (_maxCount > 0 && _values.Count > _maxCount)
             {
                 _values.RemoveAt(0);
                 _times.RemoveAt(0);
