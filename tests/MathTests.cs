@@ -67,6 +67,17 @@ namespace Tests
             Near(MathF.PI * 4.6f * MathF.Sqrt(alongVariance * acrossVariance), e.GetEllipseArea());
         }
 
+        /// <summary>A regression slope of zero: points on a horizontal line, or the corners of a square, whose turned copy is flat too.</summary>
+        [Theory]
+        [InlineData(new float[] { -3, 2, -1, 2, 1, 2, 3, 2 }, 5f, 0f)]
+        [InlineData(new float[] { 1, 1, 1, -1, -1, 1, -1, -1 }, 1f, 1f)]
+        public void ConfidenceEllipseOfAxisAlignedPoints(float[] xy, float majorVariance, float minorVariance)
+        {
+            Ellipse e = Ellipse.GetConfidenceEllipse(Points(xy));
+            Near(MathF.Sqrt(4.6f * majorVariance), MathF.Max(e.A, e.B));
+            Near(MathF.Sqrt(4.6f * minorVariance), MathF.Min(e.A, e.B));
+        }
+
         [Theory]
         [InlineData(0f, 1f, 4f)]
         [InlineData(90f, 0f, 2f)]

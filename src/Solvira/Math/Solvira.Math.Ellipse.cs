@@ -93,9 +93,10 @@ namespace Solvira.Math
         private static float GetEllipseWidth_ConfidenceRegion90(List<Vector2> data, float mainLine_slope, float mainLine_origin)
         {
             // 4.6 is the chi-square value for 90% with two degrees of freedom. A variance of 1
-            // gives 2·√4.6 ≈ 4.29 as the full width. The line passes through the centre, so the
-            // variance of the offsets across it is their mean square.
-            return 2 * Mathf.Sqrt(4.6f * Probability.Average(data.Select(x => Mathf.Pow(Geometry.DistanceToLine(x, mainLine_slope, mainLine_origin), 2)).ToList()));
+            // gives 2·√4.6 ≈ 4.29 as the full width. The offsets across the line are taken on its
+            // normal, which stays defined for a vertical line, whose slope is infinite.
+            Vector2 normal = Geometry.Rotate(Vector2.up, Mathf.Atan(mainLine_slope));
+            return 2 * Mathf.Sqrt(4.6f * Probability.Variance(data.Select(x => Vector2.Dot(x, normal)).ToList()));
         }
 
         /// <summary>
@@ -107,11 +108,11 @@ namespace Solvira.Math
         /// <param name="pivot"></param>
         private static float GetEllipseLength_ConfidenceRegion90(List<Vector2> data, float mainLine_slope, float mainLine_origin, Vector2 pivot)
         {
-            // A zero main slope makes this infinite, which turns the later distances into NaN.
-            float perpendicularLine_slope = -1 / mainLine_slope;
-            float perpendicularLine_origin = pivot.y - perpendicularLine_slope * pivot.x;
+            // The distances to the perpendicular through the pivot are the offsets along the main
+            // direction, which stays defined for a zero main slope, whose perpendicular is vertical.
+            Vector2 direction = Geometry.Rotate(Vector2.right, Mathf.Atan(mainLine_slope));
 
-            return 2 * Mathf.Sqrt(4.6f * Probability.Average(data.Select(x => Mathf.Pow(Geometry.DistanceToLine(x, perpendicularLine_slope, perpendicularLine_origin), 2)).ToList()));
+            return 2 * Mathf.Sqrt(4.6f * Probability.Average(data.Select(x => Mathf.Pow(Vector2.Dot(x - pivot, direction), 2)).ToList()));
         }
 
         /// <summary>
