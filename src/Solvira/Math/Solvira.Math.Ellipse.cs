@@ -126,7 +126,7 @@ namespace Solvira.Math
 
             //Get main direction
             Geometry.GetLinearRegression(data, out var main_LineSlope, out var main_LineOrigin);
-            // Tilt lies in (−π/2, π/2], so rotation points along the regression line.
+            // Tilt lies in [−π/2, π/2], so rotation points along the regression line.
             var rotation = Geometry.GetLineTilt(main_LineSlope);
 
             //Get perpendicular direction

@@ -38,8 +38,7 @@ namespace Solvira.Math
         }
         public static float GetLineTilt(float linearSlope)
         {
-            // float.IsInfinity is also true for −∞, so negative infinity returns +π/2 as well.
-            if (float.IsInfinity(linearSlope)) return Mathf.PI / 2;
+            if (float.IsPositiveInfinity(linearSlope)) return Mathf.PI / 2;
             else if (float.IsNegativeInfinity(linearSlope)) return -Mathf.PI / 2; 
             
             // The negated signed angle from (1, slope) makes a slope of 1 give +π/4.
