@@ -89,7 +89,7 @@ namespace Solvira.Research
         /// </summary>
         public void SendAudioImpulse()
         {
-            var device = GetAudioDevices()[selectedDropdownValue];
+            var device = GetAudioDevices().ElementAtOrDefault(selectedDropdownValue);
             if (device == null)
             {
                 if (Verbose)

@@ -35,9 +35,9 @@ namespace Solvira.Tools
                 Label.transform.parent.gameObject.SetActive(!Label.transform.parent.gameObject.activeSelf);
             }
             _unscaledDeltaTimes.Add(Time.unscaledDeltaTime);
-            // Keeps a sliding window of about one second of frame times. Each new frame drops the
-            // oldest ones.
-            while (RecordedDuration() > 1f)
+            // Keeps a sliding window of about one second of frame times, and at least the last
+            // one. Each new frame drops the oldest ones.
+            while (RecordedDuration() > 1f && _unscaledDeltaTimes.Count > 1)
                 _unscaledDeltaTimes.RemoveAt(0);
 
             if (CanBeRefreshed())
@@ -75,7 +75,7 @@ namespace Solvira.Tools
         {
             // While the label is hidden the timer stays at 1, so showing the label refreshes it on
             // the next frame. After that it refreshes every half second or so.
-            _timeSinceLastRefresh = Label.gameObject.activeSelf ? _timeSinceLastRefresh + Time.deltaTime : 1f;
+            _timeSinceLastRefresh = Label.gameObject.activeSelf ? _timeSinceLastRefresh + Time.unscaledDeltaTime : 1f;
             bool ret = Label.gameObject.activeSelf && _timeSinceLastRefresh > 0.5f;
             if (ret)
                 _timeSinceLastRefresh = 0f;

@@ -65,7 +65,9 @@ namespace Solvira.Tools
             DuplicateAllComponents(Camera.main.gameObject, secondScreenCamHolder);
 
             // stop the main camera from taking audio
-            Camera.main.GetComponent<AudioListener>().enabled = false;
+            AudioListener audioListener = Camera.main.GetComponent<AudioListener>();
+            if (audioListener)
+                audioListener.enabled = false;
 
             // set as destination display
             Camera cam = secondScreenCamHolder.GetComponent<Camera>();
