@@ -27,9 +27,11 @@ namespace Tests
         readonly List<Process> _processes = new List<Process>();
         readonly List<string> _output = new List<string>();
         readonly List<string> _links = new List<string>();
+        string _path;
 
         public void Dispose()
         {
+            if (_path != null) Environment.SetEnvironmentVariable("PATH", _path);
             foreach (var p in _processes) { try { p.Kill(); } catch (InvalidOperationException) { } }
             foreach (var link in _links) File.Delete(link);
             // The SCN6 servers the code started: here its taskkill before each start kills none.
@@ -95,6 +97,48 @@ namespace Tests
         });
 
         static T Component<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
+
+        /// <summary>Puts the stand-in cmd.exe, for the taskkill before each SCN6 server start, on the path.</summary>
+        void CmdOnPath()
+        {
+            _path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Devices + ":" + _path);
+        }
+
+        /// <summary>
+        /// A socket to a server that answers each order (ending in '.') with reply(order), or closes
+        /// at a null reply; the orders are kept.
+        /// </summary>
+        static Socket SCN6Server(List<string> orders, Func<string, string> reply)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new Socket(SocketType.Stream, ProtocolType.Tcp);
+            client.Connect(listener.LocalEndpoint);
+            var server = listener.AcceptSocket();
+            listener.Stop();
+            new Thread(() =>
+            {
+                var buffer = new byte[256];
+                int n;
+                try
+                {
+                    while ((n = server.Receive(buffer)) > 0)
+                        foreach (string order in Encoding.ASCII.GetString(buffer, 0, n).Split('.', StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            lock (orders) orders.Add(order + ".");
+                            string answer = reply(order);
+                            if (answer == null) { server.Close(); return; }
+                            server.Send(Encoding.ASCII.GetBytes(answer));
+                        }
+                }
+                catch (SocketException) { }
+                server.Close();
+            }) { IsBackground = true }.Start();
+            return client;
+        }
+
+        static void SetField(object target, string name, object value) => target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
 
         [Fact]
         public void ModifiersReachTheMotionVRAsCylinderValues()
@@ -296,29 +340,13 @@ namespace Tests
         [Fact]
         public void SCN6OrdersWantOKThenDONE()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var client = new Socket(SocketType.Stream, ProtocolType.Tcp);
-            client.Connect(listener.LocalEndpoint);
-            var server = listener.AcceptSocket();
-            listener.Stop();
             var orders = new List<string>();
             string reply = "OK.DONE.";
-            new Thread(() =>
-            {
-                var buffer = new byte[256];
-                int n;
-                while ((n = server.Receive(buffer)) > 0)
-                {
-                    lock (orders) orders.Add(Encoding.ASCII.GetString(buffer, 0, n));
-                    server.Send(Encoding.ASCII.GetBytes(reply));
-                }
-                server.Close();
-            }) { IsBackground = true }.Start();
+            var client = SCN6Server(orders, order => reply);
             var scn6 = new SCN6_SocketCommunication();
-            typeof(SCN6_SocketCommunication).GetField("_socket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scn6, client);
+            SetField(scn6, "_socket", client);
             var device = Component<DynamicSurgeDevice_MotionVRPlus>();
-            typeof(DynamicSurgeDevice_MotionVRPlus).GetField("_scn6", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, scn6);
+            SetField(device, "_scn6", scn6);
             // Off the engine's thread, where nothing runs the continuations posted to it.
             bool Wait(Func<Task<bool>> send) => Task.Run(send).Result;
 
@@ -333,7 +361,81 @@ namespace Tests
             reply = "ERROR.";
             Assert.False(Wait(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-100")));
             Assert.True(scn6.FailureHappened);
+            // An initialization that failed is sent again when asked again.
+            Assert.NotEqual("", Task.Run(() => scn6.Initialize(9)).Result);
+            reply = "OK.DONE.";
+            Assert.Equal("", Task.Run(() => scn6.Initialize(9)).Result);
+            Assert.Equal(3, orders.Count(o => o == "INIT_SCN6 COM9."));
+            // The server gone, each order fails, and none throws.
+            reply = null;
+            for (int i = 0; i < 4; i++)
+                Assert.False(Wait(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-100")));
             client.Close();
+        }
+
+        [Fact]
+        public void SCN6OrdersWaitingWhenTheConnectionClosesEnd()
+        {
+            var orders = new List<string>();
+            var client = SCN6Server(orders, order => { if (order.StartsWith("MOVE")) Thread.Sleep(300); return "OK.DONE."; });
+            client.ReceiveTimeout = 2000;
+            var scn6 = new SCN6_SocketCommunication();
+            SetField(scn6, "_socket", client);
+            // One move awaits its answer, the other its turn, when the connection closes.
+            var moves = new[] { Task.Run(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-100")), Task.Run(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-200")) };
+            Thread.Sleep(100);
+            Assert.True(Task.Run(() => scn6.Close()).Wait(10000));
+            Assert.True(Task.WaitAll(moves, 5000));
+            Assert.Contains("CLOSE_SERVER.", orders);
+            // A later order is not stuck behind them.
+            Assert.True(Task.Run(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-300")).Wait(5000));
+        }
+
+        [Fact]
+        public void ANewSCN6ConnectionReplacesTheRunningOne()
+        {
+            ListPort("COM9", "/dev/null");
+            CmdOnPath();
+            var orders = new List<string>();
+            var scn6 = new SCN6_SocketCommunication();
+            SetField(scn6, "_socket", SCN6Server(orders, order => "OK.DONE."));
+            Assert.Equal("", Task.Run(() => scn6.Initialize(9)).Result);
+            var device = Component<DynamicSurgeDevice_MotionVRPlus>();
+            SetField(device, "_scn6", scn6);
+            // The running connection is closed, and the new one is kept.
+            Task.Run(() => Call(device, "OpenSCN6", (ushort)9));
+            Until(() => orders.Contains("CLOSE_SERVER."), 5, frames: false);
+            Thread.Sleep(500);
+            var fresh = Call(device, "GetSCN6");
+            Assert.NotNull(fresh);
+            Assert.NotSame(scn6, fresh);
+        }
+
+        [Fact]
+        public void TheSCN6ServerIsStartedReachedAndClosed()
+        {
+            Support.Start(Support.Project());
+            CmdOnPath();
+            SCN6_SocketCommunication.ResetLogs();
+            var scn6 = new SCN6_SocketCommunication { ReceiveTimeout = 1000 };
+            // Off the engine's thread, where nothing runs the continuations posted to it.
+            T Wait<T>(Func<Task<T>> run) => Task.Run(run).Result;
+            string server = Application.streamingAssetsPath + @"\PlatformsPackage\Devices\SCN6\bin\SCN6_server.exe";
+            File.Delete(server);
+            // No server where the code starts it: the initialization fails, and the close says what failed.
+            Assert.NotEqual("", Wait(() => scn6.Initialize(9)));
+            Assert.Equal("Can't perform homing move.\nCan't close server.", Wait(() => scn6.Close()));
+            File.CreateSymbolicLink(server, Path.Combine(Devices, "SCN6_server.exe"));
+            // The server started is reached; after a close, another is started and reached.
+            Assert.Equal("", Wait(() => scn6.Initialize(9)));
+            Assert.Equal("", Wait(() => scn6.Close()));
+            Assert.Equal("", Wait(() => scn6.Initialize(9)));
+            Assert.Contains("SCN6 server closed", File.ReadAllText("scn6_server.log"));
+            // A server that stops answering fails the order at the end of the receive timeout.
+            Process.Start("kill", "-STOP " + File.ReadAllText("scn6_server.log").Split("(pid ").Last().Split(')')[0]).WaitForExit();
+            var move = Task.Run(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-100"));
+            Assert.True(move.Wait(5000));
+            Assert.False(move.Result);
         }
 
         [Theory]

@@ -154,14 +154,13 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
          */
         internal Task<string> OpenSCN6(ushort portIndex)
         {
-            // Returns null, not a task, when no port name contains COMn, so callers must check for
-            // null before awaiting. The match is by substring, so asking for COM1 also matches
-            // COM10.
-            if (SerialPort.GetPortNames().ToList().Find(x => x.Contains("COM" + portIndex.ToString())) == null)
+            // Returns null, not a task, when no port name ends with COMn, so callers must check for
+            // null before awaiting.
+            if (SerialPort.GetPortNames().ToList().Find(x => x.EndsWith("COM" + portIndex.ToString())) == null)
                 return null;
 
             // Any earlier connection is closed as an emergency before the new one replaces it. The
-            // close is not awaited.
+            // close is not awaited, and leaves the new connection in place.
             if (_scn6 != null)
                 CloseSCN6(true);
 
@@ -182,9 +181,9 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             // awaited only when a command was actually sent.
             if ((res = SendSpeedToActuator(data.Speed)) != null)
                 await res;
-            // The result of the move command is not checked; this method returns true once the
-            // move has been awaited.
-            await SendSurgeToActuator(data.Surge);
+            // The data is recorded as sent, and true returned, only when the move went through.
+            if (!await SendSurgeToActuator(data.Surge))
+                return false;
             MotionVRPlus_Manager.SetSentData(data);
             return true;
         }
@@ -216,11 +215,13 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         internal async Task CloseSCN6(bool emergency = false)
         {
             // Closes only a connection that is running and has not failed. A failed connection is
-            // left assigned to _scn6.
+            // left assigned to _scn6, and so is one opened while this one closes.
             if (IsSCN6Ready())
             {
-                string log = await _scn6.Close(emergency);
-                _scn6 = null;
+                var scn6 = _scn6;
+                string log = await scn6.Close(emergency);
+                if (_scn6 == scn6)
+                    _scn6 = null;
 
                 SolviraPackageDebug.Log("SCN6 closed", log, MotionVRPlus_Manager.Verbose, new[] { "MotionVR+" });
             }

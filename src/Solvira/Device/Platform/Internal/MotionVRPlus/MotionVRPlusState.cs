@@ -35,7 +35,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
 
             // The port is fixed at COM9 throughout the search. This check only logs a warning and
             // never blocks the search.
-            if (SerialPort.GetPortNames().ToList().Find(x => x.Contains("COM" + 9.ToString())) == null)
+            if (SerialPort.GetPortNames().ToList().Find(x => x.EndsWith("COM" + 9.ToString())) == null)
                 SolviraPackageDebug.LogWarning("Can't find any device connected to the serial port COM" + 9.ToString(), "Waiting for connection...", MotionVRPlus_Manager.Verbose, new[] { "MotionVR+" });
         }
 

@@ -95,8 +95,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
                     return connectionFailureMsg;
             }
             _state = State.Initialization;
-            // preventRepeat makes a second InitSCN6 in a row return the cached result without
-            // sending anything.
+            // preventRepeat makes a second InitSCN6 in a row, after one that succeeded, return true
+            // without sending anything.
             if (!await SendData(MessageType.InitSCN6, $"COM{comPort}", preventRepeat: true))
             {
                 _state = State.Searching;
@@ -130,8 +130,9 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             }
             if (!await SendData(MessageType.CloseServer, force: true))
                 returnString += (returnString.Length > 0 ? "\n" : "") + "Can't close server.";
-            // Always closes the socket, even when the stop or homing order failed.
-            await Task.Run(() => { _socket.Close(); });
+            // Always closes the socket, even when the stop or homing order failed; the next
+            // Initialize starts and connects a server again.
+            await Task.Run(() => { _socket?.Close(); _socket = null; });
             return returnString;
         }
 
@@ -144,12 +145,15 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             if (!force)
             {
                 // Uses the last order and result of any caller, not only of this message type's
-                // last call.
-                if (preventRepeat && _lastOrder == messageType)
+                // last call; a failed one is sent again.
+                if (preventRepeat && _lastOrder == messageType && _lastDataReturn)
                     return _lastDataReturn;
                 await _sendSemaphore.WaitAsync();
                 if (_cancelAllPendingTasks)
+                {
+                    _sendSemaphore.Release();
                     return false;
+                }
             }
             // Recorded before sending, so a failed send still counts as the last order for
             // preventRepeat.
@@ -248,6 +252,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
                     socket = iterSocket;
                     break;
                 }
+                iterSocket.Close();
             }
             return socket;
         }
@@ -281,7 +286,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
                     return false;
                 }
             }
-            return true;
+            return !ipGlobalPropertie.GetActiveTcpListeners().Any(listener => listener.Port == port);
         }
 
 
@@ -293,7 +298,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         /// <returns>Process started.</returns>
         private Process LaunchSCN6Server(int port, string options = "")
         {
-            var process = new Process();
+            using var process = new Process();
 
             ProcessStartInfo cmd = new ProcessStartInfo();
             cmd.WindowStyle = ProcessWindowStyle.Hidden;
@@ -307,7 +312,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             process.WaitForExit();
 
 
-            var batProcess = new Process();
+            Process batProcess = null;
 
             ProcessStartInfo startInfo = new ProcessStartInfo();
             // The server gets its port and log file path as its two arguments.
@@ -341,7 +346,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
                 if (verbose)
                     Debug.LogError($"Filename not specified for launching scn6 server. Details: {e}");
             }
-            // If Process.Start throws, the empty Process created above is returned, not null.
+            // If Process.Start throws, null is returned.
             return batProcess;
         }
 
@@ -355,18 +360,27 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             _state = State.Searching;
             int port = GetAvailablePort(_startPort);
 
-            if (await Task.Run(() => LaunchSCN6Server(port)) == null)
+            using Process server = await Task.Run(() => LaunchSCN6Server(port));
+            if (server == null)
             {
                 _state = State.Disconnected;
                 return "Cannot launch server process";
             }
 
             _socket = await Task.Run(() => ConnectSocket("127.0.0.1", port));
+            // The server listens a moment after it starts: tried again for about 5 s.
+            for (int i = 0; i < 50 && _socket == null; i++)
+            {
+                await Task.Delay(100);
+                _socket = await Task.Run(() => ConnectSocket("127.0.0.1", port));
+            }
             if (_socket == null)
             {
                 _state = State.Disconnected;
                 return "Can't connect to server socket.";
             }
+            _socket.ReceiveTimeout = (int)ReceiveTimeout;
+            _socket.SendTimeout = (int)SendTimeout;
             return "";
         }
 
@@ -378,7 +392,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         {
             try
             {
-                int bytesSend = _socket.Send(Encoding.ASCII.GetBytes($"{msg}."));
+                int bytesSend = _socket?.Send(Encoding.ASCII.GetBytes($"{msg}.")) ?? 0;
             }
             catch (ObjectDisposedException e)
             {
@@ -404,7 +418,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             int r;
             try
             {
-                r = await Task.Run(() => _socket.Receive(buffer));
+                r = await Task.Run(() => _socket?.Receive(buffer) ?? 0);
             }
             catch (SocketException e)
             {
