@@ -438,6 +438,31 @@ namespace Tests
             Assert.False(move.Result);
         }
 
+        [Fact]
+        public void WithoutADynamicPlatformTheModifiersStayAsGiven()
+        {
+            DeviceSettings.Singleton = new DeviceSettings();
+            DeviceSettings.Singleton.devices.dynamicPlatform = "none";
+            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal));
+            Assert.DoesNotContain(Support.Log, l => l.Contains("MotionVR_Manager.Awake"));
+            MotionVR.SendModifiers(new LogicalModifiers(0.5f, -1, 0));
+            var m = (LogicalModifiers)Call(typeof(MotionVR_Manager), "GetLogicalModifierToSend");
+            Assert.Equal((0.5f, -1f, 0f), (m.Pitch, m.Roll, m.Heave));
+        }
+
+        [Fact]
+        public void TheMovementOriginIsTheParentsOrigin()
+        {
+            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal));
+            var platform = new GameObject("Platform").transform;
+            platform.position = new Vector3(0, 1, 2);
+            platform.rotation = Quaternion.Euler(6, 0, 0);
+            var seat = new GameObject("Seat").AddComponent<TransformToMotionMovements>();
+            seat.transform.SetParent(platform, false);
+            Support.Frames(1);
+            Assert.Equal((platform.position, platform.rotation), (seat.worldOrigin.position, seat.worldOrigin.rotation));
+        }
+
         [Theory]
         [InlineData(6, 0, 0.5f, 0)]
         [InlineData(-6, 0, -0.5f, 0)]

@@ -86,8 +86,8 @@ namespace Solvira.Device.Platform
 
         public override int GetHashCode()
         {
-            // Uses reference identity, while Equals compares values.
-            return base.GetHashCode();
+            // From the same values that Equals compares.
+            return HashCode.Combine(Surge, Speed);
         }
 
         public override bool Equals(object obj)

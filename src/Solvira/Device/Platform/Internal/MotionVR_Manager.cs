@@ -86,9 +86,9 @@ namespace Solvira.Device.Platform.Internal
                 CreateGameObjectWithComponent<DynamicPlatformDevice_MotionSystem>(),
             };
 
-            // CurrentDynamicPlatformDevice is dereferenced here without a null check, although the
-            // next lines guard against null.
-            Application.wantsToQuit += CurrentDynamicPlatformDevice.WantsToQuit;
+            // With no device configured there is nothing to hold the quit for.
+            if (CurrentDynamicPlatformDevice != null)
+                Application.wantsToQuit += CurrentDynamicPlatformDevice.WantsToQuit;
             _logicalModifiersFromInputs = new LogicalModifiers(0f, 0f, 0f);
             if (CurrentDynamicPlatformDevice != null)
             {
@@ -131,9 +131,9 @@ namespace Solvira.Device.Platform.Internal
 
         public static void SendModifiers(LogicalModifiers wantedModifier)
         {
-            // Factors are applied once here. GetLogicalModifierToSend returns the stored value as
-            // is, so it is not scaled again.
-            Instance._wantedModifier = CurrentDynamicPlatformDevice.ApplyFactors(wantedModifier);
+            // Factors are applied once here, and none without a device. GetLogicalModifierToSend
+            // returns the stored value as is, so it is not scaled again.
+            Instance._wantedModifier = ApplyFactors(wantedModifier);
         }
         public static void SendRawModifiers(LogicalModifiers wantedModifier)
         {

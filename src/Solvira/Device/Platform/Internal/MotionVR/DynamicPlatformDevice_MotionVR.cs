@@ -134,10 +134,10 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
             try
             {
-                SendHexToMotionVR(values.ToArray());
                 // The modifiers are recorded as sent only after the write succeeds, and the
                 // clamped heave is what is stored.
-                MotionVR_Manager.SetSentLogicalModifiers(modifiers);
+                if (SendHexToMotionVR(values.ToArray()))
+                    MotionVR_Manager.SetSentLogicalModifiers(modifiers);
             }
             catch (Exception e)
             {
@@ -280,9 +280,8 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         internal void OpenSerialPort(int index)
         {
-            // Contains matching means index 1 also matches COM10 and so on; if no name matches,
-            // the current port is left untouched.
-            var portTmp = SerialPort.GetPortNames().ToList().Find(x => x.Contains("COM" + index.ToString()));
+            // If no name ends with COMn, the current port is left untouched.
+            var portTmp = SerialPort.GetPortNames().ToList().Find(x => x.EndsWith("COM" + index.ToString()));
             if (portTmp == null)
             {
                 return;

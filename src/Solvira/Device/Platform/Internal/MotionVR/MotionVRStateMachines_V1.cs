@@ -48,7 +48,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
             lastResearchTime = 0.0f;
 
             var comport = 8;
-            if (SerialPort.GetPortNames().ToList().Find(x => x.Contains("COM" + comport.ToString())) == null)
+            if (SerialPort.GetPortNames().ToList().Find(x => x.EndsWith("COM" + comport.ToString())) == null)
             {
                 SolviraPackageDebug.LogWarning("Can't find any device connected to the serial port COM" + comport.ToString(), "Waiting for connection...", verbose: MotionVR_Manager.Verbose, context: "MotionVR");
             }

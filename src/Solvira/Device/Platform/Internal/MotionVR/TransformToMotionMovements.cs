@@ -29,7 +29,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
             if (worldOrigin == null)
             {
                 var newOriginObj = new GameObject(this.gameObject.name + "_Origin");
-                newOriginObj.transform.SetParent(this.transform.parent);
+                newOriginObj.transform.SetParent(this.transform.parent, false);
                 worldOrigin = newOriginObj.transform;
             }
         }
