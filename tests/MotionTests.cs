@@ -386,7 +386,7 @@ namespace Tests
             Thread.Sleep(100);
             Assert.True(Task.Run(() => scn6.Close()).Wait(10000));
             Assert.True(Task.WaitAll(moves, 5000));
-            Assert.Contains("CLOSE_SERVER.", orders);
+            lock (orders) Assert.Contains("CLOSE_SERVER.", orders);
             // A later order is not stuck behind them.
             Assert.True(Task.Run(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-300")).Wait(5000));
         }
@@ -403,12 +403,14 @@ namespace Tests
             var device = Component<DynamicSurgeDevice_MotionVRPlus>();
             SetField(device, "_scn6", scn6);
             // The running connection is closed, and the new one is kept.
-            Task.Run(() => Call(device, "OpenSCN6", (ushort)9));
+            var opening = Task.Run(() => (Task<string>)Call(device, "OpenSCN6", (ushort)9));
             Until(() => orders.Contains("CLOSE_SERVER."), 5, frames: false);
             Thread.Sleep(500);
             var fresh = Call(device, "GetSCN6");
             Assert.NotNull(fresh);
             Assert.NotSame(scn6, fresh);
+            // The new connection's start ends here, so that it reaches no later test's server.
+            Task.WaitAny(new Task[] { opening }, 10000);
         }
 
         [Fact]
