@@ -91,14 +91,14 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public TickInformation(List<string> hexList, ref int previousTick, ref DateTime previousDate)
         {
+            ticks = GetValueFromInformation(hexList, 3, 2);
             // -1 marks no previous frame: this frame's own tick and the current time then stand
             // for it, so the frame is timed now.
             if (previousTick == -1)
             {
-                previousTick = GetValueFromInformation(hexList, 3, 2);
+                previousTick = ticks;
                 previousDate = DateTime.Now;
             }
-            ticks = GetValueFromInformation(hexList, 3, 2);
             // Adds the wrapped tick difference to the previous time. For example, previous 18700
             // and now 40 gives (18761+40-18700)%18761 = 101 ticks, which is about 1.08 ms.
             realTime = previousDate.AddMilliseconds((((18761 + ticks) - previousTick) % 18761) * TickToMillisecond);
