@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 
 using RequiredAttribute = Newtonsoft.Json.JsonRequiredAttribute;
-using InternalBaseline = Solvira.Device.Platform.Internal.StaticVR.TickInformation;
+using Solvira.Device.Platform.Internal.StaticVR;
 
 namespace Solvira.PatientManager.Settings
 {
@@ -77,7 +77,7 @@ namespace Solvira.PatientManager.Settings
         /// A null baseline is ignored. KFORCE is recreated if missing, for example after loading a
         /// file without it. Every call saves to disk.
         /// </summary>
-        public static void SetLeftBaseLine(InternalBaseline baseLine)
+        public static void SetLeftBaseLine(TickInformation baseLine)
         {
             if (baseLine == null)
             {
@@ -92,7 +92,7 @@ namespace Solvira.PatientManager.Settings
             FileLoader.SaveDeviceSettings();
         }
 
-        public static void SetRightBaseLine(InternalBaseline baseLine)
+        public static void SetRightBaseLine(TickInformation baseLine)
         {
             if (baseLine == null)
             {
@@ -219,13 +219,13 @@ namespace Solvira.PatientManager.Settings
         [Serializable]
         public class KFORCESettings
         {
-            public InternalBaseline leftBaseline = new InternalBaseline();
-            public InternalBaseline rightBaseline = new InternalBaseline();
+            public TickInformation leftBaseline = new TickInformation();
+            public TickInformation rightBaseline = new TickInformation();
 
             public KFORCESettings()
             {
-                leftBaseline = new InternalBaseline();
-                rightBaseline = new InternalBaseline();
+                leftBaseline = new TickInformation();
+                rightBaseline = new TickInformation();
             }
         }
 
