@@ -3,8 +3,6 @@ using System.Globalization;
 using Newtonsoft.Json;
 using UnityEngine;
 
-using RequiredAttribute = Newtonsoft.Json.JsonRequiredAttribute;
-
 namespace Solvira.PatientManager.Settings
 {
     [Serializable]

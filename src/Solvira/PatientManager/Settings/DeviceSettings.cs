@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using UnityEngine;
 
-using RequiredAttribute = Newtonsoft.Json.JsonRequiredAttribute;
 using Solvira.Device.Platform.Internal.StaticVR;
 
 namespace Solvira.PatientManager.Settings

@@ -2,8 +2,6 @@ using System;
 using Newtonsoft.Json;
 using UnityEngine;
 
-using RequiredAttribute = Newtonsoft.Json.JsonRequiredAttribute;
-
 namespace Solvira.PatientManager.Settings
 {
     /// <summary>
