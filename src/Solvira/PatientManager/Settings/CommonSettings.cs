@@ -201,7 +201,7 @@ namespace Solvira.PatientManager.Settings
             {
                 return message;
             }
-            byte[] array = Convert.FromBase64String(message);
+            byte[] encryptedBytes = Convert.FromBase64String(message);
             using (System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create())
             {
                 System.Security.Cryptography.Rfc2898DeriveBytes rfc2898DeriveBytes = new System.Security.Cryptography.Rfc2898DeriveBytes(encryptionKey, System.Text.Encoding.ASCII.GetBytes("SALT_PLACEHOLDER"));
@@ -213,7 +213,7 @@ namespace Solvira.PatientManager.Settings
                 {
                     using (System.Security.Cryptography.CryptoStream cryptoStream = new System.Security.Cryptography.CryptoStream(memoryStream, aes.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Write))
                     {
-                        cryptoStream.Write(array, 0, array.Length);
+                        cryptoStream.Write(encryptedBytes, 0, encryptedBytes.Length);
                         // Closing flushes the final padded block into memoryStream before it is
                         // read.
                         cryptoStream.Close();
@@ -231,11 +231,9 @@ namespace Solvira.PatientManager.Settings
         /// </summary>
         public override string ToString()
         {
-            string message = " - Language: " + GetLanguage().ToString()
+            return " - Language: " + GetLanguage().ToString()
                 + "\n - DateFormat: " + GetDateFormat().ToString()
                 + "\n - UnitSystem: " + GetUnitSystem().ToString();
-
-            return message;
         }
 
         /// <summary>
@@ -438,8 +436,7 @@ namespace Solvira.PatientManager.Settings
                     }
                     else
                     {
-                        string forTest = (value / 1.60934f).ToString("F" + decimalCount.ToString()) + " miles";
-                        return forTest;
+                        return (value / 1.60934f).ToString("F" + decimalCount.ToString()) + " miles";
                     }
 
                 case Units.Time_ms:
@@ -464,8 +461,7 @@ namespace Solvira.PatientManager.Settings
                     }
                     else
                     {
-                        string forTest = (value * footConversion).ToString("F" + decimalCount.ToString()) + " ft/s";
-                        return forTest;
+                        return (value * footConversion).ToString("F" + decimalCount.ToString()) + " ft/s";
                     }
                 case Units.Speed_kmh:
                     if (useMetric)
@@ -474,8 +470,7 @@ namespace Solvira.PatientManager.Settings
                     }
                     else
                     {
-                        string forTest = (value / 1.60934f).ToString("F" + decimalCount.ToString()) + " mile/h";
-                        return forTest;
+                        return (value / 1.60934f).ToString("F" + decimalCount.ToString()) + " mile/h";
                     }
                 case Units.Speed_angular:
                     return valueStr + "°/s";
@@ -487,8 +482,7 @@ namespace Solvira.PatientManager.Settings
                     }
                     else
                     {
-                        string forTest = (value * 0.035274f).ToString("F" + decimalCount.ToString()) + " once";
-                        return forTest;
+                        return (value * 0.035274f).ToString("F" + decimalCount.ToString()) + " once";
                     }
 
                 case Units.Mass_kg:
@@ -498,8 +492,7 @@ namespace Solvira.PatientManager.Settings
                     }
                     else
                     {
-                        string forTest = (value * 2.20462f).ToString("F" + decimalCount.ToString()) + " lbs";
-                        return forTest;
+                        return (value * 2.20462f).ToString("F" + decimalCount.ToString()) + " lbs";
                     }
 
                 case Units.Angle:

@@ -169,11 +169,9 @@ namespace Solvira.PatientManager.Settings
 
         public override string ToString()
         {
-            string message = " - SteeringWheel: " + devices.GetSteeringWheelDevice().ToString()
+            return " - SteeringWheel: " + devices.GetSteeringWheelDevice().ToString()
                 + "\n - ForcePlateDevice: " + devices.GetForcePlateDevice().ToString()
                 + "\n - DynamicPlatformDevice: " + devices.GetDynamicPlatformDevice().ToString();
-
-            return message;
         }
 
         /// <summary>

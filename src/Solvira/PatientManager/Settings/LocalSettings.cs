@@ -45,9 +45,7 @@ namespace Solvira.PatientManager.Settings
         public override string ToString()
         {
             // Shows the configured path next to the folder FileLoader actually resolved.
-            string message = " - SolviraDataPath: \"" + paths.solviraData + "\" -> \"" + FileLoader.SolviraDataFolder + "\"";
-
-            return message;
+            return " - SolviraDataPath: \"" + paths.solviraData + "\" -> \"" + FileLoader.SolviraDataFolder + "\"";
         }
 
         [Serializable]
