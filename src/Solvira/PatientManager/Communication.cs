@@ -126,8 +126,7 @@ namespace Solvira.PatientManager
             string encryptedMessage = response.GetValue(0).GetString();
             string message = Encryption.Decrypt(encryptedMessage);
             JsonElement answer = JsonSerializer.Deserialize<JsonElement>(message);
-            JsonElement content = answer.GetProperty("content");
-            return content;
+            return answer.GetProperty("content");
         }
 
         public delegate object[] Function();

@@ -152,16 +152,15 @@ namespace Solvira.PatientManager {
             //Try to open main file
             try {
                 T result;
-                ImportationResult status;
 
                 // Any result other than ERROR ends the search here, including INCOMPLETE, so a
                 // partial main file is preferred over a complete .tmp or .old copy.
-                if ((resultCode = status = ImportFromFile<T>(path, out result, encryption)) != ImportationResult.ERROR) {
+                if ((resultCode = ImportFromFile<T>(path, out result, encryption)) != ImportationResult.ERROR) {
                     return result;
                 }
 
                 //If main file corrupted, attempt to load from tmp file
-                if ((resultCode = status = ImportFromFile<T>(path + ".tmp", out result, encryption)) != ImportationResult.ERROR) {
+                if ((resultCode = ImportFromFile<T>(path + ".tmp", out result, encryption)) != ImportationResult.ERROR) {
                     //Remove corrupted files (attempt)
                     try {
                         if (File.Exists(path))
@@ -178,7 +177,7 @@ namespace Solvira.PatientManager {
                 }
 
                 //If tmp file corrupted, attempt to load from .old file
-                if ((resultCode = status = ImportFromFile<T>(path + ".old", out result, encryption)) != ImportationResult.ERROR) {
+                if ((resultCode = ImportFromFile<T>(path + ".old", out result, encryption)) != ImportationResult.ERROR) {
                     //Replace corrupted files (attempt)
                     try {
                         if (File.Exists(path))
