@@ -35,41 +35,41 @@ public static class HashVersionComparator
             });
             return updateTaskList;
         }
-        HashDirectory hashDirectory1 = oldHashFile as HashDirectory;
-        HashDirectory hashDirectory2 = newHashFile as HashDirectory;
+        HashDirectory oldDirectory = oldHashFile as HashDirectory;
+        HashDirectory newDirectory = newHashFile as HashDirectory;
         // Equal hashes mean the whole subtree matches, so nothing below it is visited.
-        if (oldHashFile.Hash.SequenceEqual<byte>((IEnumerable<byte>)newHashFile.Hash))
+        if (oldHashFile.Hash.SequenceEqual<byte>(newHashFile.Hash))
             return updateTaskList;
         // A file replaced by a directory, or the reverse: delete the old one, then download the
         // new one.
-        if (hashDirectory1 != null && hashDirectory2 == null || hashDirectory1 == null && hashDirectory2 != null)
+        if (oldDirectory != null && newDirectory == null || oldDirectory == null && newDirectory != null)
         {
             updateTaskList.Add(new UpdateTask()
-            { Work = UpdateTask.Works.Delete, Path = oldHashFile.GetPath(), IsDirectory = hashDirectory1 != null });
+            { Work = UpdateTask.Works.Delete, Path = oldHashFile.GetPath(), IsDirectory = oldDirectory != null });
             updateTaskList.Add(new UpdateTask()
-            { Work = UpdateTask.Works.Download, Path = newHashFile.GetPath(), IsDirectory = hashDirectory2 != null });
+            { Work = UpdateTask.Works.Download, Path = newHashFile.GetPath(), IsDirectory = newDirectory != null });
             return updateTaskList;
         }
-        if (hashDirectory1 == null && hashDirectory2 == null)
+        if (oldDirectory == null && newDirectory == null)
         {
             // Update uses the old path.
             updateTaskList.Add(new UpdateTask()
             { Work = UpdateTask.Works.Update, Path = oldHashFile.GetPath(), IsDirectory = false });
             return updateTaskList;
         }
-        SortedSet<HashFile> children1 = hashDirectory1.Children;
-        SortedSet<HashFile> children2 = hashDirectory2.Children;
+        SortedSet<HashFile> oldChildren = oldDirectory.Children;
+        SortedSet<HashFile> newChildren = newDirectory.Children;
         // Children are paired by name. New ones with no old match become downloads through the
         // null case.
-        foreach (HashFile newFile in children2)
+        foreach (HashFile newFile in newChildren)
         {
-            HashFile newFile1 = children1.Where((candidate) => candidate.Name == newFile.Name).FirstOrDefault();
-            updateTaskList.AddRange(GetUpdateTasks(newFile1, newFile));
+            HashFile oldFile = oldChildren.Where((candidate) => candidate.Name == newFile.Name).FirstOrDefault();
+            updateTaskList.AddRange(GetUpdateTasks(oldFile, newFile));
         }
         // Old children with no new match are deleted.
-        foreach (HashFile oldFile in children1)
+        foreach (HashFile oldFile in oldChildren)
         {
-            if (children2.Where((candidate) => candidate.Name == oldFile.Name).FirstOrDefault() == null)
+            if (newChildren.Where((candidate) => candidate.Name == oldFile.Name).FirstOrDefault() == null)
             {
                 updateTaskList.Add(new UpdateTask()
                 { Work = UpdateTask.Works.Delete, Path = oldFile.GetPath(), IsDirectory = oldFile is HashDirectory });
