@@ -128,7 +128,7 @@ public class HashDirectory : HashFile
             })
             .ToArray();
 
-        using (SHA256 shA256 = SHA256.Create())
-            _hash = shA256.ComputeHash(buffer);
+        using (SHA256 sha256 = SHA256.Create())
+            _hash = sha256.ComputeHash(buffer);
     }
 }

@@ -23,13 +23,13 @@ public class HashFile
     public HashFile(FileInfo fileInfo)
     {
         _name = fileInfo.Name;
-        using (SHA256 shA256 = SHA256.Create())
+        using (SHA256 sha256 = SHA256.Create())
         {
             // FileMode.Open throws if the file is missing.
             using (FileStream fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 fileStream.Position = 0L;
-                _hash = shA256.ComputeHash((Stream)fileStream);
+                _hash = sha256.ComputeHash(fileStream);
             }
         }
     }

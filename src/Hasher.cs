@@ -69,10 +69,10 @@ public class Hasher
         {
             _hashedSize = 0L;
             FileAttributes fileAttributes = File.GetAttributes(path);
-            bool flag = fileAttributes.HasFlag(FileAttributes.Directory);
-            _totalHashSize = flag ? GetDirectorySize(new DirectoryInfo(path)) : new FileInfo(path).Length;
+            bool isDirectory = fileAttributes.HasFlag(FileAttributes.Directory);
+            _totalHashSize = isDirectory ? GetDirectorySize(new DirectoryInfo(path)) : new FileInfo(path).Length;
             HashFile hashFile = null;
-            if (flag)
+            if (isDirectory)
                 hashFile = DoHashDirectory(new DirectoryInfo(path));
             else
                 hashFile = DoHashFile(new FileInfo(path));
@@ -88,14 +88,14 @@ public class Hasher
     /// Returns null when the file does not exist.
     /// </summary>
     public static HashFile ExtractFromFile(string filePath) =>
-        File.Exists(filePath) ? ExtractFromStreamReader(new StreamReader(filePath)) : (HashFile)null;
+        File.Exists(filePath) ? ExtractFromStreamReader(new StreamReader(filePath)) : null;
 
     /// <summary>
     /// Null or empty text gives null; the text is written to the stream and read back in the
     /// given encoding, whose byte order mark, if it has one, goes first.
     /// </summary>
     public static HashFile ExtractFromString(string str, Encoding encoding) =>
-        string.IsNullOrEmpty(str) ? (HashFile)null : ExtractFromStreamReader(new StreamReader(GenerateStreamFromString(str, encoding), encoding, true));
+        string.IsNullOrEmpty(str) ? null : ExtractFromStreamReader(new StreamReader(GenerateStreamFromString(str, encoding), encoding, true));
 
     /// <summary>
     /// Reads entries of "f" or "d", one tab per depth level, the name, a tab, then 32 hash chars.
@@ -103,7 +103,7 @@ public class Hasher
     /// </summary>
     private static HashFile ExtractFromStreamReader(StreamReader streamReader)
     {
-        HashFile s2 = null;
+        HashFile root = null;
         Stack<HashDirectory> hashDirectoryStack = new Stack<HashDirectory>();
         try
         {
@@ -114,30 +114,30 @@ public class Hasher
                 ++position;
                 // 102 and 100 are the char codes of 'f' and 'd'.
                 if (ch != 102 && ch != 100)
-                    throw new KeyNotFoundException(string.Format("Unknown key for precising if it is a file or a directory. (found \"{0}\" at position {1} instead)", (object)ch, (object)position));
-                bool flag = ch == 'd';
-                int num2 = 0;
+                    throw new KeyNotFoundException(string.Format("Unknown key for precising if it is a file or a directory. (found \"{0}\" at position {1} instead)", ch, position));
+                bool isDirectory = ch == 'd';
+                int depth = 0;
                 // 9 is the tab char; the number of tabs is the entry's depth.
                 while (streamReader.Peek() == 9)
                 {
-                    ++num2;
+                    ++depth;
                     streamReader.Read();
                     ++position;
                 }
                 // Leaves exactly depth entries on the stack, so the top is the parent. Example:
                 // depth 2 with stack root, a, b pops b and adds to a.
-                while (num2 < hashDirectoryStack.Count)
+                while (depth < hashDirectoryStack.Count)
                     hashDirectoryStack.Pop();
-                string str1 = "";
+                string name = "";
                 // The name runs up to the next tab and has at least one char; text that ends
                 // before that tab is an error.
                 do
                 {
                     if (streamReader.EndOfStream)
-                        throw new EndOfStreamException(string.Format("No tab after the name \"{0}\" at position {1}.", (object)str1, (object)position));
+                        throw new EndOfStreamException(string.Format("No tab after the name \"{0}\" at position {1}.", name, position));
                     ch = (char)streamReader.Read();
                     ++position;
-                    str1 += ch.ToString();
+                    name += ch.ToString();
                 }
                 while (streamReader.Peek() != 9);
                 streamReader.Read();
@@ -149,23 +149,23 @@ public class Hasher
                 // Saved hashes are kept as read; directory hashes are not recomputed from
                 // children.
                 byte[] hash = HashFile.CharsToHash(chars);
-                if (flag)
+                if (isDirectory)
                 {
-                    HashDirectory hashDirectory = new HashDirectory(str1, hash);
-                    if (num2 > 0)
+                    HashDirectory hashDirectory = new HashDirectory(name, hash);
+                    if (depth > 0)
                         hashDirectoryStack.Peek().AddChildWithoutUpdatingHash(hashDirectory);
                     hashDirectoryStack.Push(hashDirectory);
                     // The first entry read becomes the returned root.
-                    if (s2 == null)
-                        s2 = hashDirectory;
+                    if (root == null)
+                        root = hashDirectory;
                 }
                 else
                 {
-                    HashFile child = new HashFile(str1, hash);
+                    HashFile child = new HashFile(name, hash);
                     // A file with no directory above it makes Peek throw, which ends reading.
                     hashDirectoryStack.Peek().AddChildWithoutUpdatingHash(child);
-                    if (s2 == null)
-                        s2 = child;
+                    if (root == null)
+                        root = child;
                 }
             }
         }
@@ -178,19 +178,19 @@ public class Hasher
             streamReader.Close();
             streamReader.Dispose();
         }
-        return s2;
+        return root;
     }
 
     private static Stream GenerateStreamFromString(string s, Encoding encoding)
     {
         MemoryStream memoryStream = new MemoryStream();
         // The writer is not disposed, as that would also close the memory stream.
-        StreamWriter streamWriter = new StreamWriter((Stream)memoryStream, encoding);
+        StreamWriter streamWriter = new StreamWriter(memoryStream, encoding);
         streamWriter.Write(s);
         streamWriter.Flush();
         // Rewinds so the reader starts at the first byte.
         memoryStream.Position = 0L;
-        return (Stream)memoryStream;
+        return memoryStream;
     }
 
     private HashFile DoHashFile(FileInfo fileInfo)
@@ -206,7 +206,7 @@ public class Hasher
         // Subdirectories go first, then files; the order does not matter because HashDirectory
         // sorts children by name.
         foreach (DirectoryInfo directory in baseDirInfo.GetDirectories())
-            hashFileList.Add((HashFile)DoHashDirectory(directory));
+            hashFileList.Add(DoHashDirectory(directory));
         foreach (FileInfo file in baseDirInfo.GetFiles())
             hashFileList.Add(DoHashFile(file));
         return new HashDirectory(baseDirInfo.Name, hashFileList);
@@ -225,8 +225,8 @@ public class Hasher
             })
             .ToArray();
 
-        using (SHA256 shA256 = SHA256.Create())
-            return shA256.ComputeHash(buffer);
+        using (SHA256 sha256 = SHA256.Create())
+            return sha256.ComputeHash(buffer);
     }
 
     /// <summary>
@@ -234,11 +234,11 @@ public class Hasher
     /// </summary>
     public static long GetDirectorySize(DirectoryInfo baseDir)
     {
-        long num = 0;
+        long size = 0;
         foreach (FileInfo fileInfo in baseDir.GetFiles())
-            num += fileInfo.Length;
-        foreach (DirectoryInfo baseDir1 in baseDir.GetDirectories())
-            num += GetDirectorySize(baseDir1);
-        return num;
+            size += fileInfo.Length;
+        foreach (DirectoryInfo subDirectory in baseDir.GetDirectories())
+            size += GetDirectorySize(subDirectory);
+        return size;
     }
 }

@@ -11,7 +11,7 @@ public class LockException : Exception
     /// The message is prefixed with "Details: ".
     /// </summary>
     public LockException(string details)
-      : base(string.Format("Details: {0}", (object)details))
+      : base(string.Format("Details: {0}", details))
     {
     }
 }
