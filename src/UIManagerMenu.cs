@@ -193,7 +193,7 @@ public class UIManagerMenu : MonoBehaviour
         {
             // Horizontal mode turns every rod preview by -90 degrees around z, and vertical resets
             // it to zero.
-            Transform_RodImages[i].localEulerAngles = ((int)Variables.Instance.currentMode == (int)Variables.Modes.VERTICAL) ? Vector3.zero : new Vector3(0, 0, -90);
+            Transform_RodImages[i].localEulerAngles = (Variables.Instance.currentMode == Variables.Modes.VERTICAL) ? Vector3.zero : new Vector3(0, 0, -90);
         }
         Variables.Instance.currentType = (Toggle_RodImage.isOn) ? Variables.Types.ROD : Variables.Types.IMAGE;
     }

@@ -187,9 +187,9 @@ public class Variables : MonoBehaviour
             this.imageIndex = TryGetParameter<int>("imageIndex", 0);
             // Each call parses afresh, so inputAngles and angles are two separate lists with the
             // same contents.
-            this.inputAngles = hm("angles");
-            this.angles = hm("angles");
-            this.headAngles = hm("headAngles");
+            this.inputAngles = GetFloatListParameter("angles");
+            this.angles = GetFloatListParameter("angles");
+            this.headAngles = GetFloatListParameter("headAngles");
             // & inclinaison
             this.modeInclinaison = TryGetParameter<bool>("inclinaisonMode", false);
             // Without inclination mode there is always exactly one head angle, 0.
@@ -320,7 +320,7 @@ public class Variables : MonoBehaviour
     {
         try
         {
-            return (T)GPv3.GetParameter<T>(name);
+            return GPv3.GetParameter<T>(name);
         }
         catch (Exception e)
         {
@@ -363,7 +363,7 @@ public class Variables : MonoBehaviour
     /// Reads a parameter whose text is a JSON array such as [1.5, 2, 3] and returns it as a new
     /// list; a failed read gives an empty list.
     /// </summary>
-    private List<float> hm(string name)
+    private List<float> GetFloatListParameter(string name)
     {
         string str = TryGetParameter<object>(name)?.ToString() ?? "[]";
         ArrayObject arr = JsonUtility.FromJson<ArrayObject>("{\"array\":" + str + "}");
