@@ -213,7 +213,7 @@ public class MeasuresBlock : MonoBehaviour
             field.text = "";
 		}
 
-        int[] rand = new int[] { -45, -40, -35, -30, -25, -20, -15, -10, -5, 5, 10, 15, 20, 25, 30, 35, 40, 45 };
+        int[] angleTable = new int[] { -45, -40, -35, -30, -25, -20, -15, -10, -5, 5, 10, 15, 20, 25, 30, 35, 40, 45 };
         bool[] assigned = new bool[18];
         for (int i = 0; i < assigned.Length; i++)
             assigned[i] = false;
@@ -240,7 +240,7 @@ public class MeasuresBlock : MonoBehaviour
             assigned[index] = true;
             Debug.Log("Assigned values : {" + string.Join(";", assigned.ToList().Select(x => x.ToString())) + "}");
 
-            int value = rand[index];
+            int value = angleTable[index];
 
 
             int pos = i;

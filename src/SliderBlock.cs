@@ -24,8 +24,8 @@ public class SliderBlock : MonoBehaviour
 
     private void Start()
     {
-        if ((bool)(UnityEngine.Object)this.slider)
-            this.slider.onValueChanged.AddListener((UnityEngine.Events.UnityAction<float>)(x => this.value.text = this.GetText()));
+        if (this.slider)
+            this.slider.onValueChanged.AddListener(x => this.value.text = this.GetText());
         this.value.text = this.GetText();
     }
 
@@ -34,9 +34,9 @@ public class SliderBlock : MonoBehaviour
         // The text is rewritten every frame, so changes to format, prefix or coefficients show
         // without a slider event.
         this.value.text = this.GetText();
-        if ((bool)(UnityEngine.Object)this.valueMin)
+        if (this.valueMin)
             this.slider.minValue = this.valueMin.value * this.coefValueMin;
-        if (!(bool)(UnityEngine.Object)this.valueMax)
+        if (!this.valueMax)
             return;
         this.slider.maxValue = this.valueMax.value * this.coefValueMax;
     }

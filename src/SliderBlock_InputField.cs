@@ -25,8 +25,8 @@ public class SliderBlock_InputField : MonoBehaviour
 
     private void Start()
     {
-        if ((bool)(UnityEngine.Object)this.slider)
-            this.slider.onValueChanged.AddListener((UnityEngine.Events.UnityAction<float>)(x => this.value.text = this.GetText()));
+        if (this.slider)
+            this.slider.onValueChanged.AddListener(x => this.value.text = this.GetText());
         this.value.text = this.GetText();
     }
 
@@ -36,9 +36,9 @@ public class SliderBlock_InputField : MonoBehaviour
     /// </summary>
     private void Update()
     {
-        if ((bool)(UnityEngine.Object)this.valueMin)
+        if (this.valueMin)
             this.slider.minValue = this.valueMin.value * this.coefValueMin;
-        if (!(bool)(UnityEngine.Object)this.valueMax)
+        if (!this.valueMax)
             return;
         this.slider.maxValue = this.valueMax.value * this.coefValueMax;
     }
