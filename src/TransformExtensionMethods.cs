@@ -8,14 +8,14 @@ public static class TransformExtensionMethods
   /// </summary>
   public static Transform FindDeepChild(this Transform parent, string name)
   {
-    foreach (Transform parent1 in parent)
+    foreach (Transform child in parent)
     {
-      if (parent1.name == name)
-        return parent1;
-      Transform parent2 = FindDeepChild(parent1, name);
-      if ((Object) parent2 != (Object) null)
-        return parent2;
+      if (child.name == name)
+        return child;
+      Transform found = FindDeepChild(child, name);
+      if (found != null)
+        return found;
     }
-    return (Transform) null;
+    return null;
   }
 }
