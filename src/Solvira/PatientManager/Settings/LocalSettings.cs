@@ -2,8 +2,6 @@ using System;
 using Newtonsoft.Json;
 using UnityEngine;
 
-using RequiredAttribute = Newtonsoft.Json.JsonRequiredAttribute;
-
 namespace Solvira.PatientManager.Settings
 {
     /// <summary>
@@ -47,9 +45,7 @@ namespace Solvira.PatientManager.Settings
         public override string ToString()
         {
             // Shows the configured path next to the folder FileLoader actually resolved.
-            string message = " - SolviraDataPath: \"" + paths.solviraData + "\" -> \"" + FileLoader.SolviraDataFolder + "\"";
-
-            return message;
+            return " - SolviraDataPath: \"" + paths.solviraData + "\" -> \"" + FileLoader.SolviraDataFolder + "\"";
         }
 
         [Serializable]
