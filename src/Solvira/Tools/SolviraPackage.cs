@@ -6,7 +6,7 @@ using Solvira.PatientManager;
 using Solvira.PatientManager.Settings;
 using Solvira.Tools.LicenseManager.QLM;
 using Solvira.Utility;
-using SolviraCompoundEnum = Solvira.Device.Platform.Usage;
+using Solvira.Device.Platform;
 
 namespace Solvira.Tools
 {
@@ -114,9 +114,9 @@ namespace Solvira.Tools
                 // One platform manager serves all three platform kinds, so any non-disabled usage
                 // is enough to add it.
                 if (
-                    currentProject.PackageData.staticVR_usage != SolviraCompoundEnum.Disabled ||
-                    currentProject.PackageData.motionVR_usage != SolviraCompoundEnum.Disabled ||
-                    currentProject.PackageData.motionVRplus_usage != SolviraCompoundEnum.Disabled
+                    currentProject.PackageData.staticVR_usage != Usage.Disabled ||
+                    currentProject.PackageData.motionVR_usage != Usage.Disabled ||
+                    currentProject.PackageData.motionVRplus_usage != Usage.Disabled
                 )
                 {
                     FindOrCreate(Resources.template_PlatformManager, null, out var info);
