@@ -126,16 +126,16 @@ namespace Solvira.Tools
                     {
                         // An existing UIManager counts as the platform canvas, and the early
                         // return prevents a second canvas.
-                        var obj = GameObject.FindObjectOfType<UIManager>()?.gameObject;
+                        var platformCanvas = GameObject.FindObjectOfType<UIManager>()?.gameObject;
 
-                        if (obj)
+                        if (platformCanvas)
                         {
                             SolviraPackageDebug.Log("Added Platform canvas", "Found");
                             return;
                         }
 
-                        obj = GameObject.Instantiate(Resources.template_PlatformPanel, null);
-                        GeneratedObjectFormatting(obj);
+                        platformCanvas = GameObject.Instantiate(Resources.template_PlatformPanel, null);
+                        GeneratedObjectFormatting(platformCanvas);
                         SolviraPackageDebug.Log("Added Platform canvas", "Created");
                     }
                 }
@@ -156,13 +156,13 @@ namespace Solvira.Tools
                 {
                     // The recenter component goes on the main camera's parent, which is the rig
                     // root; a camera with no parent gets no recenter tool.
-                    var camera = Camera.main?.transform?.parent?.gameObject;
-                    if (camera == null)
+                    var cameraRig = Camera.main?.transform?.parent?.gameObject;
+                    if (cameraRig == null)
                     {
                         SolviraPackageDebug.LogWarning("Can't add SteamVR recenter tool", "Can't find main camera");
                         return;
                     }
-                    camera.AddComponent<SteamVR_Recenter>();
+                    cameraRig.AddComponent<SteamVR_Recenter>();
                     SolviraPackageDebug.Log("Added SteamVR recenter tool", "Created");
                 }
                 else
