@@ -99,7 +99,7 @@ namespace Solvira.Tools
             where T : Component
         {
             var type = component.GetType();
-            var copy = destination.AddComponent(type) as Component;
+            var copy = destination.AddComponent(type);
             // These properties refer to the object itself or its scene links and must not be
             // overwritten on the copy.
             var fields = new List<string>() { "name", "transform", "gameObject", "rigidbody", "camera", "scene" };
