@@ -94,13 +94,13 @@ namespace Solvira.Tools
 
             // The rig moves so the camera's offset from the rig lands on the base position. The
             // rotation must come first, because it changes that offset.
-            Vector3 newCameraPosition = BasePosition - (MainCamera.transform.position - CameraRig.position);
+            Vector3 newRigPosition = BasePosition - (MainCamera.transform.position - CameraRig.position);
             // In screen mode the height is the fixed screen-mode camera height, not the tracked
             // height.
             CameraRig.position = new Vector3(
-                newCameraPosition.x,
-                ScreenMode.ScreenModeEnabled ? ScreenMode.CameraHeight : newCameraPosition.y,
-                newCameraPosition.z);
+                newRigPosition.x,
+                ScreenMode.ScreenModeEnabled ? ScreenMode.CameraHeight : newRigPosition.y,
+                newRigPosition.z);
 
             CurrentRecenteredHeight = MainCamera.transform.position.y;
         }
