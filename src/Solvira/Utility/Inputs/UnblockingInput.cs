@@ -11,9 +11,9 @@ namespace Solvira.Utility.Inputs
     public class UnblockingInput
     {
 		private static int s_keycodeCount;
-        private long lastUpdateTime;
-		private List<KeyCode> s_pressed = new List<KeyCode>();
-		private List<KeyCode> s_pressedPrevious = new List<KeyCode>();
+        private long lastUpdateFrame;
+		private List<KeyCode> _pressed = new List<KeyCode>();
+		private List<KeyCode> _pressedPrevious = new List<KeyCode>();
 
 		public UnblockingInput()
 		{
@@ -25,26 +25,26 @@ namespace Solvira.Utility.Inputs
         /// <summary>Update the input for the current frame</summary>
 		private void Update()
 		{
-			if (lastUpdateTime != Time.frameCount)
+			if (lastUpdateFrame != Time.frameCount)
 			{
 				// Takes a copy of the previous set before this pass changes the current one, so
 				// down and up can be told apart.
-				s_pressedPrevious = new List<KeyCode>(s_pressed);
+				_pressedPrevious = new List<KeyCode>(_pressed);
 				foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
 				{
 					if (Input.GetKey(k))
 					{
-						if (!s_pressed.Contains(k))
+						if (!_pressed.Contains(k))
 						{
-							s_pressed.Add(k);
+							_pressed.Add(k);
 						}
 					}
-					else if (s_pressed.Contains(k))
+					else if (_pressed.Contains(k))
 					{
-						s_pressed.Remove(k);
+						_pressed.Remove(k);
 					}
 				}
-				lastUpdateTime = Time.frameCount;
+				lastUpdateFrame = Time.frameCount;
 			}
 		}
 
@@ -52,21 +52,21 @@ namespace Solvira.Utility.Inputs
 		public bool GetKeyDown(KeyCode keyCode)
 		{
 			this.Update();
-			return s_pressed.Contains(keyCode) && !s_pressedPrevious.Contains(keyCode);
+			return _pressed.Contains(keyCode) && !_pressedPrevious.Contains(keyCode);
 		}
 
         /// <summary>Return true if the key is pressed this frame</summary>
 		public bool GetKey(KeyCode keyCode)
 		{
 			this.Update();
-			return s_pressed.Contains(keyCode);
+			return _pressed.Contains(keyCode);
 		}
 		
         /// <summary>Return true if the key stop being pressed this frame</summary>
 		public bool GetKeyUp(KeyCode keyCode)
 		{
 			this.Update();
-			return !s_pressed.Contains(keyCode) && s_pressedPrevious.Contains(keyCode);
+			return !_pressed.Contains(keyCode) && _pressedPrevious.Contains(keyCode);
 		}
 
 		public bool IsControlPressed()
