@@ -56,15 +56,15 @@ namespace Solvira.Utility
 			{
 				LogStruct log = logs.Values.ToList()[_displayedLogCount];
 
-				RectTransform entry = (RectTransform)Instantiate(template, container);
+				RectTransform entry = Instantiate(template, container);
 
 				Text text = entry.transform.Find("Label").GetComponent<Text>();
 				text.text = log.content;
 
-				Text numText = entry.transform.Find("Count/Label")?.GetComponent<Text>();
-				numText.text = log.CountString;
+				Text countText = entry.transform.Find("Count/Label")?.GetComponent<Text>();
+				countText.text = log.CountString;
 
-				log.textCountComponent = numText;
+				log.textCountComponent = countText;
 				// The count badge is hidden for a single occurrence.
 				log.textCountComponent.transform.parent.gameObject.SetActive(log.count > 1);
 
