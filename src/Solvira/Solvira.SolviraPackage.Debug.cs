@@ -167,23 +167,23 @@ namespace Solvira
             // With no pushed and no extra headers the prefix is empty rather than an empty "[]".
             if (headers.Count + additionalHeaders.Length == 0) return "";
 
-            string header = null;
+            string color = null;
             List<string> fullHeader = new List<string>();
             // Pushed headers come first and call-site headers after, so "Build" pushed plus "QLM"
             // passed gives "[Build/QLM]".
-            foreach (var message in headers.Concat(additionalHeaders))
+            foreach (var header in headers.Concat(additionalHeaders))
             {
-                if (colorPairs.ContainsKey(message))
+                if (colorPairs.ContainsKey(header))
                 {
                     // The first header found in colorPairs sets the colour; later matches never
-                    // override it. If none match, header stays null and the tag becomes
+                    // override it. If none match, color stays null and the tag becomes
                     // "<color=>".
-                    header = header ?? colorPairs[message];
+                    color = color ?? colorPairs[header];
                 }
-                fullHeader.Add(message);
+                fullHeader.Add(header);
             }
 
-            return "<color=" + header + "><b>[" + string.Join("/", fullHeader) + "]</b></color> ";
+            return "<color=" + color + "><b>[" + string.Join("/", fullHeader) + "]</b></color> ";
         }
         /// <summary>
         /// Is the verbose mode enabled
