@@ -53,9 +53,9 @@ namespace Solvira.Math.SpecialStructures
         {
             // A maxCount of zero or less means no caller limit; the effective window is the
             // smallest of the caller limit, _maxCount and the stored count.
-            int max_1 = maxCount > 0 ? Mathf.Min(maxCount, _values.Count) : _values.Count;
-            int max_2 = _maxCount > 0 ? Mathf.Min(_maxCount, _values.Count) : _values.Count;
-            int realCount = Mathf.Min(max_1, max_2);
+            int callerLimit = maxCount > 0 ? Mathf.Min(maxCount, _values.Count) : _values.Count;
+            int instanceLimit = _maxCount > 0 ? Mathf.Min(_maxCount, _values.Count) : _values.Count;
+            int realCount = Mathf.Min(callerLimit, instanceLimit);
             T sum = default;
             float sumScale = 0.0f;
             // Index 0 is the newest value, so the coefficient sees distance from the end, e.g.
