@@ -6,7 +6,7 @@ using Solvira.PatientManager;
 using Solvira.PatientManager.Settings;
 using Solvira.Tools.LicenseManager.QLM;
 using Solvira.Utility;
-using SolviraCompoundEnum = Solvira.Device.Platform.Usage;
+using Solvira.Device.Platform;
 
 namespace Solvira.Tools
 {
@@ -114,9 +114,9 @@ namespace Solvira.Tools
                 // One platform manager serves all three platform kinds, so any non-disabled usage
                 // is enough to add it.
                 if (
-                    currentProject.PackageData.staticVR_usage != SolviraCompoundEnum.Disabled ||
-                    currentProject.PackageData.motionVR_usage != SolviraCompoundEnum.Disabled ||
-                    currentProject.PackageData.motionVRplus_usage != SolviraCompoundEnum.Disabled
+                    currentProject.PackageData.staticVR_usage != Usage.Disabled ||
+                    currentProject.PackageData.motionVR_usage != Usage.Disabled ||
+                    currentProject.PackageData.motionVRplus_usage != Usage.Disabled
                 )
                 {
                     FindOrCreate(Resources.template_PlatformManager, null, out var info);
@@ -126,16 +126,16 @@ namespace Solvira.Tools
                     {
                         // An existing UIManager counts as the platform canvas, and the early
                         // return prevents a second canvas.
-                        var obj = GameObject.FindObjectOfType<UIManager>()?.gameObject;
+                        var platformCanvas = GameObject.FindObjectOfType<UIManager>()?.gameObject;
 
-                        if (obj)
+                        if (platformCanvas)
                         {
                             SolviraPackageDebug.Log("Added Platform canvas", "Found");
                             return;
                         }
 
-                        obj = GameObject.Instantiate(Resources.template_PlatformPanel, null);
-                        GeneratedObjectFormatting(obj);
+                        platformCanvas = GameObject.Instantiate(Resources.template_PlatformPanel, null);
+                        GeneratedObjectFormatting(platformCanvas);
                         SolviraPackageDebug.Log("Added Platform canvas", "Created");
                     }
                 }
@@ -156,13 +156,13 @@ namespace Solvira.Tools
                 {
                     // The recenter component goes on the main camera's parent, which is the rig
                     // root; a camera with no parent gets no recenter tool.
-                    var camera = Camera.main?.transform?.parent?.gameObject;
-                    if (camera == null)
+                    var cameraRig = Camera.main?.transform?.parent?.gameObject;
+                    if (cameraRig == null)
                     {
                         SolviraPackageDebug.LogWarning("Can't add SteamVR recenter tool", "Can't find main camera");
                         return;
                     }
-                    camera.AddComponent<SteamVR_Recenter>();
+                    cameraRig.AddComponent<SteamVR_Recenter>();
                     SolviraPackageDebug.Log("Added SteamVR recenter tool", "Created");
                 }
                 else
