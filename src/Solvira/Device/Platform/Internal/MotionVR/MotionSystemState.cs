@@ -36,7 +36,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
             if (PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Optionnal && timer.Elapsed.TotalSeconds > duration)
             {
                 SolviraPackageDebug.LogWarning("Timeout", "Can't open the communication with ForceSeatPM.", MotionVR_Manager.Verbose, "MotionSystem");
-                return new StateMachine.Stop(1);
+                return new StateMachine.Stop((int)State.NotFound);
             }
             if ((MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionSystem).IsReady())
             {
@@ -51,7 +51,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         }
         public override int GetStateID()
         {
-            return 2;
+            return (int)State.Searching;
         }
     }
 }

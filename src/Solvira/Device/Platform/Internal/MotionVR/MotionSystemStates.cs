@@ -40,7 +40,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 4;
+            return (int)State.Running;
         }
     }
 
@@ -59,8 +59,8 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         public override Solvira.Utility.StateMachine.State Process()
         {
             // Closure lasts one tick: Close already ran in Enter, so the next Process ends the
-            // machine with code 7.
-            return new Solvira.Utility.StateMachine.Quit(7);
+            // machine as Disabled.
+            return new Solvira.Utility.StateMachine.Quit((int)State.Disabled);
         }
 
         public override void Exit()
@@ -71,7 +71,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 6;
+            return (int)State.Closing;
         }
     }
 
@@ -87,7 +87,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 8;
+            return (int)State.EmergencyStop;
         }
     }
 

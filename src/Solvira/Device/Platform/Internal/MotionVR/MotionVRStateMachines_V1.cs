@@ -30,7 +30,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
     }
 
     /// <summary>
-    /// Polls COM8 every half second; in optional usage it gives up after 15 seconds with Stop(1),
+    /// Polls COM8 every half second; in optional usage it gives up after 15 seconds with Stop(NotFound),
     /// otherwise it keeps polling.
     /// </summary>
     public class MotionVRState_Research : MotionVRState
@@ -65,7 +65,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
                 if (timer.Elapsed.TotalSeconds > duration)
                 {
                     SolviraPackageDebug.LogWarning("Timeout", "Can't open the serial port COM8.", verbose: MotionVR_Manager.Verbose, context: "MotionVR");
-                    return new Solvira.Utility.StateMachine.Stop(1);
+                    return new Solvira.Utility.StateMachine.Stop((int)State.NotFound);
                 }
             }
             // The first pass runs at once because lastResearchTime starts at 0.
@@ -91,7 +91,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 2;
+            return (int)State.Searching;
         }
     }
 
@@ -152,7 +152,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 3;
+            return (int)State.Initialization;
         }
     }
 
@@ -200,18 +200,18 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            // Reports 5 (homing) instead of 4 while the port is not open.
+            // Reports ConnectionLost instead of Running while the port is not open.
             if (!(MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR).IsSerialPortReady())
             {
-                return 5; // Homing
+                return (int)State.ConnectionLost;
             }
-            return 4;
+            return (int)State.Running;
         }
     }
 
     /// <summary>
     /// Shutdown: slow speed, hold the neutral value for the first third of 5 seconds, then send 0
-    /// (clamped to 512), and quit with code 7 at the timeout or when the port drops.
+    /// (clamped to 512), and quit as Disabled at the timeout or when the port drops.
     /// </summary>
     public class MotionVRState_Closure : MotionVRState
     {
@@ -246,7 +246,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         {
             if (timer.Elapsed.TotalSeconds > duration || !(MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR).IsSerialPortReady())
             {
-                return new Solvira.Utility.StateMachine.Quit(7);
+                return new Solvira.Utility.StateMachine.Quit((int)State.Disabled);
             }
             else if (timer.Elapsed.TotalSeconds < duration * 1.0f / 3.0f)
             {
@@ -270,7 +270,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 6;
+            return (int)State.Closing;
         }
     }
 
@@ -303,7 +303,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 8;
+            return (int)State.EmergencyStop;
         }
     }
 }
