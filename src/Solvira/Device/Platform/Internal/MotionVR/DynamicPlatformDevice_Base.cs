@@ -82,10 +82,9 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         {
             if (modifiers == null)
                 return new LogicalModifiers(0, 0, 0);
-            var m = new LogicalModifiers(ApplyFactor(modifiers.Pitch, FactorRear, FactorFront),
-                                         ApplyFactor(modifiers.Roll,  FactorLeft, FactorRight),
-                                         ApplyFactor(modifiers.Heave, FactorBottom, FactorTop));
-            return m;
+            return new LogicalModifiers(ApplyFactor(modifiers.Pitch, FactorRear, FactorFront),
+                                        ApplyFactor(modifiers.Roll,  FactorLeft, FactorRight),
+                                        ApplyFactor(modifiers.Heave, FactorBottom, FactorTop));
         }
 
         /// <summary>

@@ -121,8 +121,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         internal void SendCurrentDataToMotionSystem()
         {
-            var m = MotionVR_Manager.GetLogicalModifierToSend();
-            SendDataToMotionSystem(m);
+            SendDataToMotionSystem(MotionVR_Manager.GetLogicalModifierToSend());
         }
         #region Factor management
 
@@ -130,8 +129,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         {
             // Maps -1..1 linearly onto min..max. For example, 0 gives 0, 1 gives 32767, and 0.5
             // gives 16383.5, which rounds to 16384.
-            float res = (modifier + 1) / 2 * (max - min) + min;
-            return res;
+            return (modifier + 1) / 2 * (max - min) + min;
         }
         #endregion Factor management
         internal override void Send(LogicalModifiers logicalModifiers)

@@ -24,7 +24,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
             SolviraPackageDebug.Log("Enter State_Research", "", MotionVR_Manager.Verbose, "MotionSystem");
             timer = new System.Diagnostics.Stopwatch();
             timer.Start();
-            ((MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionSystem) as DynamicPlatformDevice_MotionSystem).Open();
+            (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionSystem).Open();
             // BeginMotionControl is attempted only once, on entry. Later ticks just poll IsReady.
             _timeBeforeTries = 1f;
             base.Enter();

@@ -51,8 +51,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
             SolviraPackageDebug.Log("Enter State_Closure", verbose: MotionVR_Manager.Verbose, context: "MotionSystem");
             // The cast yields null if the current device is another type, and Close then throws
             // before base.Enter runs.
-            DynamicPlatformDevice_MotionSystem current = (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionSystem);
-            current.Close();
+            (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionSystem).Close();
             base.Enter();
         }
 
