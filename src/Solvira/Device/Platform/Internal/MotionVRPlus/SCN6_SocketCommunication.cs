@@ -55,7 +55,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             SetAccelSCN6 = 8,
             CloseServer = 9
         }
-        private enum Statuss : int
+        private enum Status : int
         {
             Sending,
             WaitingOK,
@@ -195,8 +195,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
                     // Covers only values cast from outside the declared enum range.
                     throw new KeyNotFoundException();
             }
-            bool b = await SendDataAndVerify(sentMsg);
-            if (!b)
+            bool succeeded = await SendDataAndVerify(sentMsg);
+            if (!succeeded)
             {
                 if (verbose)
                     Debug.Log($"Failure for sending data {messageType}.");
@@ -204,8 +204,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             }
             if (!force)
                 _sendSemaphore.Release();
-            _lastDataReturn = b;
-            return b;
+            _lastDataReturn = succeeded;
+            return succeeded;
         }
 
         /// <summary>
@@ -392,7 +392,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         {
             try
             {
-                int bytesSend = _socket?.Send(Encoding.ASCII.GetBytes($"{msg}.")) ?? 0;
+                _socket?.Send(Encoding.ASCII.GetBytes($"{msg}."));
             }
             catch (ObjectDisposedException e)
             {
@@ -415,10 +415,10 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             if (_pendingReceivedMessages.Count > 0)
                 return _pendingReceivedMessages.Dequeue();
             var buffer = new byte[_messageSize];
-            int r;
+            int bytesReceived;
             try
             {
-                r = await Task.Run(() => _socket?.Receive(buffer) ?? 0);
+                bytesReceived = await Task.Run(() => _socket?.Receive(buffer) ?? 0);
             }
             catch (SocketException e)
             {
@@ -427,23 +427,23 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
                 _failureHappened = true;
                 // Any socket error, including a timeout, is reported as an empty message, which
                 // never matches an expected reply.
-                r = 0;
+                bytesReceived = 0;
             }
 
-            if (r > 0)
+            if (bytesReceived > 0)
             {
-                var str = Encoding.ASCII.GetString(buffer, 0, r);
-                if (str.Count(c => c == '.') > 1)
+                var reply = Encoding.ASCII.GetString(buffer, 0, bytesReceived);
+                if (reply.Count(c => c == '.') > 1)
                 {
-                    var msg = str.Split('.');
-                    foreach (string remaining in msg.Skip(1))
+                    var replies = reply.Split('.');
+                    foreach (string remaining in replies.Skip(1))
                         if (remaining.Length > 0)
                             _pendingReceivedMessages.Enqueue(remaining);
-                    return msg.First();
+                    return replies.First();
                 }
                 // A reply with at most one '.' is returned whole, trailing '.' included. The
                 // expected-message overload strips it.
-                return str;
+                return reply;
             }
             return "";
         }
