@@ -176,11 +176,11 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             if (MotionVRPlus_Manager.MovementCanceled)
                 return await SendStopToActuator();
             SurgeData data = MotionVRPlus_Manager.GetDataToSend();
-            Task<bool> res;
+            Task<bool> speedSent;
             // SendSpeedToActuator returns null when the speed has not changed, so the speed is
             // awaited only when a command was actually sent.
-            if ((res = SendSpeedToActuator(data.Speed)) != null)
-                await res;
+            if ((speedSent = SendSpeedToActuator(data.Speed)) != null)
+                await speedSent;
             // The data is recorded as sent, and true returned, only when the move went through.
             if (!await SendSurgeToActuator(data.Surge))
                 return false;
@@ -238,7 +238,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         {
             // The input is first clamped to 0..1, then scaled onto 0..-7000 and formatted with no
             // decimals. For example, 0.5 gives -3500.
-            return Mathf.Clamp(Mathf.Clamp01(delta) * ACTUATOR_POSITION_LOGIC_MAX, ACTUATOR_POSITION_LOGIC_MAX, 0).ToString("F0");
+            return Mathf.Clamp(Mathf.Clamp01(delta) * ACTUATOR_POSITION_LOGIC_MAX, ACTUATOR_POSITION_LOGIC_MAX, ACTUATOR_POSITION_LOGIC_MIN).ToString("F0");
         }
 
 
