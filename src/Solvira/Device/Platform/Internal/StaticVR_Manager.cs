@@ -299,9 +299,9 @@ namespace Solvira.Device.Platform.Internal
         /// </summary>
         private T Add<T>() where T : Component
         {
-            var obj = new GameObject(typeof(T).ToString());
-            obj.transform.SetParent(transform);
-            return obj.AddComponent<T>();
+            var deviceObject = new GameObject(typeof(T).ToString());
+            deviceObject.transform.SetParent(transform);
+            return deviceObject.AddComponent<T>();
         }
     }
 }
