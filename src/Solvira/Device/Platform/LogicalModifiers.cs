@@ -87,9 +87,9 @@ namespace Solvira.Device.Platform
 
         private static Vector3 ProjectPointOnPlane(Vector3 plane_origin, Vector3 plane_normal, Vector3 point)
         {
-            Vector3 pc = plane_normal.normalized;
-            float distance = Vector3.Dot(point - plane_origin, pc);
-            return point - distance * pc;
+            Vector3 unitNormal = plane_normal.normalized;
+            float distance = Vector3.Dot(point - plane_origin, unitNormal);
+            return point - distance * unitNormal;
         }
 
         /// <summary>
