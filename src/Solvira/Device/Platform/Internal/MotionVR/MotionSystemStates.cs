@@ -40,7 +40,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 4;
+            return (int)State.Running;
         }
     }
 
@@ -51,16 +51,15 @@ namespace Solvira.Device.Platform.Internal.MotionVR
             SolviraPackageDebug.Log("Enter State_Closure", verbose: MotionVR_Manager.Verbose, context: "MotionSystem");
             // The cast yields null if the current device is another type, and Close then throws
             // before base.Enter runs.
-            DynamicPlatformDevice_MotionSystem current = (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionSystem);
-            current.Close();
+            (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionSystem).Close();
             base.Enter();
         }
 
         public override Solvira.Utility.StateMachine.State Process()
         {
             // Closure lasts one tick: Close already ran in Enter, so the next Process ends the
-            // machine with code 7.
-            return new Solvira.Utility.StateMachine.Quit(7);
+            // machine as Disabled.
+            return new Solvira.Utility.StateMachine.Quit((int)State.Disabled);
         }
 
         public override void Exit()
@@ -71,7 +70,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 6;
+            return (int)State.Closing;
         }
     }
 
@@ -87,7 +86,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR
 
         public override int GetStateID()
         {
-            return 8;
+            return (int)State.EmergencyStop;
         }
     }
 
