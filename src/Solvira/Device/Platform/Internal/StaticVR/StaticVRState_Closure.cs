@@ -30,7 +30,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             // Waits before quitting so the stop command can reach the plates.
             if (timer.Elapsed.TotalSeconds > duration)
             {
-                return new Quit(7);
+                return new Quit((int)State.Disabled);
             }
 
             return base.Process();
@@ -47,7 +47,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         override public int GetStateID()
         {
-            return 6;
+            return (int)State.Closing;
         }
     }
 }

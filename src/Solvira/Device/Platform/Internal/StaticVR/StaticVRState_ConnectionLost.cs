@@ -16,7 +16,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         override public int GetStateID()
         {
-            return 5;
+            return (int)State.ConnectionLost;
         }
     }
 }

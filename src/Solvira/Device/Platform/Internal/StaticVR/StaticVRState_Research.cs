@@ -46,7 +46,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 && timer.Elapsed.TotalSeconds > duration)
             {
                 SolviraPackageDebug.LogWarning(@"Timeout", @"Can't find the platforms.", StaticVR_Manager.Verbose, @"StaticVR");
-                return new Utility.StateMachine.Stop(1);
+                return new Utility.StateMachine.Stop((int)State.NotFound);
             }
 
             // The found callbacks fill the plates asynchronously, so this checks each step whether
@@ -107,7 +107,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         override public int GetStateID()
         {
-            return 2;
+            return (int)State.Searching;
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         override public int GetStateID()
         {
-            return 4;
+            return (int)State.Running;
         }
     }
 }
