@@ -59,7 +59,7 @@ namespace Solvira.Device.Platform.Internal.Analysis
         }
         public override int GetStateID()
         {
-            return 2;
+            return (int)Analysis_Manager.State.Computing;
         }
 
         #region internal

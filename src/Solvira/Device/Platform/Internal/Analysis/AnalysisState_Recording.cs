@@ -59,7 +59,7 @@ namespace Solvira.Device.Platform.Internal.Analysis
         }
         public override int GetStateID()
         {
-            return 1;
+            return (int)Analysis_Manager.State.Recording;
         }
     }
 

@@ -14,7 +14,7 @@ namespace Solvira.Device.Platform.Internal.Analysis
         }
         public override int GetStateID()
         {
-            return 0;
+            return (int)Analysis_Manager.State.Waiting;
         }
     }
 
