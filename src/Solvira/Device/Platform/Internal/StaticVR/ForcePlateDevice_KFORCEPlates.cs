@@ -359,19 +359,19 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         {
             _oldFlexibleModeCoPList.Add(new KeyValuePair<UnityEngine.Vector2, DateTime>(rawCoP, DateTime.Now));
             // Walks backwards so RemoveAt does not shift entries not yet checked.
-            for (int key = _oldFlexibleModeCoPList.Count - 1; key >= 0; --key)
+            for (int index = _oldFlexibleModeCoPList.Count - 1; index >= 0; --index)
             {
-                if ((DateTime.Now - _oldFlexibleModeCoPList[key].Value).TotalSeconds > 1)
+                if ((DateTime.Now - _oldFlexibleModeCoPList[index].Value).TotalSeconds > 1)
                 {
-                    _oldFlexibleModeCoPList.RemoveAt(key);
+                    _oldFlexibleModeCoPList.RemoveAt(index);
                 }
             }
             UnityEngine.Vector2 oldFlexibleModeCoP = UnityEngine.Vector2.zero;
             float weight = 0;
-            for (int key = _oldFlexibleModeCoPList.Count - 1; key >= 0; --key)
+            for (int index = _oldFlexibleModeCoPList.Count - 1; index >= 0; --index)
             {
-                float w = key + 1;
-                oldFlexibleModeCoP += w * _oldFlexibleModeCoPList[key].Key;
+                float w = index + 1;
+                oldFlexibleModeCoP += w * _oldFlexibleModeCoPList[index].Key;
                 weight += w;
             }
             // Only reached if the list is empty, which cannot follow the Add above unless the

@@ -121,12 +121,12 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             TickInformation t = smoothingClass.GetRawTickInformation() - GetBaseline();
             if (Mathf.Abs(t.GetTotalWeight()) < PersistentSingleton<StaticVR_Manager>.Instance.minimalWeight)
                 return Vector2.zero;
-            // Despite its name this is the right-side share, so x grows toward the right edge.
-            float leftRatio = t.GetWeight(PlatformWeightFlag.Right) / t.GetTotalWeight();
+            // The right side's share, so x grows toward the right edge.
+            float rightRatio = t.GetWeight(PlatformWeightFlag.Right) / t.GetTotalWeight();
             float frontRatio = t.GetWeight(PlatformWeightFlag.Front) / t.GetTotalWeight();
             // Maps shares from 0..1 to -1..1; for example Right 30 of total 40 gives 0.75, and
             // 0.75*2-1 = 0.5.
-            return new Vector2(leftRatio, frontRatio) * 2 - Vector2.one;
+            return new Vector2(rightRatio, frontRatio) * 2 - Vector2.one;
         }
 
         internal Vector2 GetCoP(DateTime date)
@@ -138,9 +138,9 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             TickInformation t = smoothingClass.GetSmoothedTickInformation(date) - GetBaseline();
             if (Mathf.Abs(t.GetTotalWeight()) < PersistentSingleton<StaticVR_Manager>.Instance.minimalWeight)
                 return Vector2.zero;
-            float leftRatio = t.GetWeight(PlatformWeightFlag.Right) / t.GetTotalWeight();
+            float rightRatio = t.GetWeight(PlatformWeightFlag.Right) / t.GetTotalWeight();
             float frontRatio = t.GetWeight(PlatformWeightFlag.Front) / t.GetTotalWeight();
-            return new Vector2(leftRatio, frontRatio) * 2 - Vector2.one;
+            return new Vector2(rightRatio, frontRatio) * 2 - Vector2.one;
         }
 
         /// <summary>
