@@ -279,12 +279,10 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         internal static void SendMessageToPort(SerialPort serialPort, byte message)
         {
-            byte[] messageData = new byte[] { message };
-
             if (serialPort != null
                 && serialPort.IsOpen)
             {
-                serialPort.Write(messageData, 0, 1);
+                serialPort.Write(new byte[] { message }, 0, 1);
             }
         }
 

@@ -206,8 +206,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         {
             // Reads one byte per call and blocks up to the port's read timeout; a timeout here
             // escapes the loop's inner try and ends the thread through the general catch.
-            string newHexString = _serialPort.ReadByte().ToString("X2");
-            _receivedHexStrings.Add(newHexString);
+            _receivedHexStrings.Add(_serialPort.ReadByte().ToString("X2"));
             // A frame ends when the buffer's last three bytes are FF FF FE, the same marker that
             // starts the next frame. Everything before them is taken as the finished frame and the
             // marker stays as the start of the next one.

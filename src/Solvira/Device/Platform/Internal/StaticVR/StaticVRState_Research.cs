@@ -51,7 +51,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             // The found callbacks fill the plates asynchronously, so this checks each step whether
             // both ports are open.
-            if (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates is ForcePlateDevice_KFORCEPlates forcePlateDevice_KFORCEPlates
+            if (StaticVR_Manager.CurrentForcePlateDevice is ForcePlateDevice_KFORCEPlates forcePlateDevice_KFORCEPlates
                 && forcePlateDevice_KFORCEPlates.GetLeftPlatform()?.GetSerialPort()?.IsOpen == true
                 && forcePlateDevice_KFORCEPlates.GetRightPlatform()?.GetSerialPort()?.IsOpen == true)
             {
@@ -121,16 +121,14 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         private void LeftPlatformFoundCallback(KFORCEResearch research)
         {
             SolviraPackageDebug.Log(@"Left platform detected", @"Found on port " + research.GetPortName(), @"StaticVR");
-            SerialPort leftPlatformSerialPort = research.GetSerialPort();
             // Replaces and closes any plate already on this side.
-            ForcePlateDevice_KFORCEPlates.Current.InitializeLeftPlatform(leftPlatformSerialPort);
+            ForcePlateDevice_KFORCEPlates.Current.InitializeLeftPlatform(research.GetSerialPort());
         }
 
         private void RightPlatformFoundCallback(KFORCEResearch research)
         {
             SolviraPackageDebug.Log(@"Right platform detected", @"Found on port " + research.GetPortName(), @"StaticVR");
-            SerialPort rightPlatformSerialPort = research.GetSerialPort();
-            ForcePlateDevice_KFORCEPlates.Current.InitializeRightPlatform(rightPlatformSerialPort);
+            ForcePlateDevice_KFORCEPlates.Current.InitializeRightPlatform(research.GetSerialPort());
         }
     }
 }
