@@ -38,8 +38,8 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             /// </summary>
             public Vector2 ConvertCoP(Vector2 relativeCoP)
             {
-                Vector2 platformSize = GetSize();
-                return 0.5f * new Vector2(platformSize.x * relativeCoP.x, platformSize.y * relativeCoP.y);
+                Vector2 globalSize = GetSize();
+                return 0.5f * new Vector2(globalSize.x * relativeCoP.x, globalSize.y * relativeCoP.y);
             }
 
             /// <summary>
@@ -47,8 +47,8 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             /// </summary>
             public Vector2 ConvertCoPInverted(Vector2 realCOP)
             {
-                Vector2 platformSize = GetSize();
-                return new Vector2(realCOP.x / (platformSize.x * 0.5f), realCOP.y / (platformSize.y * 0.5f));
+                Vector2 globalSize = GetSize();
+                return new Vector2(realCOP.x / (globalSize.x * 0.5f), realCOP.y / (globalSize.y * 0.5f));
             }
 
             private float GetCoPAxis(float leftDelta, float leftWeight, float rightDelta, float rightWeight, float size, float totalSpace)
@@ -80,23 +80,23 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                     return Vector2.zero;
                 }
 
-                Vector2 glabalSize = GetSize();
+                Vector2 globalSize = GetSize();
 
                 Vector2 realLeftCoP = (leftPlatformCoP + Vector2.one) / 2;
                 Vector2 realRightCoP = (rightPlatformCoP + Vector2.one) / 2;
 
-                float leftCoPX = realLeftCoP.x * platformSize.x / glabalSize.x;
+                float leftCoPX = realLeftCoP.x * platformSize.x / globalSize.x;
                 // The sign of platformSpace.y picks which plate sits lower on y: with a
                 // non-negative offset the left plate is anchored at the bottom edge, otherwise at
                 // the top.
-                float leftCoPY = platformSpace.y >= 0 ? realLeftCoP.y * platformSize.y / glabalSize.y : 1 - (1 - realLeftCoP.y) * platformSize.y / glabalSize.y;
+                float leftCoPY = platformSpace.y >= 0 ? realLeftCoP.y * platformSize.y / globalSize.y : 1 - (1 - realLeftCoP.y) * platformSize.y / globalSize.y;
 
                 // The right plate is always anchored at the far x edge, mirroring the left plate
                 // at 0.
-                float rightCoPX = 1 - (1 - realRightCoP.x) * platformSize.x / glabalSize.x;
+                float rightCoPX = 1 - (1 - realRightCoP.x) * platformSize.x / globalSize.x;
                 // The right plate is anchored opposite to the left one on y, so together they span
                 // the full height.
-                float rightCoPY = platformSpace.y <= 0 ? realRightCoP.y * platformSize.y / glabalSize.y : 1 - (1 - realRightCoP.y) * platformSize.y / glabalSize.y;
+                float rightCoPY = platformSpace.y <= 0 ? realRightCoP.y * platformSize.y / globalSize.y : 1 - (1 - realRightCoP.y) * platformSize.y / globalSize.y;
 
                 // Weighted average in [0, 1], then mapped to [-1, 1]; equal weights at the two
                 // outer edges give 0.
