@@ -18,15 +18,15 @@ namespace Solvira.Device.Platform.Internal.UI
         {
             if (startButton)
             {
-                RectTransform t = base.gameObject.GetComponent<RectTransform>();
+                RectTransform blocker = base.gameObject.GetComponent<RectTransform>();
                 RectTransform starter = startButton.GetComponent<RectTransform>();
 
                 // Copying anchors, position and size makes the blocker cover the button exactly;
                 // both must share a parent layout for this to match.
-                t.anchorMin = starter.anchorMin;
-                t.anchorMax = starter.anchorMax;
-                t.anchoredPosition = starter.anchoredPosition;
-                t.sizeDelta = starter.sizeDelta;
+                blocker.anchorMin = starter.anchorMin;
+                blocker.anchorMax = starter.anchorMax;
+                blocker.anchoredPosition = starter.anchoredPosition;
+                blocker.sizeDelta = starter.sizeDelta;
             }
 
             Update();
@@ -37,16 +37,16 @@ namespace Solvira.Device.Platform.Internal.UI
         {
             // A needed MotionVR must be running; an optional one only blocks during its
             // initialization.
-            bool state = MotionVR_Manager.Instance.usage == Usage.None
+            bool startAllowed = MotionVR_Manager.Instance.usage == Usage.None
                 || (MotionVR_Manager.Instance.usage == Usage.Needed && MotionVR_Manager.GetState() == Device.Platform.State.Running)
                 || (MotionVR_Manager.Instance.usage != Usage.Needed && MotionVR_Manager.GetState() != Device.Platform.State.Initialization);
 
             // The first child is the blocking visual; this object needs at least one child or
             // GetChild throws.
-            transform.GetChild(0).gameObject.SetActive(!state);
+            transform.GetChild(0).gameObject.SetActive(!startAllowed);
 
             if (startButton)
-                startButton.SetActive(state);
+                startButton.SetActive(startAllowed);
         }
     }
 }

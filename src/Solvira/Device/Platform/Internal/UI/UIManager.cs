@@ -123,15 +123,15 @@ namespace Solvira.Device.Platform.Internal.UI
                 time += Time.deltaTime;
                 // It can overshoot 1 on the last frame; Mathf.Lerp clamps it, so the panel ends
                 // exactly at 0 or 512.
-                float result = time / duration;
+                float progress = time / duration;
                 if (isOpened)
                 {
-                    mainPanelRectTransform.anchoredPosition = new Vector2(Mathf.Lerp(0, 512f, result), 0);
+                    mainPanelRectTransform.anchoredPosition = new Vector2(Mathf.Lerp(0, 512f, progress), 0);
 
                 }
                 else
                 {
-                    mainPanelRectTransform.anchoredPosition = new Vector2(Mathf.Lerp(512f, 0, result), 0);
+                    mainPanelRectTransform.anchoredPosition = new Vector2(Mathf.Lerp(512f, 0, progress), 0);
 
                 }
                 yield return new WaitForEndOfFrame();
@@ -148,28 +148,27 @@ namespace Solvira.Device.Platform.Internal.UI
         {
 
 
-            bool noStaticOrStaticAndIgnoreIssue_State = Solvira.PatientManager.Settings.DeviceSettings.GetForcePlateDevice() == ForcePlateDevice.NONE;
+            bool noForcePlateDevice = Solvira.PatientManager.Settings.DeviceSettings.GetForcePlateDevice() == ForcePlateDevice.NONE;
             bool staticVR_NotNone = StaticVR_Manager.Instance.usage != Usage.None;
             bool isFound_StaticVR = StaticVR_Manager.IsFound();
 
-            bool noMotionOrMotionAndIgnoreIssue_State = Solvira.PatientManager.Settings.DeviceSettings.GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE;
+            bool noDynamicPlatformDevice = Solvira.PatientManager.Settings.DeviceSettings.GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE;
             bool motionVR_NotNone = MotionVR_Manager.Instance.usage != Usage.None;
             bool isFound_MotionVR = MotionVR_Manager.IsFound();
 
-            // Despite the name, this only checks usage, not whether the device is found.
-            bool isFound_MotionVRPlus = MotionVRPlus_Manager.Instance.usage != Usage.None;
+            bool motionVRPlus_NotNone = MotionVRPlus_Manager.Instance.usage != Usage.None;
 
 
 
             bool staticVR_State = staticVR_NotNone;
             // Sub-blocks additionally require a configured device and a found connection, while
             // main blocks only need the device to be in use.
-            bool subPanel_staticVR_State = !noStaticOrStaticAndIgnoreIssue_State && staticVR_NotNone && isFound_StaticVR;
+            bool subPanel_staticVR_State = !noForcePlateDevice && staticVR_NotNone && isFound_StaticVR;
 
             bool motionVR_State = motionVR_NotNone;
-            bool subPanel_dynamicVR_State = !noMotionOrMotionAndIgnoreIssue_State && motionVR_NotNone && isFound_MotionVR;
+            bool subPanel_dynamicVR_State = !noDynamicPlatformDevice && motionVR_NotNone && isFound_MotionVR;
 
-            bool motionVRPlus_State = isFound_MotionVRPlus;
+            bool motionVRPlus_State = motionVRPlus_NotNone;
 
             // Analysis needs a platform in use and a ready StaticVR, even when only MotionVR is in
             // use.
