@@ -138,7 +138,7 @@ namespace Solvira.Device.Platform.Internal.UI
         {
             RecordData.text = Application.productName + " - " + System.DateTime.Now.ToString("dd/MM/yyyy");
 
-            float maxFrequency = result.maximalMagnitude;
+            float maxMagnitude = result.maximalMagnitude;
 
             FrequencyGraphImage.texture = result.frequencyGraphTexture.GeneratedTexture();
 
@@ -148,8 +148,8 @@ namespace Solvira.Device.Platform.Internal.UI
                 // Labels are evenly spaced eighths of the maximum. For example, with a maximum of
                 // 4 and nine labels the values are 0, 0.5, 1 up to 4. Whole numbers are used once
                 // the maximum is at least 8.
-                var value = (i * maxFrequency / 8f);
-                item.text = value.ToString(maxFrequency >= 8f ? "F0" : "F2");
+                var value = (i * maxMagnitude / 8f);
+                item.text = value.ToString(maxMagnitude >= 8f ? "F0" : "F2");
             }
 
 
