@@ -187,6 +187,34 @@ namespace Tests
             Assert.False(MotionSystems.ForceSeatMI.MotionControlStarted);
         }
 
+        [Theory]
+        [InlineData("motionvr")]
+        [InlineData("motionsystem")]
+        public void RetrySearchesAgainOnceTheOptionalSearchTimedOut(string device)
+        {
+            DeviceSettings.Singleton = new DeviceSettings();
+            DeviceSettings.Singleton.devices.dynamicPlatform = device;
+            Support.Start(ProjectWith("motionVR_usage", (int)Usage.Optionnal));
+            Until(() => (State)Call(typeof(MotionVR_Manager), "GetState") == State.Searching, 5);
+            // The 15 s search cut short: no device came.
+            object Field(object target, string name) => target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+            SetField(Field(Field(MotionVR_Manager.CurrentDynamicPlatformDevice, "_stateMachine"), "_currentState"), "duration", 0f);
+            Until(() => (State)Call(typeof(MotionVR_Manager), "GetState") == State.Disabled, 5);
+            if (device == "motionvr")
+                StartMotionVR();
+            else
+            {
+                // The seat's control program, beside the one another test may still be ending.
+                string program = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "svv-tests", "retry")).FullName, "ForceSeatPM");
+                File.Copy("/bin/sleep", program, true);
+                Device(program, "60");
+            }
+            Player.Commands.Run("click MotionVRState/Retry");
+            Until(() => MotionVR.IsReady());
+            Application.Quit();
+            Until(() => Engine.HasQuit, 10);
+        }
+
         [Fact]
         public void SurgeReachesTheSCN6ServerBesideTheMotionVR()
         {

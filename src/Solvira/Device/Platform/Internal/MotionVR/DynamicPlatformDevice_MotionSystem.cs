@@ -75,9 +75,9 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         public override void Activate()
         {
             SolviraPackageDebug.Log("Activate device", "Motion system", MotionVR_Manager.Verbose, "MotionSystem");
-            // A new search state machine is only built when none exists or when it reports state
-            // ID 0.
-            if (_stateMachine == null || _stateMachine.GetStateID() == 0)
+            // A new search state machine is only built when none exists or when it is not
+            // running, so calling Activate while it runs keeps the current state.
+            if (_stateMachine == null || !_stateMachine.IsRunning())
                 _stateMachine = new StateMachine(new MotionSystemState_Research());
         }
 

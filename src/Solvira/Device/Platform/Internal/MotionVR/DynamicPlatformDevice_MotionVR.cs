@@ -49,9 +49,9 @@ namespace Solvira.Device.Platform.Internal.MotionVR
         public override void Activate()
         {
             SolviraPackageDebug.Log("Activate device", "MotionVR", context: "MotionVR", verbose: MotionVR_Manager.Verbose);
-            // Rebuilds the machine only when there is none or its state ID is 0, so calling
+            // Rebuilds the machine only when there is none or it is not running, so calling
             // Activate while it runs keeps the current state.
-            if (_stateMachine == null || _stateMachine.GetStateID() == 0)
+            if (_stateMachine == null || !_stateMachine.IsRunning())
             {
                 _stateMachine = new Solvira.Utility.StateMachine(new MotionVRState_Research());
             }
