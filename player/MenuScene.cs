@@ -19,8 +19,10 @@ namespace Player
             Ui.Text("Label", waiting.transform, "Waiting for the patient-management software...");
             Ui.Set(variables, "WaitingPanel", waiting);
 
-            // Like every scene, the menu has its camera, under the rig that the tools look for.
-            var camera = Ui.Add<Camera>("Camera", Ui.Go("CameraRig").transform);
+            // Like every scene, the menu has its camera, under the rig that the tools look for; both
+            // carry a plain Transform, as in a scene.
+            var camera = new GameObject("Camera").AddComponent<Camera>();
+            camera.transform.SetParent(new GameObject("CameraRig").transform, false);
             camera.gameObject.tag = "MainCamera";
             camera.gameObject.AddComponent<AudioListener>();
 

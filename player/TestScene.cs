@@ -18,7 +18,8 @@ namespace Player
         public static void Build()
         {
             Ui.Add<GPSynchronizer>("GPSynchronizer");
-            var camera = Ui.Add<Camera>("Camera", Ui.Go("CameraRig").transform);
+            var camera = new GameObject("Camera").AddComponent<Camera>();
+            camera.transform.SetParent(new GameObject("CameraRig").transform, false);
             camera.gameObject.tag = "MainCamera";
             camera.gameObject.AddComponent<AudioListener>();
             // The package adds the recenter tool to the first scene's rig only: the test scene has its own.

@@ -205,7 +205,7 @@ namespace Tests
         [InlineData(2)]
         public void ScreenModeMirrorsTheMainCameraOnTheSecondDisplay(int displays)
         {
-            var rig = StartWithRig(Support.Project(), displays);
+            Support.Start(Support.Project(), displays);
             GPv3.SetParameter("SCREEN_MODE", true);
             var main = Camera.main;
             main.fieldOfView = 75;
