@@ -414,7 +414,7 @@ namespace Tests
             Thread.Sleep(100);
             Assert.True(Task.Run(() => scn6.Close()).Wait(10000));
             Assert.True(Task.WaitAll(moves, 5000));
-            lock (orders) Assert.Contains("CLOSE_SERVER.", orders);
+            Until(() => { lock (orders) return orders.Contains("CLOSE_SERVER."); }, 5, frames: false);
             // A later order is not stuck behind them.
             Assert.True(Task.Run(() => scn6.SendData(SCN6_SocketCommunication.MessageType.MoveSCN6, "-300")).Wait(5000));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.Contracts;
@@ -65,7 +66,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         }
         #endregion
 
-        private Queue<string> _pendingReceivedMessages = new Queue<string>();
+        // Forced orders read replies beside a pending one, so the queue is shared between threads.
+        private ConcurrentQueue<string> _pendingReceivedMessages = new ConcurrentQueue<string>();
         /// <summary>
         /// Created with zero free slots and released once in the constructor, so only one
         /// non-forced order is in flight at a time.
@@ -412,8 +414,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         /// <returns>The received message, empty if nothing was received.</returns>
         private async Task<string> WaitMessage()
         {
-            if (_pendingReceivedMessages.Count > 0)
-                return _pendingReceivedMessages.Dequeue();
+            if (_pendingReceivedMessages.TryDequeue(out string pending))
+                return pending;
             var buffer = new byte[_messageSize];
             int bytesReceived;
             try
